@@ -115,6 +115,23 @@ namespace ValheimNavigator
             for (; bits != 0; bits >>= 1) { i++; }
             return (byte)i;
         }
+        internal static Heightmap.Biome BiomeOf(byte biome) { return biome == 0 ? 0 : (Heightmap.Biome)(1 << (biome - 1)); }
+
+        // a tile for the route map, from any thread: the kept one, else its file decoded into a
+        // new tile through raw, else null
+        internal static FineTile ForRoute(int tx, int tz, byte[] raw)
+        {
+            FineTile tile = Tile(tx, tz);
+            if (tile != null || folder == null) { return tile; }
+            try
+            {
+                string path = TilePath(tx, tz);
+                if (!File.Exists(path)) { return null; }
+                tile = new FineTile();
+                return Decode(File.ReadAllBytes(path), tile, raw) && tile.X == tx && tile.Z == tz ? tile : null;
+            }
+            catch (IOException) { return null; }
+        }
 
         // called from the map's update loop, stops when the player or the world are gone
         internal static void Tick()

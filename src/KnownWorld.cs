@@ -65,6 +65,8 @@ namespace ValheimNavigator
         private static bool _busy, _route, _warned;
         internal static int Version;
         internal static int HazardVersion;
+        // Moves only when the sea rocks do.
+        internal static int RockVersion;
 
         internal static string Problem;
         private static int _hazardSignature;
@@ -185,6 +187,7 @@ namespace ValheimNavigator
             // Bumping both versions makes consumers drop anything built from the old lists.
             Version++;
             HazardVersion++;
+            RockVersion++;
         }
 
         internal static void ApplySharedShips()
@@ -307,7 +310,7 @@ namespace ValheimNavigator
                         List<KnownMark> bucket; if (!Obstacles.TryGetValue(cell, out bucket)) { bucket = new List<KnownMark>(); Obstacles.Add(cell, bucket); }
                         bucket.Add(mark);
                     }
-                if (signature != _hazardSignature) { _hazardSignature = signature; HazardVersion++; }
+                if (signature != _hazardSignature) { _hazardSignature = signature; HazardVersion++; RockVersion++; }
                 Ships.Clear();
                 Ships.AddRange(PendingShips);
                 PendingShips.Clear();
@@ -618,7 +621,12 @@ namespace ValheimNavigator
             catch { return "Contents unavailable"; }
         }
 
-        internal static bool Blocked(float x, float z)
+        internal static bool Blocked(float x, float z) => BlockedIn(Obstacles, x, z);
+
+        // Taken on the game thread, for route workers to test against while the scan goes on.
+        internal static Dictionary<long, List<KnownMark>> ObstacleCopy() => new Dictionary<long, List<KnownMark>>(Obstacles);
+
+        internal static bool BlockedIn(Dictionary<long, List<KnownMark>> obstacles, float x, float z)
         {
             // Any mark whose circle could reach this point sits in this cell or an adjacent one,
             // given the radius cap applied when hazards are read. The test is strict, so a point
@@ -628,7 +636,7 @@ namespace ValheimNavigator
                 for (int dz = -1; dz <= 1; dz++)
                 {
                     List<KnownMark> bucket;
-                    if (!Obstacles.TryGetValue(Key(cellX + dx, cellZ + dz), out bucket)) continue;
+                    if (!obstacles.TryGetValue(Key(cellX + dx, cellZ + dz), out bucket)) continue;
                     foreach (KnownMark mark in bucket)
                     {
                         float sx = mark.X - x, sz = mark.Z - z;

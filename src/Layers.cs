@@ -804,7 +804,7 @@ namespace ValheimNavigator
             foreach (KnownMark mark in KnownWorld.Marks)
             {
                 if (mark.Kind == 1 /*Biomes*/) continue; // names only, no pins
-                if (!KnownWorld.Drawn(mark)) continue;
+                if (!KnownWorld.Visible(mark)) continue;
                 float x = rect.xMin + (mark.X / span + 0.5f - uv.x) / uv.width * rect.width;
                 float y = rect.yMin + (mark.Z / span + 0.5f - uv.y) / uv.height * rect.height;
                 if (!rect.Contains(new Vector2(x, y))) continue;

@@ -4,6 +4,18 @@ using System.Linq;
 
 namespace ValheimNavigator;
 
+// One location as the game lists it, before it is classified.
+internal sealed class Raw
+{
+  internal string Prefab;
+  internal bool Unique;
+  internal float X;
+  internal float Y;
+  internal float Z;
+  internal bool Placed;
+  internal string Biome;
+}
+
 internal sealed class Entry
 {
   internal string Prefab;

@@ -245,4 +245,26 @@ namespace ValheimNavigator
             if (s.Code == 8 || s.Code == 9) { Stroke(vh, s, -0.75f, 0.7f, -0.75f, 1.1f); Stroke(vh, s, 0.75f, 0.7f, 0.75f, 1.1f); }
         }
     }
+
+    /// <summary>A disc, in pixels of the layer.</summary>
+    internal struct Dot
+    {
+        internal float X, Y, Radius;
+        internal Color32 Color;
+    }
+
+    /// <summary>A line segment, in pixels of the layer.</summary>
+    internal struct Seg
+    {
+        internal float X0, Y0, X1, Y1, Width;
+        internal Color32 Color;
+    }
+
+    /// <summary>An icon glyph: TypeSymbols codes 0-12, KnownMark kinds 13-17, bit glyphs from 32.</summary>
+    internal struct Symbol
+    {
+        internal float X, Y, Radius;
+        internal int Code;
+        internal Color32 Color;
+    }
 }

@@ -11,6 +11,10 @@ namespace ValheimNavigator
         internal readonly NavOptions Options;
         internal int SampleCount;
 
+        // Travel modes a step is priced for.
+        internal const byte Walk = 0;
+        internal const byte Sail = 1;
+
         private const byte SwampRank = 3;
         /// <summary>
         /// Any mode other than this one is moving on foot or swimming.
@@ -193,17 +197,17 @@ namespace ValheimNavigator
                         NavPoint sample = j == fine ? after : Read(x + (xx - x) * u, z + (zz - z) * u);
                         // steep and swum carry across sub-steps and steps, so a long climb or swim
                         // cannot hide across sample boundaries.
-                        if (!Walk(previous, sample, step / fine, mode, ref seconds, ref steep, ref swum, collect)) return false;
+                        if (!WalkStep(previous, sample, step / fine, mode, ref seconds, ref steep, ref swum, collect)) return false;
                         previous = sample;
                     }
                 }
-                else if (!Walk(before, after, step, mode, ref seconds, ref steep, ref swum, collect)) return false;
+                else if (!WalkStep(before, after, step, mode, ref seconds, ref steep, ref swum, collect)) return false;
                 before = after;
             }
             return true;
         }
 
-        private bool Walk(NavPoint before, NavPoint next, float step, byte mode, ref float seconds,
+        private bool WalkStep(NavPoint before, NavPoint next, float step, byte mode, ref float seconds,
             ref float steep, ref float swum, List<NavPoint> collect)
         {
             // Both ends must be near the ship for the boat to leave deep water.

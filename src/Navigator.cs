@@ -252,7 +252,7 @@ namespace ValheimNavigator
       BoatUsed = false;
       _next = Time.unscaledTime + Settings.RouteRefresh.Value;
       _tree = null; // A new route starts from nothing, the kept trees were for the old one.
-      if (!KnownWorld.RouteFresh) KnownWorld.Request(deep: true);
+      if (!KnownWorld.RouteFresh) KnownWorld.Request(route: true);
       _waiting = KnownWorld.Busy;
       if (!_waiting) Calculate(fresh: true, all: true);
     }

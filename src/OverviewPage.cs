@@ -194,7 +194,7 @@ namespace ValheimNavigator
             if (KnownWorld.Enabled)
                 foreach (KnownMark mark in KnownWorld.Marks)
                 {
-                    if (!KnownWorld.Drawn(mark) || !Pixel(map, mark.X, mark.Z, out int px, out int py)) continue;
+                    if (!KnownWorld.Visible(mark) || !Pixel(map, mark.X, mark.Z, out int px, out int py)) continue;
                     Blob(px, py, DotRadius, KnownWorld.Color(mark));
                 }
 

@@ -1037,7 +1037,7 @@ namespace ValheimNavigator
         private static NavPoint DeepSample(int x, int z)
         {
             return new NavPoint { X = x, Z = z, Height = _water - 10f,
-                Surface = WorldGenerator.GetAshlandsOceanGradient(x, z) < 0f ? NavSurface.Water : NavSurface.Ocean };
+                Surface = WorldGenerator.GetAshlandsOceanGradient(x, z) < 0f ? NavSurface.Water : NavSurface.AshWater };
         }
 
         /// <summary>

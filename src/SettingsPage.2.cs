@@ -66,7 +66,6 @@ namespace ValheimNavigator
       Add(Ui.Toggle(body, "UseWind", "Wind in sailing", 0, 0, width, Settings.UseWind));
       Add(Ui.Toggle(body, "UsePortals", "Use my portals", 0, 0, width, Settings.RoutePortals));
       Add(Ui.Toggle(body, "CarryingOre", "Carrying ore", 0, 0, width, Settings.CarryingOre));
-      Add(Ui.Toggle(body, "DetailedStructures", "Detailed reads buildings (WIP)", 0, 0, width, Settings.DetailedStructures));
       // Each click steps through 1, 0.6, 1.6, which reads as Balanced, More sail, More walk.
       var bias = new float[] { 1, 0.6f, 1.6f };
       Add(Ui.Row(body, "SailBias", "Foot or sail", 0, 0, width,

@@ -56,13 +56,14 @@ namespace ValheimNavigator
 
             Section(c, "Route");
             Add(Ui.Cycle(c, "RouteRefresh", "Route follows every", 0, 0, w,
-                Settings.RouteRefresh, new[] { 1f, 2f, 5f, 10f }, " s", null, 5f));
+                Settings.RouteRefresh, new[] { 1f, 2f, 5f, 10f }, " s"));
             Add(Ui.Cycle(c, "OffRoute", "Recalculate off route", 0, 0, w,
                 Settings.OffRouteMeters, new[] { 25f, 50f, 100f }, " m"));
             Add(Ui.Toggle(c, "UseShip", "Use my ship", 0, 0, w, Settings.UseShip));
             Add(Ui.Toggle(c, "UseWind", "Wind in sailing", 0, 0, w, Settings.UseWind));
             Add(Ui.Toggle(c, "UsePortals", "Use my portals", 0, 0, w, Settings.RoutePortals));
             Add(Ui.Toggle(c, "CarryingOre", "Carrying ore", 0, 0, w, Settings.CarryingOre));
+            Add(Ui.Toggle(c, "DetailedStructures", "Detailed reads buildings (WIP)", 0, 0, w, Settings.DetailedStructures));
             Add(Ui.Row(c, "SailBias", "Foot or sail", 0, 0, w,
                 () => Settings.SailBias.Value < 0.9f ? "More sail"
                     : Settings.SailBias.Value > 1.1f ? "More walk" : "Balanced",

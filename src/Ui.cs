@@ -325,7 +325,7 @@ namespace ValheimNavigator
             return rect;
         }
 
-        internal static void Stretch(RectTransform rect, float pad)
+        internal static void Stretch(RectTransform rect, float pad = 0f)
         {
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
@@ -576,7 +576,7 @@ namespace ValheimNavigator
             return row;
         }
 
-        internal static Switch Toggle(Transform parent, string name, string label, float x, float y, float w, ConfigEntry<bool> entry, Action changed)
+        internal static Switch Toggle(Transform parent, string name, string label, float x, float y, float w, ConfigEntry<bool> entry, Action changed = null)
         {
             return Row(parent, name, label, x, y, w,
                 () => entry.Value ? "On" : "Off",

@@ -401,7 +401,7 @@ namespace ValheimNavigator
                         var wet = points[m].Surface == NavSurface.Water || points[m].Surface == NavSurface.AshWater;
                         // A landing cell is dry ground at or above Water, or water too shallow to
                         // sail, and never a blocked swim cell.
-                        if ((points[m].Surface == NavSurface.Ground && points[m].Height >= rules.Water || wet && !Sailable(m)) && !noSwim[m]) { other = m; break; }
+                        if ((points[m].Surface == NavSurface.Land && points[m].Height >= rules.Water || wet && !Sailable(m)) && !noSwim[m]) { other = m; break; }
                     }
                     if (other < 0) continue;
                     candidates.Add((k, other));
@@ -579,7 +579,7 @@ namespace ValheimNavigator
                 var p = points[Grid(i, j)];
                 if (p.Surface == NavSurface.Water || p.Surface == NavSurface.AshWater) continue;
                 // Water samples are left out, so shares describe dry samples only.
-                counts[Math.Min(RankCount - 1, p.Rank)]++;
+                counts[Math.Min(RankCount - 1, (int)p.Rank)]++;
                 total++;
             }
             g.RankShare = new byte[RankCount];

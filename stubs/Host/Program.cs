@@ -1,0 +1,41 @@
+// The start: `Host <world file> [--data DIR] [--host PORT | --join PORT] [--dedicated]`, then input
+// lines on stdin (see README).
+using System;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var options = new Options();
+            for (int i = 0; i < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "--data": options.Data = args[++i]; break;
+                    case "--host": options.HostPort = int.Parse(args[++i]); break;
+                    case "--join": options.JoinPort = int.Parse(args[++i]); break;
+                    case "--dedicated": options.Dedicated = true; break;
+                    default: options.World = args[i]; break;
+                }
+            }
+            if (options.World == null)
+            {
+                Console.Error.WriteLine("usage: Host <world file> [--data DIR] [--host PORT | --join PORT] [--dedicated]");
+                return 2;
+            }
+            var game = new Game(options);
+            game.TakeOutput();
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                if (line.Trim() == "quit") break;
+                try { game.Run(line); }
+                catch (Exception e) { game.Print("host: " + e.Message); }
+                game.TakeOutput();
+            }
+            return 0;
+        }
+    }
+}
