@@ -567,7 +567,9 @@ namespace ValheimNavigator
         {
             height = 0f; ground = 0;
             long zone = ZoneOf(x, z);
-            if (!Snapshots.TryGetValue(zone, out Snapshot s)) return false;
+            Snapshot s;
+            // Route workers read while the game thread stores, so the read takes the same lock.
+            lock (Gate) if (!Snapshots.TryGetValue(zone, out s)) return false;
 
             // grid coordinates, 0..32 across the zone, cells 2m apart
             int zx = (int)(zone >> 32), zz = (int)(uint)zone;

@@ -58,11 +58,15 @@ namespace Host
             var manager = new GameObject("BepInEx_Manager");
             foreach (string path in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
-                Assembly assembly;
-                try { assembly = Assembly.Load(AssemblyName.GetAssemblyName(path)); }
-                catch (BadImageFormatException) { continue; }
-                if (!assembly.GetReferencedAssemblies().Any(a => a.Name == "StandIn")) continue;
-                foreach (Type type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
+                Type[] types;
+                try
+                {
+                    Assembly assembly = Assembly.Load(AssemblyName.GetAssemblyName(path));
+                    if (!assembly.GetReferencedAssemblies().Any(a => a.Name == "StandIn")) continue;
+                    types = assembly.GetTypes();
+                }
+                catch (Exception) { continue; } // not a plug-in, or one that can't load here
+                foreach (Type type in types.Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
                 {
                     BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
                     if (meta == null) continue;
@@ -93,6 +97,16 @@ namespace Host
         public void Frames(int count)
         {
             for (int i = 0; i < count; i++) StandInGame.Frame(Step);
+        }
+
+        // Leaving the world, as the game does on quitting: the player and the world generator go,
+        // and the frames after it let the plug-in close what it has open.
+        public void Leave()
+        {
+            if (Player.m_localPlayer != null) UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+            Player.m_localPlayer = null;
+            WorldGenerator.instance = null;
+            Frames(3);
         }
 
         // Runs frames at the game's pace for a number of seconds, so background threads get their time.

@@ -35,6 +35,7 @@ namespace Host
                 catch (Exception e) { game.Print("host: " + e.Message); }
                 game.TakeOutput();
             }
+            game.Leave();
             return 0;
         }
     }

@@ -40,9 +40,13 @@ public class TerrainComp : MonoBehaviour
     }
 
     // The height change at a point of the zone: that of its nearest vertex.
-    internal float Delta(Vector3 point)
+    internal float Delta(Vector3 point) => m_heightDelta[Vertex(point)];
+
+    internal Color Paint(Vector3 point) => m_paint[Vertex(point)];
+
+    private int Vertex(Vector3 point)
     {
         Vector3 corner = transform.position - new Vector3(32f, 0f, 32f);
-        return m_heightDelta[Mathf.RoundToInt((point.z - corner.z) / 2f) * Points + Mathf.RoundToInt((point.x - corner.x) / 2f)];
+        return Mathf.RoundToInt((point.z - corner.z) / 2f) * Points + Mathf.RoundToInt((point.x - corner.x) / 2f);
     }
 }

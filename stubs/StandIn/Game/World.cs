@@ -138,8 +138,8 @@ public class Heightmap : MonoBehaviour
         return found;
     }
 
-    // No terrain is painted yet.
-    public Color GetPaintMask(Vector3 point) => Color.clear;
+    // The paint of the zone's players' edits at the point.
+    public Color GetPaintMask(Vector3 point) => GetComponent<TerrainComp>().Paint(point);
 
     public static List<Heightmap> GetAllHeightmaps() => new List<Heightmap>(s_loaded.Values);
 }
