@@ -27,9 +27,23 @@ namespace Host
             }
             var game = new Game(options);
             game.TakeOutput();
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            // The game keeps running while no line comes: lines are read on a thread of their own
+            // and taken between frames.
+            var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+            new System.Threading.Thread(() =>
             {
+                string read;
+                while ((read = Console.ReadLine()) != null) lines.Add(read);
+                lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+            while (!lines.IsCompleted)
+            {
+                if (!lines.TryTake(out string line, (int)(Game.Step * 1000f)))
+                {
+                    game.Frames(1);
+                    game.TakeOutput();
+                    continue;
+                }
                 if (line.Trim() == "quit") break;
                 try { game.Run(line); }
                 catch (Exception e) { game.Print("host: " + e.Message); }
