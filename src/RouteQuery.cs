@@ -362,12 +362,7 @@ namespace ValheimNavigator
         {
             float x, z;
             if (s.Node < 0) { x = _ends[~s.Node].X; z = _ends[~s.Node].Z; }
-            else
-            {
-                int cell = s.Area.Graph.Cells[s.Node];
-                x = ZoneGraph.OriginX(s.Area.Zx) + cell % Size * ZoneGraph.Step;
-                z = ZoneGraph.OriginZ(s.Area.Zz) + cell / Size * ZoneGraph.Step;
-            }
+            else { x = X(s.Area, s.Area.Graph.Cells[s.Node]); z = Z(s.Area, s.Area.Graph.Cells[s.Node]); }
             float d = NavSearch.Distance(x, z, _target.X, _target.Z);
             foreach (End e in _ends)
                 if (e.Partner != null) d = Math.Min(d, NavSearch.Distance(x, z, e.X, e.Z) + _portalBound);
@@ -421,7 +416,7 @@ namespace ValheimNavigator
             var leg = new Leg { Layer = layer, Terrain = _walk, Heat = _r.HeatProof, Hazards = a.Repaired && !_plain, Danger = !_plain };
             if (float.IsInfinity(Local(a, from, to, leg, false, _cost, _from)))
             {
-                // Danger, or a rock the zone was priced past, closes it even so: hopped as the graph has it.
+                // Danger that blocks can close it: then it is drawn as the graph has it, a hop.
                 _hops++;
                 leg.Hazards = leg.Danger = false;
                 if (float.IsInfinity(Local(a, from, to, leg, false, _cost, _from))) { Add(points, a, to, layer, null); return; }
@@ -526,7 +521,7 @@ namespace ValheimNavigator
             if (leg.Layer == Navigation.Sea)
             {
                 bool water = q.Surface == NavSurface.Water || leg.Heat && q.Surface == NavSurface.AshWater;
-                float draft = leg.Hazards ? Math.Max(_rules.Draft, _r.ShipDraft) : _rules.Draft;
+                float draft = leg.Hazards && !Shore(a, q) ? Math.Max(_rules.Draft, _r.ShipDraft) : _rules.Draft;
                 if (!water || !open && (_rules.Water - q.Height < draft || leg.Hazards && Rock(q.X, q.Z))) return float.PositiveInfinity;
                 return length / (leg.Zone ? _rules.Shortest.Options.SailSpeed : _r.Sail(dx, dz));
             }
@@ -545,6 +540,14 @@ namespace ValheimNavigator
             return _r.Rock(x, z) || h > 0f && (_r.Rock(x + h, z) || _r.Rock(x - h, z) || _r.Rock(x, z + h) || _r.Rock(x, z - h));
         }
 
+        // A boat is built or left at a shore link, so there the hull may touch the shallows.
+        bool Shore(Area a, NavPoint p)
+        {
+            foreach (int node in a.Graph.ShoreSea)
+                if (NavSearch.Distance(p.X, p.Z, X(a, a.Graph.Cells[node]), Z(a, a.Graph.Cells[node])) <= _r.OpenMeters) return true;
+            return false;
+        }
+
         bool Open(NavPoint p)
         {
             foreach (End e in _ends)
@@ -552,10 +555,14 @@ namespace ValheimNavigator
             return false;
         }
 
+        // World metres of a zone cell.
+        static int X(Area a, int cell) => ZoneGraph.OriginX(a.Zx) + cell % Size * ZoneGraph.Step;
+        static int Z(Area a, int cell) => ZoneGraph.OriginZ(a.Zz) + cell / Size * ZoneGraph.Step;
+
         // A cell's ground, read once per Find.
         NavPoint Point(Area a, int cell)
         {
-            int x = ZoneGraph.OriginX(a.Zx) + cell % Size * ZoneGraph.Step, z = ZoneGraph.OriginZ(a.Zz) + cell / Size * ZoneGraph.Step;
+            int x = X(a, cell), z = Z(a, cell);
             long key = NavTerrain.Key(x, z);
             if (!_samples.TryGetValue(key, out NavPoint p))
             {

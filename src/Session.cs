@@ -368,10 +368,9 @@ internal static class Session
         if (Building)
             while (_builder != null)
             {
-                // An unlimited budget ends the build in one step, and Finish clears the builder,
-                // so the loop runs once.
-                _builder.Step(double.MaxValue);
-                Finish();
+                // Slice times each step, as the counters need, and its last step calls Finish,
+                // which clears the builder.
+                Slice();
             }
 
         return Ready;

@@ -57,7 +57,7 @@ public class Minimap : MonoBehaviour
         var colours = new Color32[n * n];
         var heights = new float[n * n];
         var masks = new Color32[n * n];
-        WorldGenerator world = WorldGenerator.instance;
+        WorldGenerator world = m_generator = WorldGenerator.instance;
         Parallel.For(0, n, y =>
         {
             for (int x = 0; x < n; x++)
@@ -120,7 +120,9 @@ public class Minimap : MonoBehaviour
         }
     }
 
-    private Color GetMaskColor(float wx, float wy, float height, Heightmap.Biome biome) => WorldGenerator.instance.Mask(wx, wy, biome);
+    // Workers may still ask after the world is left, so the map keeps the generator it was made from.
+    private WorldGenerator m_generator;
+    private Color GetMaskColor(float wx, float wy, float height, Heightmap.Biome biome) => m_generator.Mask(wx, wy, biome);
 
     // Per frame: the player explores around them, and the minimap follows the player.
     [MethodImpl(MethodImplOptions.NoInlining)]
