@@ -171,9 +171,9 @@ namespace ValheimNavigator
                     if (showToggle) _toggle.transform.SetAsLastSibling();
                 }
                 if (shown) Fit(map);
-                // Find stays null until Build, and our text boxes only block the map keys while
-                // the panel is shown.
-                Ui.Typing = shown && Find != null && Find.Typing;
+                // Find stays null until Build, and our text boxes (Find's and Tombs') only block
+                // the map keys while the panel is shown.
+                Ui.Typing = shown && Find != null && (Find.Typing || ((TombstonesPage)Pages[5]).Typing);
                 if (timed) { Mark(7); }
 
                 // Drawn while the map is open whatever the panel and its tabs are showing, so

@@ -28,6 +28,7 @@ namespace ValheimNavigator
         private float _refreshed;
 
         internal override string Title => "Tombs";
+        internal bool Typing => _box != null && _box.isFocused;
 
         internal override void Build(UnityEngine.Transform parent)
         {

@@ -587,7 +587,7 @@ namespace ValheimNavigator
         internal static Switch Cycle(Transform parent, string name, string label, float x, float y, float w, ConfigEntry<float> entry, float[] choices, string unit, Action changed = null)
         {
             return Row(parent, name, label, x, y, w,
-                () => entry.Value.ToString("0.#") + unit,
+                () => entry.Value.ToString("0.##") + unit,
                 () => false,
                 () =>
                 {
