@@ -85,7 +85,7 @@ namespace ValheimNavigator
             {
                 line += "    Outside the world";
             }
-            else if (!Settings.ShowUnexplored.Value && fog != null && fog.GetPixelBilinear(u, v).r > 0.5f)
+            else if (!Settings.UnexploredShown && fog != null && fog.GetPixelBilinear(u, v).r > 0.5f)
             {
                 // A fog value above 0.5 counts as unexplored. The bilinear sample blends
                 // neighbouring fog texels.

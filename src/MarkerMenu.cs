@@ -81,7 +81,7 @@ namespace ValheimNavigator
                     _radius = AccessTools.MethodDelegate<Func<Minimap, float>>(radius);
                     _closest = AccessTools.MethodDelegate<Func<Minimap, Vector3, float, bool, Minimap.PinData>>(closest);
                 }
-                return _closest(map, _toWorld(map, Input.mousePosition), _radius(map), true) != null;
+                return _closest(map, _toWorld(map, Input.mousePosition), _radius(map), true)?.m_save == true;
             }
             catch (Exception e)
             {

@@ -35,6 +35,7 @@ namespace Host
         private readonly object _gate = new object();
         private readonly bool _echo;
         private Vector2 _pointer;
+        private Vector2? _pointed; // the world point of the last `point`
 
         public Game(Options options)
         {
@@ -155,7 +156,10 @@ namespace Host
                     break;
                 case "close":
                 case "minimap": Map.SetMapMode(Minimap.MapMode.Small); Frames(2); break;
-                case "point": PointAt(Map.WorldToScreenPoint(new Vector3(Number(words[1]), 0f, Number(words[2])))); break;
+                case "point":
+                    _pointed = new Vector2(Number(words[1]), Number(words[2]));
+                    PointAt(Map.WorldToScreenPoint(new Vector3(_pointed.Value.x, 0f, _pointed.Value.y)));
+                    break;
                 case "pointworld": PointAt(OnPicture(Number(words[1]), Number(words[2]))); break;
                 case "click": Click(); break;
                 case "press": Press(rest); break;
@@ -169,6 +173,8 @@ namespace Host
                     break;
                 case "wheel": ZInput.s_mouseScrollWheel = Number(words[1]); Frames(1); ZInput.s_mouseScrollWheel = 0f; break;
                 case "move": StandInGame.MovePlayer(Number(words[1]), Number(words[2])); Frames(1); break;
+                // The character dies: the game has no local player until it respawns.
+                case "die": UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject); Player.m_localPlayer = null; Frames(1); break;
                 case "show": Show(); break;
                 case "snap": Snap.Write(rest); Print("snap written to " + rest); break;
                 default:
@@ -215,11 +221,13 @@ namespace Host
             Frames(1);
         }
 
-        // Clicks the visible control whose text is given, the topmost where several match.
+        // Clicks the visible control whose text (or else name) is given, the topmost where several match.
         private void Press(string text)
         {
             TMP_Text label = Engine.Drawn().OfType<TMP_Text>()
-                .LastOrDefault(t => string.Equals(t.text?.Trim(), text, StringComparison.OrdinalIgnoreCase) && Clickable(t.transform));
+                .LastOrDefault(t => string.Equals(t.text?.Trim(), text, StringComparison.OrdinalIgnoreCase) && Clickable(t.transform))
+                // or by the control's name, or "name/text", where several show the same text (e.g. "<", "Route")
+                ?? Engine.Drawn().OfType<TMP_Text>().LastOrDefault(t => (t.transform.parent?.name == text || t.transform.parent?.name + "/" + t.text?.Trim() == text) && Clickable(t.transform));
             if (label == null)
             {
                 Print("no control shows \"" + text + "\"");
@@ -254,7 +262,7 @@ namespace Host
                         lines.Add("layer " + Where(graphic.transform) + ": " + marks.Dots.Count + " dots, " + marks.Segs.Count + " lines, " + marks.Symbols.Count + " icons");
                 }
                 else if (graphic is RawImage image && image.texture != null && graphic.gameObject.GetComponentInParent<Minimap>(true) == null)
-                    lines.Add("image " + Where(graphic.transform) + ": " + image.texture.width + "x" + image.texture.height);
+                    lines.Add("image " + Where(graphic.transform) + ": " + image.texture.width + "x" + image.texture.height + Under(image));
                 else if (!(graphic is Image) && !(graphic is RawImage))
                 {
                     int vertices = Engine.Mesh(graphic)?.currentVertCount ?? 0;
@@ -264,6 +272,9 @@ namespace Host
             if (Minimap.instance != null)
             {
                 lines.Add("map " + Minimap.instance.m_mode);
+                if (Minimap.instance.m_mode == Minimap.MapMode.Large) lines.Add("map zoom " + Minimap.instance.m_largeZoom.ToString("F3", CultureInfo.InvariantCulture));
+                // The game leaves its map keys alone while this is true.
+                if (Minimap.InTextInput()) lines.Add("map keys go to a text box");
                 foreach (Minimap.PinData pin in ValheimNavigator.MapAccess.Pins(Minimap.instance))
                     lines.Add("pin " + pin.m_name + " at " + pin.m_pos.x.ToString("F0") + ", " + pin.m_pos.z.ToString("F0") + (pin.m_save ? ", saved" : ""));
             }
@@ -272,7 +283,34 @@ namespace Host
                 Vector3 p = Player.m_localPlayer.transform.position;
                 lines.Add("player at " + p.x.ToString("F0") + ", " + p.z.ToString("F0"));
             }
+            FineData(lines);
+            if (GUIUtility.systemCopyBuffer.Length > 0) lines.Add("clipboard " + GUIUtility.systemCopyBuffer);
             foreach (string line in lines) Print(line);
+        }
+
+        // The image's texel under the pointer, where the pointer is on the image.
+        private string Under(RawImage image)
+        {
+            Rect r = image.rectTransform.rect, uv = image.uvRect;
+            Vector3 at = image.rectTransform.InverseTransformPoint(new Vector3(_pointer.x, _pointer.y, 0f));
+            if (!(image.texture is Texture2D texture) || !r.Contains(at)) return "";
+            Color32 c = texture.GetPixel((int)((uv.x + (at.x - r.xMin) / r.width * uv.width) * texture.width), (int)((uv.y + (at.y - r.yMin) / r.height * uv.height) * texture.height));
+            return ", under the pointer " + c.r + " " + c.g + " " + c.b + " " + c.a;
+        }
+
+        // The detailed map's own data (its height and paint textures through its window) at the
+        // world point last pointed at; the drawing from them is the renderer's.
+        private void FineData(List<string> lines)
+        {
+            Transform layer = Minimap.instance?.m_mapImageLarge.transform.Find("ValheimNavigator_DetailedMap");
+            if (_pointed == null || layer == null || !layer.gameObject.activeInHierarchy) return;
+            Material m = layer.GetComponent<RawImage>().material;
+            Vector4 w = m.GetVector("_Window");
+            var height = (Texture2D)m.GetTexture("_FineHeight");
+            int col = (int)((_pointed.Value.x - w.x) / w.z * height.width), row = (int)((_pointed.Value.y - w.y) / w.z * height.height);
+            Color32 paint = ((Texture2D)m.GetTexture("_FinePaint")).GetPixel(col, row);
+            lines.Add("detailed map at " + _pointed.Value.x + ", " + _pointed.Value.y + ": height " + height.GetPixel(col, row).r.ToString("F2", CultureInfo.InvariantCulture)
+                + ", paint " + paint.r + " " + paint.g + " " + paint.b + " " + paint.a);
         }
 
         // The object's name with its parent's, enough to tell the texts apart.

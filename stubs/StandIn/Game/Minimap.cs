@@ -139,16 +139,20 @@ public class Minimap : MonoBehaviour
     }
 
     // Marks the fog pixels within radius metres of the point explored.
-    public void Explore(Vector3 p, float radius)
+    public void Explore(Vector3 p, float radius) => Explore(p, radius, false);
+
+    // Explored by this player, or (shared) by others, as a cartography table tells.
+    internal void Explore(Vector3 p, float radius, bool shared)
     {
         int n = m_textureSize, cx = (int)(p.x / m_pixelSize + n / 2f), cy = (int)(p.z / m_pixelSize + n / 2f);
         int reach = Mathf.CeilToInt(radius / m_pixelSize);
         bool changed = false;
         for (int y = Mathf.Max(0, cy - reach); y <= Mathf.Min(n - 1, cy + reach); y++)
             for (int x = Mathf.Max(0, cx - reach); x <= Mathf.Min(n - 1, cx + reach); x++)
-                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= radius * radius / (m_pixelSize * m_pixelSize) && m_fog[y * n + x].r != 0)
+                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= radius * radius / (m_pixelSize * m_pixelSize) && (shared ? m_fog[y * n + x].g : m_fog[y * n + x].r) != 0)
                 {
-                    m_fog[y * n + x].r = 0;
+                    if (shared) m_fog[y * n + x].g = 0;
+                    else m_fog[y * n + x].r = 0;
                     changed = true;
                 }
         if (!changed) return;

@@ -81,7 +81,10 @@ public class EffectArea : MonoBehaviour
     [Flags]
     public enum Type { None = 0, PlayerBase = 1 }
 
+    // The areas of the objects in loaded zones (ZoneSystem keeps the list up to date).
     public static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
+    // The areas of all the world's objects.
+    internal static readonly List<EffectArea> s_placed = new List<EffectArea>();
     public Type m_type;
 }
 

@@ -1,7 +1,7 @@
 // Stands in for the game's world and zone classes: World, WorldGenerator (ground of the world file's
-// islands), Heightmap (the loaded zones around the player), ZoneSystem (water, zones,
-// locations, global keys), TerrainModifier, SoftReference<T>, Vector2i/Vector2s and the small helpers
-// DUtils and StringExtensionMethods.
+// islands), Heightmap (the loaded zones around the player, their ground shaped by placed locations),
+// ZoneSystem (water, zones, locations, global keys, objects loaded with their zone), TerrainModifier,
+// SoftReference<T>, Vector2i/Vector2s and the small helpers DUtils and StringExtensionMethods.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -128,8 +128,27 @@ public class Heightmap : MonoBehaviour
     {
         height = 0f;
         if (FindHeightmap(worldPos) == null) return false;
-        height = WorldGenerator.instance.GetHeight(worldPos.x, worldPos.z) + TerrainComp.FindTerrainCompiler(worldPos).Delta(worldPos);
+        height = Shaped(worldPos.x, worldPos.z, WorldGenerator.instance.GetHeight(worldPos.x, worldPos.z)) + TerrainComp.FindTerrainCompiler(worldPos).Delta(worldPos);
         return true;
+    }
+
+    // The placed locations whose prefab carries a TerrainModifier, with where each stands; replaced
+    // whole when one is placed.
+    internal static (Vector3 at, TerrainModifier modifier)[] s_shaping = new (Vector3, TerrainModifier)[0];
+
+    // The loaded ground around placed locations, in the order they were placed: each levels the
+    // ground within its level radius (a square when m_square) to its own height plus the level
+    // offset, then pulls it towards that height within its smooth radius, wholly at the centre and
+    // not at all at the edge, with the smooth power shaping the fall.
+    private static float Shaped(float x, float z, float height)
+    {
+        foreach ((Vector3 at, TerrainModifier m) in s_shaping)
+        {
+            float dx = x - at.x, dz = z - at.z, d = Mathf.Sqrt(dx * dx + dz * dz), level = at.y + m.m_levelOffset;
+            if (m.m_level && (m.m_square ? Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dz)) : d) <= m.m_levelRadius) height = level;
+            if (m.m_smooth && d < m.m_smoothRadius) height = Mathf.Lerp(height, level, 1f - Mathf.Pow(d / m.m_smoothRadius, m.m_smoothPower));
+        }
+        return height;
     }
 
     public static Heightmap FindHeightmap(Vector3 point)
@@ -243,6 +262,10 @@ public class ZoneSystem : MonoBehaviour
         foreach (KeyValuePair<long, Heightmap> old in Heightmap.s_loaded)
             if (!loaded.ContainsKey(old.Key)) Destroy(old.Value.gameObject);
         Heightmap.s_loaded = loaded;
+        // An object's effect areas are there while its zone is loaded.
+        EffectArea.s_allAreas.Clear();
+        foreach (EffectArea area in EffectArea.s_placed)
+            if (loaded.ContainsKey(ZoneKey(GetZone(area.transform.position)))) EffectArea.s_allAreas.Add(area);
         for (int i = 0; i < m_locationInstances.Count; i++)
         {
             LocationInstance location = m_locationInstances[i];

@@ -39,10 +39,12 @@
 //       A player-built piece (default 2 x 2 x 2 m) of Wood, Stone, Iron, HardWood, Marble, Ashstone
 //       or Ancient; base adds a player-base area of that radius.
 //   demister <x> <z> <radius>             a mist clearing
-//   explored <x> <z> <radius>             map area explored at load
+//   explored <x> <z> <radius> [shared]    map area explored at load (shared: by others, at a cartography table)
 //   key <global key>                      e.g. defeated_eikthyr
 //   status <StatusAttribute>              a status attribute of the player, e.g. SailingPower
 //   player <x> <z> <name>                 the local player (not on a dedicated server)
+//   prefab <object line>                  only the prefab of the line's object, none placed (the game
+//       knows every prefab, also of kinds that a world holds none of)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -81,6 +83,7 @@ public class WorldFile
     public readonly List<Edit> Edits = new List<Edit>();
     private readonly Dictionary<string, string[]> m_shapings = new Dictionary<string, string[]>();
     private readonly List<(int line, string[] words)> m_lines = new List<(int, string[])>();
+    private static bool s_prefabOnly;
 
     public static WorldFile Read(string path)
     {
@@ -191,6 +194,11 @@ public class WorldFile
                 if (w.Length > 4) zdo.Set("scale", Vector3.one * F(w[4]));
                 break;
             case "piece": Piece(w); break;
+            case "prefab":
+                s_prefabOnly = true;
+                try { Build(w[1..]); }
+                finally { s_prefabOnly = false; }
+                break;
             case "demister":
                 Place("Demister", F(w[1]), F(w[2]), Ground(F(w[1]), F(w[2])), go =>
                 {
@@ -200,7 +208,7 @@ public class WorldFile
                 });
                 break;
             case "explored":
-                if (Minimap.instance != null) Minimap.instance.Explore(new Vector3(F(w[1]), 0f, F(w[2])), F(w[3]));
+                if (Minimap.instance != null) Minimap.instance.Explore(new Vector3(F(w[1]), 0f, F(w[2])), F(w[3]), w.Length > 4 && w[4] == "shared");
                 break;
             case "key": ZoneSystem.instance.m_globalKeys.Add(w[1]); break;
             case "status":
@@ -240,11 +248,14 @@ public class WorldFile
         if (placed) Proxy(instance);
     }
 
-    // The object that marks a placed location: its prefab hash under s_location.
+    // The object that marks a placed location: its prefab hash under s_location. A location whose
+    // prefab shapes the ground shapes the loaded ground from now on.
     internal static void Proxy(ZoneSystem.LocationInstance location)
     {
         Vector3 p = location.m_position;
         Place("LocationProxy", p.x, p.z, p.y, go => { }).Set(ZDOVars.s_location, location.m_location.m_prefabName.GetStableHashCode());
+        TerrainModifier shaping = StandInGame.s_prefabs.Find(location.m_location.m_prefabName)?.gameObject.GetComponentInChildren<TerrainModifier>(true);
+        if (shaping != null) Heightmap.s_shaping = new List<(Vector3, TerrainModifier)>(Heightmap.s_shaping) { (p, shaping) }.ToArray();
     }
 
     private static void Ore(string prefab, float x, float z, string kind, int mined)
@@ -351,7 +362,8 @@ public class WorldFile
     }
 
     // A ZDO of the prefab at the point, the prefab (built by build the first time the name is met,
-    // kept inactive in ZNetScene), and its object in the scene.
+    // kept inactive in ZNetScene), and its object in the scene; for a prefab line only the prefab, and a
+    // ZDO that is in no world.
     private static ZDO Place(string prefab, float x, float z, float y, Action<GameObject> build)
     {
         int hash = prefab.GetStableHashCode();
@@ -361,13 +373,14 @@ public class WorldFile
             made.transform.SetParent(StandInGame.s_prefabs, false);
             ZNetScene.instance.m_namedPrefabs[hash] = made;
         }
+        if (s_prefabOnly) return new ZDO(default, hash, new Vector3(x, y, z), Quaternion.identity);
         ZDO zdo = ZDOMan.instance.CreateNewZDO(new Vector3(x, y, z), hash);
         GameObject instance = Make(prefab + "(Clone)", build);
         instance.transform.SetParent(StandInGame.s_world, false);
         instance.transform.position = zdo.GetPosition();
         instance.GetComponent<ZNetView>().m_zdo = zdo;
         if (instance.GetComponent<Ship>() != null) Ship.Instances.Add(instance.GetComponent<Ship>());
-        EffectArea.s_allAreas.AddRange(instance.GetComponentsInChildren<EffectArea>(true));
+        EffectArea.s_placed.AddRange(instance.GetComponentsInChildren<EffectArea>(true));
         Demister.s_demisters.AddRange(instance.GetComponentsInChildren<Demister>(true));
         return zdo;
     }
