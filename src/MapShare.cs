@@ -436,10 +436,10 @@ namespace ValheimNavigator
         private static void Encode(float now, ulong signature)
         {
             var data = new MapData { World = _world, Generation = _generation };
-            // Snapshot returning false means the centers are not ready. The wait starts at the
-            // first failure, and after PlacedWaitSeconds the data is encoded without them. A value
-            // of 0 means no wait is running.
-            if (!LocationShaping.Snapshot(data.Placed))
+            // Not Ready (no proxy scan finished yet) or Snapshot returning false means the centers
+            // are not ready. The wait starts at the first failure, and after PlacedWaitSeconds the
+            // data is encoded without them. A value of 0 means no wait is running.
+            if (!LocationShaping.Ready || !LocationShaping.Snapshot(data.Placed))
             {
                 if (_placedWaitFrom <= 0)
                     _placedWaitFrom = now;

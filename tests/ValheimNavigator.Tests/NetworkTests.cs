@@ -1,0 +1,92 @@
+using System.IO;
+using Xunit;
+
+namespace ValheimNavigator.Tests
+{
+    // Two host processes on 127.0.0.1, as two players start them: a host (dedicated or not) on
+    // two_isles and a `--join` guest on two_isles_bare, a copy without the portals, tombstone, terrain
+    // edits and player-built pieces, so what the guest shows of those came from its host.
+    public class NetworkTests
+    {
+        // A fresh data folder whose settings log the counters and keep the background builders small.
+        private static string Data(string multiplayer = "")
+        {
+            string data = HostProcess.NewData();
+            Directory.CreateDirectory(Path.Combine(data, "config"));
+            File.WriteAllText(Path.Combine(data, "config", "eldero.ValheimNavigator.cfg"),
+                "[08 - Multiplayer]\n" + multiplayer + "\n[09 - Performance]\nDetailedTerrainThreads = 1\nLoadBoostSeconds = 0\n\n[10 - Debug]\nLogCounters = true\n");
+            return data;
+        }
+
+        private static HostProcess Guest(int port) =>
+            new HostProcess(Data(), HostProcess.World("two_isles_bare"), "--join", port.ToString());
+
+        // #11: the dedicated host's tombstone shows in the guest's Tombs tab and its pieces on the
+        // guest's map, and the host's log has no warning.
+        [Fact]
+        public void ADedicatedHostsTombstoneAndPiecesShowOnTheGuest()
+        {
+            using var host = new HostProcess(Data(), HostProcess.World(), "--host", "27810", "--dedicated");
+            host.Expect("hosting on 127.0.0.1:27810");
+            using HostProcess guest = Guest(27810);
+            guest.Expect("map data from the host: 0 edited zones, 0 visited zones, 5 player pieces", 180f);
+            guest.Send("map shift", "wait 1", "press Tombs", "show");
+            guest.Expect("text Grave0/Text: Ragnar");
+            Assert.Contains("layer ValheimNavigator_Buildings/Fill: 20 vertices", guest.Expect("player at"));
+            Assert.Contains("1 tombstones", guest.Quit());
+            Assert.DoesNotContain("[Warning", host.Quit());
+        }
+
+        // #11 and #4: with ShareMap and ShareLocations off the host declines; the guest says so and
+        // keeps its own world data (no tombstone).
+        [Fact]
+        public void AHostThatSharesNothingLeavesTheGuestOnItsOwnData()
+        {
+            using var host = new HostProcess(Data("ShareMap = false\nShareLocations = false\n"), HostProcess.World(), "--host", "27811", "--dedicated");
+            host.Expect("hosting on 127.0.0.1:27811");
+            using HostProcess guest = Guest(27811);
+            guest.Expect("this host does not share map data (ShareMap off)", 120f);
+            guest.Send("navigator sync");
+            guest.Expect("The host does not share its world locations (ShareLocations is off there).");
+            guest.Send("map shift", "press Tombs", "show");
+            guest.Expect("text Page5/Count: No tombstones known");
+        }
+
+        // #4: the guest's console and Find read the dedicated host's locations and portals.
+        [Fact]
+        public void AGuestListsTheHostsLocationsAndFindsItsPortal()
+        {
+            using var host = new HostProcess(Data(), HostProcess.World(), "--host", "27812", "--dedicated");
+            host.Expect("hosting on 127.0.0.1:27812");
+            using HostProcess guest = Guest(27812);
+            guest.Expect("world catalog from the host: 16 locations, 4 portals and 1 ships", 120f);
+            guest.Send("navigator sync");
+            guest.Expect("Received 16 locations, 4 portals and 1 ships from the host.");
+            guest.Send("navigator count");
+            guest.Expect("Navigator: 16 locations");
+            guest.Send("map shift", "press search a place, pin or portal", "type farm", "wait 1", "show");
+            guest.Expect("Portal  farm");
+        }
+
+        // #5: the host's terrain edit (zone near -440, 10, loaded around its player) reaches the guest.
+        [Fact]
+        public void AHostsTerrainEditReachesTheGuest()
+        {
+            using var host = new HostProcess(Data(), HostProcess.World(), "--host", "27813");
+            host.Expect("hosting on 127.0.0.1:27813");
+            using HostProcess guest = Guest(27813);
+            guest.Expect("map data from the host: 1 edited zones", 180f);
+        }
+
+        // #5: a dedicated server runs its terrain step (location ground) without the warning.
+        [Fact]
+        public void ADedicatedServerRunsItsTerrainStepWithoutWarning()
+        {
+            using var host = new HostProcess(Data(), HostProcess.World(), "--dedicated");
+            host.Expect("location ground shaping: 1 placed locations, 1 ground modifiers over 2 zones", 120f);
+            string output = host.Quit();
+            Assert.DoesNotContain("unavailable on this server", output);
+            Assert.DoesNotContain("[Warning", output);
+        }
+    }
+}
