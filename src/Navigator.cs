@@ -265,12 +265,12 @@ namespace ValheimNavigator
         return;
       }
       var start = Session.PlayerPosition();
-      _world = WorldGenerator.instance;
-      if (!start.HasValue || _world == null)
+      if (!start.HasValue || WorldGenerator.instance == null)
       {
         Problem = "Load a world and character first.";
         return;
       }
+      _world = WorldGenerator.instance;
       StopWorker();
       // A thread told to stop is still running, so the request is queued and replayed by Tick; the
       // flags are OR'ed so a queued fresh or whole-route request is never downgraded by a later,
