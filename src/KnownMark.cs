@@ -5,7 +5,7 @@ namespace ValheimNavigator
     /// </summary>
     internal sealed class KnownMark
     {
-        // Kinds; a kind's glyph code is Kind + 10.
+        // Kinds; from Bed on, a kind's glyph code is Kind + 10.
         internal const int OreVein = 0;
         internal const int Area = 1;
         internal const int Hazard = 2;

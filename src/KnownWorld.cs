@@ -184,7 +184,7 @@ namespace ValheimNavigator
             Obstacles.Clear();
             PendingBoxes.Clear();
             ZonesRead.Clear();
-            // Bumping both versions makes consumers drop anything built from the old lists.
+            // Bumping the versions makes consumers drop anything built from the old lists.
             Version++;
             HazardVersion++;
             RockVersion++;

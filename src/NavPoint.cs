@@ -39,7 +39,7 @@ namespace ValheimNavigator
         internal const byte Portal = 2;
     }
 
-    /// <summary>Route-map layers and tile sides.</summary>
+    /// <summary>Route-map layers and zone sides.</summary>
     internal static class Navigation
     {
         internal const byte Foot = 0;

@@ -276,7 +276,7 @@ namespace Host
                 // The game leaves its map keys alone while this is true.
                 if (Minimap.InTextInput()) lines.Add("map keys go to a text box");
                 foreach (Minimap.PinData pin in ValheimNavigator.MapAccess.Pins(Minimap.instance))
-                    lines.Add("pin " + pin.m_name + " at " + pin.m_pos.x.ToString("F0") + ", " + pin.m_pos.z.ToString("F0") + (pin.m_save ? ", saved" : ""));
+                    lines.Add("pin " + pin.m_name + " at " + pin.m_pos.x.ToString("F0") + ", " + pin.m_pos.z.ToString("F0") + (pin.m_save ? ", saved" : "") + (pin.m_checked ? ", checked" : ""));
             }
             if (Player.m_localPlayer != null)
             {

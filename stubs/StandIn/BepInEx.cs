@@ -19,11 +19,9 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new System.Version(Version);
         }
         public string GUID { get; }
         public string Name { get; }
-        public System.Version Version { get; }
     }
 
     public class PluginInfo
@@ -57,7 +55,7 @@ namespace BepInEx
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(meta.Name);
             // Not written until a setting is bound, so a first start finds no settings file yet.
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
@@ -84,9 +82,8 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
-        public void LogDebug(object data) => Logger.Line("Debug", SourceName, data);
+        readonly string SourceName;
+        internal ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void LogInfo(object data) => Logger.Line("Info", SourceName, data);
         public void LogWarning(object data) => Logger.Line("Warning", SourceName, data);
         public void LogError(object data) => Logger.Line("Error", SourceName, data);
@@ -103,74 +100,65 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other is object && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section ?? "").GetHashCode() * 397 ^ (Key ?? "").GetHashCode();
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues)
         {
-            Description = description ?? "";
+            Description = description;
             AcceptableValues = acceptableValues;
         }
-        public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
+        internal string Description { get; }
+        internal AcceptableValueBase AcceptableValues { get; }
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
-        public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
+        internal abstract object Clamp(object value);
+        internal abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue must be at least minValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public override object Clamp(object value)
+        T MinValue { get; }
+        T MaxValue { get; }
+        internal override object Clamp(object value)
         {
             if (MinValue.CompareTo(value) > 0) return MinValue;
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        public override string ToDescriptionString() => "# Acceptable value range: From " + Format(MinValue) + " to " + Format(MaxValue);
-        static string Format(object v) => Convert.ToString(v, CultureInfo.InvariantCulture);
+        internal override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
 
     public abstract class ConfigEntryBase
     {
-        protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
-            Description = description ?? new ConfigDescription("");
+            Description = description;
         }
-        public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
+        internal ConfigFile ConfigFile { get; }
+        internal ConfigDefinition Definition { get; }
+        internal ConfigDescription Description { get; }
+        internal Type SettingType { get; }
+        internal abstract object BoxedValue { get; set; }
 
         internal string GetSerializedValue() => ToText(BoxedValue);
         internal void SetSerializedValue(string value)
         {
             try { BoxedValue = FromText(value, SettingType); }
-            catch (Exception e) { ConfigFile.Log("Config value of setting \"" + Definition + "\" could not be parsed and will be ignored: " + e.Message); }
+            catch (Exception e) { ConfigFile.Log("setting " + Definition + " keeps its value, \"" + value + "\" is not a " + SettingType.Name + ": " + e.Message); }
         }
         protected internal object ClampValue(object value) =>
             Description.AcceptableValues != null && !Description.AcceptableValues.IsValid(value) ? Description.AcceptableValues.Clamp(value) : value;
@@ -190,7 +178,7 @@ namespace BepInEx.Configuration
     {
         T _value;
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+            : base(configFile, definition, typeof(T), description)
         {
             _value = (T)ClampValue(defaultValue);
         }
@@ -207,7 +195,7 @@ namespace BepInEx.Configuration
                 ConfigFile.OnSettingChanged();
             }
         }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        internal override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
     public class ConfigFile
@@ -216,12 +204,11 @@ namespace BepInEx.Configuration
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         bool _loading;
 
-        // Reads the file if it exists, otherwise writes it when saveOnInit.
-        public ConfigFile(string configPath, bool saveOnInit)
+        // Reads the file if it exists.
+        internal ConfigFile(string configPath)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
@@ -229,11 +216,10 @@ namespace BepInEx.Configuration
         Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+            Bind(section, key, defaultValue, new ConfigDescription(description, null));
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
+            var configDefinition = new ConfigDefinition(section, key);
             lock (_ioLock)
             {
                 if (_entries.TryGetValue(configDefinition, out ConfigEntryBase existing))
@@ -291,10 +277,7 @@ namespace BepInEx.Configuration
                 foreach (var e in _entries.Values)
                 {
                     var sb = new StringBuilder();
-                    foreach (string l in e.Description.Description.Split('\n')) if (l.Trim().Length > 0) sb.Append("## ").Append(l.Trim()).Append('\n');
-                    sb.Append("# Setting type: ").Append(e.SettingType.Name).Append('\n');
-                    sb.Append("# Default value: ").Append(ConfigEntryBase.ToText(e.DefaultValue)).Append('\n');
-                    if (e.Description.AcceptableValues != null) sb.Append(e.Description.AcceptableValues.ToDescriptionString()).Append('\n');
+                    foreach (string l in e.Description.Description.Split('\n')) if (l.Trim().Length > 0) sb.Append("# ").Append(l.Trim()).Append('\n');
                     Add(e.Definition, sb + e.Definition.Key + " = " + e.GetSerializedValue());
                 }
                 foreach (var o in OrphanedEntries) Add(o.Key, o.Key.Key + " = " + o.Value);

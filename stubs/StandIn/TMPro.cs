@@ -9,15 +9,10 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-        CenterGeoAligned = 546
-    }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextAlignmentOptions { TopLeft, Left, Center, Right, MidlineLeft, Midline, MidlineRight, CenterGeoAligned }
+    public enum TextWrappingModes { NoWrap, Normal }
+    public enum FontStyles { Normal, Bold }
+    public enum TextOverflowModes { Overflow, Ellipsis }
 
     public class TMP_FontAsset : ScriptableObject
     {
@@ -51,7 +46,7 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             float charW = Size * CharWidth;
-            bool wrap = textWrappingMode != TextWrappingModes.NoWrap && textWrappingMode != TextWrappingModes.PreserveWhitespaceNoWrap && width > 0f;
+            bool wrap = textWrappingMode != TextWrappingModes.NoWrap && width > 0f;
             int perLine = wrap ? Math.Max(1, (int)(width / charW)) : int.MaxValue;
             int lines = 0, widest = 0;
             foreach (string paragraph in Tags.Replace(text ?? "", "").Split('\n'))
@@ -74,9 +69,10 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text { }
 
+    // A single-line field (the only kind the plug-in makes): a click focuses it, line breaks are dropped.
     public class TMP_InputField : Selectable, IPointerClickHandler
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
         internal static TMP_InputField Focused;
@@ -87,8 +83,7 @@ namespace TMPro
             get => _text;
             set
             {
-                value = value ?? "";
-                if (lineType == LineType.SingleLine) value = value.Replace("\n", "").Replace("\r", "");
+                value = (value ?? "").Replace("\n", "").Replace("\r", "");
                 if (value == _text) return;
                 _text = value;
                 if (textComponent != null) textComponent.text = value;
@@ -100,15 +95,11 @@ namespace TMPro
         public RectTransform textViewport { get; set; }
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
-        public LineType lineType { get; set; } = LineType.SingleLine;
+        public LineType lineType { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
 
-        public void ActivateInputField() { if (IsActive() && IsInteractable()) Focused = this; }
-        public void DeactivateInputField() { if (ReferenceEquals(Focused, this)) Focused = null; }
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField();
-        }
+        internal void DeactivateInputField() { if (ReferenceEquals(Focused, this)) Focused = null; }
+        public void OnPointerClick(PointerEventData eventData) => Focused = this;
     }
 }

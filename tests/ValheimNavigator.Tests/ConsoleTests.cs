@@ -7,12 +7,7 @@ namespace ValheimNavigator.Tests
     // The console command `navigator`, typed into the host's console as a player types it into the game's.
     public class ConsoleTests
     {
-        private const string Usage = "navigator count | types [text] | nearest <type> | done | undo | reset <type> | sync | importlegacy";
-
-        private static string Folder(string data) => Path.Combine(data, "config", "ValheimNavigator");
-
-        // two_isles.world's uid is 4242424242.
-        private static string DoneFile(string data) => Path.Combine(Folder(data), "world_00000000FCDE41B2.done.txt");
+        internal const string Usage = "navigator count | types [text] | nearest <type> | done | undo | reset <type> | sync | importlegacy";
 
         private static string Lines(string output) => output.Replace("\r", "");
 
@@ -97,8 +92,8 @@ namespace ValheimNavigator.Tests
                 "navigator done", "navigator reset burial", "navigator types burial");
             Assert.Contains("Navigator: Burial Chambers done list cleared, 2 locations.", output);
             Assert.Contains("   Dungeons: Burial Chambers, 0 of 2 done", output);
-            Assert.DoesNotContain("Crypt2", File.ReadAllText(DoneFile(data)));
-            Assert.Contains("WoodHouse1", File.ReadAllText(DoneFile(data)));
+            Assert.DoesNotContain("Crypt2", File.ReadAllText(HostProcess.DoneFile(data)));
+            Assert.Contains("WoodHouse1", File.ReadAllText(HostProcess.DoneFile(data)));
         }
 
         [Fact]
@@ -115,32 +110,24 @@ namespace ValheimNavigator.Tests
             Assert.Contains("This game is not a guest of a multiplayer host, it reads its own world.", HostProcess.Run(null, "navigator sync"));
         }
 
+        // The world's own done list is there already, so the start took nothing over from the old file;
+        // which marks are taken and the backup are IndexRulesTests' part.
         [Fact]
         public void ImportLegacyTakesOverTheMarksOfTheFileNamedAfterTheWorld()
         {
-            string data = HostProcess.NewData();
-            Directory.CreateDirectory(Folder(data));
-            File.WriteAllText(DoneFile(data), "Crypt2\t700\t400\n");
-            File.WriteAllText(Path.Combine(Folder(data), "TwoIsles.done.txt"),
-                "WoodHouse1\t-700\t200\nWoodHouse1\t-300\t-350\nCrypt2\t700\t400\nGone1\t1\t2\n");
+            string data = HostProcess.NewData(), folder = Path.GetDirectoryName(HostProcess.DoneFile(data));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(HostProcess.DoneFile(data), "Crypt2\t700\t400\n");
+            File.WriteAllText(Path.Combine(folder, "TwoIsles.done.txt"), "WoodHouse1\t-700\t200\nWoodHouse1\t-300\t-350\n");
             string output = HostProcess.Run(data, "navigator importlegacy", "navigator types house");
             Assert.Contains("Imported 2 matching completion marks. Original files were kept.", output);
             Assert.Contains("   Camps: Abandoned house, 2 of 2 done", output);
-            Assert.Equal("Crypt2\t700\t400\n", File.ReadAllText(Assert.Single(Directory.GetFiles(Folder(data), "world_00000000FCDE41B2.done.txt.bak_*"))));
-        }
-
-        [Fact]
-        public void AnUnknownVerbGetsTheUsage()
-        {
-            Assert.Contains(Usage, HostProcess.Run(null, "navigator frob"));
         }
 
         [Fact]
         public void TheModOffInItsConfigSaysSo()
         {
-            string data = HostProcess.NewData();
-            Directory.CreateDirectory(Path.Combine(data, "config"));
-            File.WriteAllText(Path.Combine(data, "config", "eldero.ValheimNavigator.cfg"), "[01 - General]\nEnabled = false\n");
+            string data = HostProcess.NewData("[01 - General]\nEnabled = false\n");
             Assert.Contains("Valheim Navigator is off in its config.", HostProcess.Run(data, "navigator count"));
         }
 
@@ -174,7 +161,7 @@ namespace ValheimNavigator.Tests
             Assert.Contains("done marks taken over from the old world name file, 1 locations", output);
             Assert.Contains("index ready, 16 locations in 13 kinds", output);
             Assert.Contains("   Dungeons: Burial Chambers, 1 of 2 done", output);
-            string cfg = File.ReadAllText(Path.Combine(config, "eldero.ValheimNavigator.cfg"));
+            string cfg = File.ReadAllText(HostProcess.ConfigFile(data));
             Assert.Contains("View = 4", cfg);
             Assert.Contains("SettingsVersion = 3", cfg);
         }

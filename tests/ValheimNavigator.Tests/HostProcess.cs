@@ -27,12 +27,20 @@ namespace ValheimNavigator.Tests
 
         internal static string World(string name = "two_isles") => Path.Combine(Root, "stubs", "worlds", name + ".world");
 
-        internal static string NewData()
+        // A fresh data folder, with the plug-in's config file when one is given (as a player leaves it
+        // from an earlier run).
+        internal static string NewData(string config = null)
         {
             string data = Path.Combine(Path.GetTempPath(), "navigator-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(data);
+            Directory.CreateDirectory(Path.Combine(data, "config"));
+            if (config != null) File.WriteAllText(ConfigFile(data), config);
             return data;
         }
+
+        internal static string ConfigFile(string data) => Path.Combine(data, "config", "eldero.ValheimNavigator.cfg");
+
+        // two_isles.world's done list (its uid is 4242424242).
+        internal static string DoneFile(string data) => Path.Combine(data, "config", "ValheimNavigator", "world_00000000FCDE41B2.done.txt");
 
         internal HostProcess(string data = null, string world = null, params string[] options)
         {
@@ -66,17 +74,20 @@ namespace ValheimNavigator.Tests
             return this;
         }
 
-        // Waits until the output holds the text; fails the test with the output when it doesn't come.
-        internal string Expect(string text, float seconds = 60f)
+        // Waits until the output holds the text after the mark; gives where it ends, or fails the test
+        // with the output when it doesn't come.
+        internal int Expect(string text, float seconds = 120f, int from = 0)
         {
+            int Find() => Output.IndexOf(text, from, StringComparison.Ordinal);
             var clock = Stopwatch.StartNew();
-            while (!Output.Contains(text))
+            int at;
+            while ((at = Find()) < 0)
             {
-                if (clock.Elapsed.TotalSeconds > seconds || _process.HasExited && !Output.Contains(text))
-                    Assert.Fail("expected \"" + text + "\" in the host's output:\n" + Output);
+                if (clock.Elapsed.TotalSeconds > seconds || _process.HasExited && Find() < 0)
+                    Assert.Fail("expected \"" + text + "\" in the host's output:\n" + Output.Substring(from));
                 Thread.Sleep(50);
             }
-            return Output;
+            return at + text.Length;
         }
 
         // Sends quit and waits for the host to leave the world and stop; returns all it printed.

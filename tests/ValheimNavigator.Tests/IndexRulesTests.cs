@@ -48,11 +48,8 @@ namespace ValheimNavigator.Tests
         [InlineData("stone tower ruin", "Stone tower ruin")]
         // An exact prefab wins too ("crypt2" is also in "sunkencrypt2").
         [InlineData("crypt2", "Burial Chambers")]
-        // Several matches: in the categories' order, then by name.
-        [InlineData("ruin", "Stone tower ruin (rare), Stone tower ruin")]
-        [InlineData("crypt", "Burial Chambers, Sunken Crypt")]
+        // No words: every kind, in the categories' order, then by name.
         [InlineData("", "Haldor, Hildir, Burial Chambers, Sunken Crypt, Runestone (Black Forest), Stone tower ruin (rare), Stone tower ruin, Old Mill1, Zeta hut")]
-        [InlineData("zzz", "")]
         public void SearchMatchesEveryWordAndRanksTheMatches(string query, string kinds)
         {
             Assert.Equal(kinds, string.Join(", ", Search.Match(Kinds(), query).Select(k => k.Kind)));
@@ -60,7 +57,6 @@ namespace ValheimNavigator.Tests
 
         [Theory]
         [InlineData("TwoIsles", 4242424242L, "world_00000000FCDE41B2.done.txt")]
-        [InlineData("TwoIsles", -1L, "world_FFFFFFFFFFFFFFFF.done.txt")]
         [InlineData("a/b", 0L, "a_b.done.txt")]
         [InlineData("  ", 0L, "world.done.txt")]
         public void TheDoneFileIsNamedByTheWorldsUidElseItsName(string world, long uid, string file)

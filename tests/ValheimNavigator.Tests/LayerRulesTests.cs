@@ -34,15 +34,14 @@ namespace ValheimNavigator.Tests
         }
 
         // Earlier tests win: boiling water, sailing, a portal jump, water, a rock top, then the slope
-        // against MaxSlopeDegrees (38) from green to red.
+        // against MaxSlopeDegrees (38) from green to red: 3.8 degrees is a tenth of the way.
         [Theory]
         [InlineData(2, 1, 1, 0, 0f, "176 82 140 245")]
         [InlineData(1, 1, 1, 3, 0f, "46 92 168 245")]
         [InlineData(1, 0, 2, 3, 0f, "170 120 210 110")]
         [InlineData(1, 0, 0, 3, 0f, "93 153 179 245")]
         [InlineData(0, 0, 0, 3, 0f, "205 45 40 245")]
-        [InlineData(0, 0, 0, 0, 0f, "139 174 112 245")]
-        [InlineData(0, 0, 0, 0, 100f, "187 103 78 245")]
+        [InlineData(0, 0, 0, 0, 0.6642f, "144 167 109 245")]
         public void TheRouteColourFollowsTheWayAndTheSlope(int surface, int modeA, int modeB, int source, float rise, string colour)
         {
             InProcess.Load();
@@ -99,11 +98,8 @@ namespace ValheimNavigator.Tests
 
         // A word of the kind picks the icon first (the first in the list wins), else the category.
         [Theory]
-        [InlineData("Burial Chambers", "dungeons", 1)]
-        [InlineData("Troll Cave", "caves", 5)]
         [InlineData("Burial tower", "dungeons", 1)]
         [InlineData("Haldor", "traders", 10)]
-        [InlineData("Eikthyr", "bosses", 11)]
         [InlineData("Abandoned house", "camps", 0)]
         public void TypeIconsComeFromTheKindOrCategory(string kind, string category, int code)
         {

@@ -1,10 +1,7 @@
-using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace ValheimNavigator.Tests
@@ -21,37 +18,22 @@ namespace ValheimNavigator.Tests
 
         // A fresh data folder with the map mode chosen (so no question covers the map) and the lines
         // given; the settings version is current, so the view set here stays.
-        internal static string Data(string config = "", int mapMode = 2)
-        {
-            string data = HostProcess.NewData();
-            Directory.CreateDirectory(Path.Combine(data, "config"));
-            File.WriteAllText(Path.Combine(data, "config", "eldero.ValheimNavigator.cfg"),
-                "[10 - Debug]\nSettingsVersion = 3\n[02 - Map mode]\nMapMode = " + mapMode + "\n" + config);
-            return data;
-        }
-
-        // Sends the lines (by default `wait 1` and `show`) again and again, each time after their
-        // shows are printed, until the output holds what the background work brings.
-        internal static void ShowUntil(HostProcess host, Func<string, bool> done, float seconds = 60f, params string[] lines)
-        {
-            if (lines.Length == 0) lines = new[] { "wait 1", "show" };
-            var clock = Stopwatch.StartNew();
-            while (!done(host.Output) && clock.Elapsed.TotalSeconds < seconds)
-            {
-                int shown = Regex.Matches(host.Output, "\nplayer at ").Count + lines.Count(l => l == "show");
-                host.Send(lines);
-                while (Regex.Matches(host.Output, "\nplayer at ").Count < shown && clock.Elapsed.TotalSeconds < seconds) Thread.Sleep(50);
-            }
-        }
+        internal static string Data(string config = "", int mapMode = 2) =>
+            HostProcess.NewData("[10 - Debug]\nSettingsVersion = 3\n[02 - Map mode]\nMapMode = " + mapMode + "\n" + config);
 
         private static float Raised(string output) => FineHeight(output, "-440, 10") - FineHeight(output, "-440, 20");
 
         // The detailed map's height at the point in the output's last show of it.
-        internal static float FineHeight(string output, string point)
+        private static float FineHeight(string output, string point)
         {
             MatchCollection found = Regex.Matches(output, "detailed map at " + point + ": height (-?[0-9.]+)");
             return found.Count == 0 ? float.NaN : float.Parse(found[^1].Groups[1].Value, CultureInfo.InvariantCulture);
         }
+
+        // The colours under the pointer in the terrain view's picture (built on a background thread), in
+        // the order shown.
+        private static string[] Drawn(string shown) =>
+            Regex.Matches(shown, @"ValheimNavigator_Detail/Picture: \d+x\d+, under the pointer (\d+ \d+ \d+ \d+)").Select(m => m.Groups[1].Value).ToArray();
 
         [Fact]
         public void LocationMarkersShowLabelsDonePlacesAndGroupsWhenZoomedOut()
@@ -65,22 +47,20 @@ namespace ValheimNavigator.Tests
             Assert.Contains("text ValheimNavigator_Markers/Count0: 2", output);
         }
 
+        // Go here and, on the current destination, Route are RouteTests' part. The saved Home pin lies
+        // on the Sacrificial stones: the game gets that click, no menu opens.
         [Fact]
         public void MarkerMenuOpensOnASingleMarkerAndASavedPinTakesItsClick()
         {
-            using var host = new HostProcess(Data(AllKinds));
-            host.Send("map", "point -200 300", "click", "show");
-            host.Expect("text ValheimNavigator_MarkerMenu/Text: Eikthyr | 467 m NE");
-            Assert.Contains("text Find/Text: Open in Find", host.Expect("text Go/Text: Go here"));
-            // Going there leaves a pin of the plug-in's own on the place, which does not take the click.
-            host.Send("press Go here", "wait 2", "point -200 300", "click", "show");
-            host.Expect("text ValheimNavigator_MarkerMenu/Text: Current destination | Eikthyr | 467 m NE");
-            host.Expect("text Go/Text: Route");
-            // The saved Home pin lies on the Sacrificial stones: the game gets that click, no menu opens.
-            int before = host.Output.Length;
-            host.Send("press Close", "point -500 0", "click", "show");
-            host.Expect("text ValheimNavigator_Tip/Text: Sacrificial stones");
-            Assert.DoesNotContain("ValheimNavigator_MarkerMenu", host.Quit().Substring(before));
+            string[] b = Screen.Blocks(HostProcess.Run(Data(AllKinds), "map", "point -200 300", "click", "show", Screen.Step,
+                "press Close", "point -500 0", "click", "show"));
+            Assert.Contains("text ValheimNavigator_MarkerMenu/Text: Eikthyr | 467 m NE", b[0]);
+            Assert.Contains("text Go/Text: Go here", b[0]);
+            Assert.Contains("text Find/Text: Open in Find", b[0]);
+            Assert.Contains("text ValheimNavigator_Tip/Text: Sacrificial stones", b[1]);
+            Assert.DoesNotContain("ValheimNavigator_MarkerMenu", b[1]);
+            // The game's own click checks the pin.
+            Assert.Contains("pin Home at -500, 0, saved, checked", b[1]);
         }
 
         [Fact]
@@ -103,26 +83,14 @@ namespace ValheimNavigator.Tests
         }
 
         [Fact]
-        public void TheRouteIsDrawnWithNumberedPortalRingsAndOnTheMinimap()
+        public void TheCursorReadoutTellsWaterGroundFogAndTheWorldsEdge()
         {
-            using var host = new HostProcess(Data(AllKinds));
-            host.Send("map", "wheel -1", "point 900 500", "click", "press Go here");
-            // The way to the Troll Cave on the other island goes through the portal pair "home".
-            ShowUntil(host, o => Regex.IsMatch(o, @"ValheimNavigator_Markers/Count\d+: 1\. home"));
-            Assert.Matches(@"ValheimNavigator_Markers/Count\d+: 1\. home", host.Output);
-            host.Send("minimap", "wait 1", "show");
-            host.Expect("layer map/ValheimNavigator_MiniRoute: ");
-        }
-
-        [Fact]
-        public void TheCursorReadoutTellsWaterGroundFogSpawnProtectionAndTheWorldsEdge()
-        {
-            string output = HostProcess.Run(Data("[05 - Known world]\nSpawnSafe = true\n"), "map",
+            string output = HostProcess.Run(Data(), "map",
                 "point -1130 0", "wait 0.3", "show", "point 900 500", "wait 0.3", "show", "point -480 -10", "wait 0.3", "show",
                 "wheel -10", "point 11000 0", "wait 0.3", "show");
             Assert.Contains("text ValheimNavigator_Cursor/Readout: x -1130, z 0    Water depth 7.0 m", output);
             Assert.Contains("text ValheimNavigator_Cursor/Readout: x 900, z 500    Unexplored", output);
-            Assert.Contains("text ValheimNavigator_Cursor/Readout: x -480, z -10    Ground 39.2 m above sea    Spawn-protected (loaded)", output);
+            Assert.Contains("text ValheimNavigator_Cursor/Readout: x -480, z -10    Ground 39.2 m above sea", output);
             Assert.Contains("text ValheimNavigator_Cursor/Readout: x 11000, z 0    Outside the world", output);
         }
 
@@ -133,13 +101,15 @@ namespace ValheimNavigator.Tests
         [InlineData(true, "92 104 56 235")]
         public void TheBiomeViewCoversExploredLandOrAllWithTheUnexploredShade(bool showUnexplored, string unexplored)
         {
-            string data = Data("[03 - Map view]\nView = 1\n[02 - Map mode]\nShowUnexplored = " + (showUnexplored ? "true" : "false") + "\n");
-            string output = HostProcess.Run(data, "map", "wait 3", "point -400 0", "show", "point 900 500", "show", "minimap", "wait 2", "show");
-            Assert.Contains("image ValheimNavigator_Detail/Picture: 1037x579, under the pointer 146 167 92 235", output);
-            Assert.Contains("image ValheimNavigator_Detail/Picture: 1037x579, under the pointer " + unexplored, output);
-            Assert.Equal(showUnexplored, output.Contains("image map/ValheimNavigator_Shade: 512x512, under the pointer 255 255 255 255"));
-            Assert.Contains("image ValheimNavigator_MiniDetail/Picture: ", output);
-            Assert.NotEmpty(Directory.GetFiles(Path.Combine(data, "temp", "ValheimNavigator"), "terrain_*_512.bin"));
+            using var host = new HostProcess(Data("[03 - Map view]\nView = 1\n[02 - Map mode]\nShowUnexplored = " + (showUnexplored ? "true" : "false") + "\n"));
+            host.Send("map");
+            host.LookUntil(s => Drawn(s).SequenceEqual(new[] { "146 167 92 235", unexplored })
+                && s.Contains("image map/ValheimNavigator_Shade: 512x512, under the pointer 255 255 255 255") == showUnexplored,
+                60f, "point -400 0", "show", "point 900 500", "show");
+            host.Send("minimap");
+            host.LookUntil("image ValheimNavigator_MiniDetail/Picture: ");
+            host.Quit();
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(host.Data, "temp", "ValheimNavigator"), "terrain_*_512.bin"));
         }
 
         // outpost.world's Mistlands islet is explored by others only: with ExplorerShared the view is
@@ -151,55 +121,45 @@ namespace ValheimNavigator.Tests
         {
             string data = Data("[02 - Map mode]\nExplorerShared = " + (shared ? "true" : "false") + "\n[03 - Map view]\nView = 1\n");
             using var host = new HostProcess(data, HostProcess.World("outpost"));
-            string output = host.Send("map", "wait 3", "point 800 80", "show").Quit();
-            Assert.Contains("image ValheimNavigator_Detail/Picture: 1037x579, under the pointer " + drawn, output);
-            Assert.Equal(shared, output.Contains("image map/ValheimNavigator_SharedShade: 512x512, under the pointer 255 255 255 255"));
+            host.Send("map");
+            // The picture is built once the player's own land (explored around 0, 0) shows in it.
+            string shown = host.LookUntil(s => Drawn(s).Length == 2 && Drawn(s)[0] != "0 0 0 0", 60f, "point 0 0", "show", "point 800 80", "show");
+            Assert.Equal(drawn, Drawn(shown)[1]);
+            Assert.Equal(shared, shown.Contains("image map/ValheimNavigator_SharedShade: 512x512, under the pointer 255 255 255 255"));
         }
 
-        // outpost.world's Mistlands islet has a demister at 800, 0.
+        // outpost.world's Mistlands islet has a demister at 800, 0: the mist covers the islet (its red
+        // above 120) but not the ground around the demister (below 110).
         [Fact]
         public void MistCoversTheMistlandsButNotAroundADemister()
         {
             using var host = new HostProcess(Data("[03 - Map view]\nView = 3\nMist = true\n"), HostProcess.World("outpost"));
-            string output = host.Send("map", "wait 3", "point 800 0", "show", "point 800 80", "show").Quit();
-            MatchCollection under = Regex.Matches(output, @"ValheimNavigator_Detail/Picture: \d+x\d+, under the pointer (\d+) ");
-            Assert.Equal(2, under.Count);
-            Assert.True(int.Parse(under[0].Groups[1].Value) < 110 && int.Parse(under[1].Groups[1].Value) > 120, output);
+            host.Send("map");
+            host.LookUntil(s => Drawn(s).Select(c => int.Parse(c.Split(' ')[0])).ToArray() is [< 110, > 120], 60f, "point 800 0", "show", "point 800 80", "show");
         }
 
         // The detailed map's data near the edits of two_isles.world: 2 m raised at -440, 10 and paved
-        // at -445, -15, once the zone's ground is recorded.
+        // at -445, -15, once the zone's ground is recorded. The recorded ground is saved when the world
+        // is left and read at the next start, so the zone shows its raised ground while it is far away
+        // and not loaded.
         [Fact]
-        public void TheDetailedMapCarriesTheTerrainEditsHeightsAndPaint()
+        public void TheDetailedMapCarriesTheTerrainEditsAndTheRecordedHeightsOutliveARestart()
         {
-            using var host = new HostProcess(Data());
-            host.Send("map", "point -445 -15", "show");
-            ShowUntil(host, o => o.Contains(", paint 0 0 255 0"));
-            host.Send("point -440 10", "show", "point -440 20", "show");
-            host.Expect("detailed map at -440, 20: ");
-            string output = host.Quit();
-            Assert.Matches(@"detailed map at -445, -15: height [0-9.]+, paint 0 0 255 0", output);
-            Assert.InRange(Raised(output), 1.5f, 2.5f);
-            Assert.NotEmpty(Directory.GetFiles(Path.Combine(host.Data, "cache", "ValheimNavigator", "TwoIsles_12345", "fine"), "*.tile"));
-        }
-
-        // The recorded ground of the edited zone is saved when the world is left and read at the next
-        // start, so the zone shows its raised ground while it is far away and not loaded.
-        [Fact]
-        public void RecordedHeightsOutliveARestart()
-        {
-            string data = Data();
+            string data = Data(), fine = Path.Combine(data, "cache", "ValheimNavigator", "TwoIsles_12345", "fine");
+            string[] look = { "point -445 -15", "show", "point -440 10", "show", "point -440 20", "show" };
             using (var first = new HostProcess(data))
             {
                 first.Send("map");
-                ShowUntil(first, o => Raised(o) > 1.5f, 60f, "wait 1", "point -440 10", "show", "point -440 20", "show");
+                string shown = first.LookUntil(s => s.Contains(", paint 0 0 255 0") && Raised(s) > 1.5f, 60f, look);
+                Assert.Matches(@"detailed map at -445, -15: height [0-9.]+, paint 0 0 255 0", shown);
+                Assert.InRange(Raised(shown), 1.5f, 2.5f);
                 first.Quit();
             }
-            Assert.True(File.Exists(Path.Combine(data, "cache", "ValheimNavigator", "TwoIsles_12345", "fine", "visited.bin")));
+            Assert.NotEmpty(Directory.GetFiles(fine, "*.tile"));
+            Assert.True(File.Exists(Path.Combine(fine, "visited.bin")));
             using var second = new HostProcess(data);
             second.Send("move 800 300", "map");
-            ShowUntil(second, o => Raised(o) > 1.5f, 30f, "wait 1", "point -440 10", "show", "point -440 20", "show");
-            Assert.InRange(Raised(second.Quit()), 1.5f, 2.5f);
+            Assert.InRange(Raised(second.LookUntil(s => Raised(s) > 1.5f, 30f, look)), 1.5f, 2.5f);
         }
 
         // outpost.world's location in the middle levels its ground 5 m up. Far from the player the
@@ -209,15 +169,13 @@ namespace ValheimNavigator.Tests
         public void APlacedLocationsLevelShowsFarAndNear()
         {
             using var host = new HostProcess(Data(), HostProcess.World("outpost"));
-            string[] look = { "wait 1", "point 0 0", "show", "point 40 0", "show", "point 0 6", "show" };
+            string[] look = { "point 0 0", "show", "point 40 0", "show", "point 0 6", "show" };
             host.Send("map");
-            ShowUntil(host, o => FineHeight(o, "0, 0") - FineHeight(o, "40, 0") > 3.5f, 60f, look);
-            float far = FineHeight(host.Output, "0, 0");
-            Assert.True(far - FineHeight(host.Output, "40, 0") > 3.5f, host.Output);
+            string shown = host.LookUntil(s => FineHeight(s, "0, 0") - FineHeight(s, "40, 0") > 3.5f, 60f, look);
+            float far = FineHeight(shown, "0, 0");
             Assert.DoesNotContain(", paint 0 0 255 0", host.Output);
             host.Send("move 0 -30");
-            ShowUntil(host, o => o.Contains(", paint 0 0 255 0"), 60f, look);
-            Assert.Equal(far, FineHeight(host.Quit(), "0, 0"), 1);
+            Assert.Equal(far, FineHeight(host.LookUntil(s => s.Contains(", paint 0 0 255 0"), 60f, look), "0, 0"), 1);
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace ValheimNavigator.Tests
@@ -9,20 +8,15 @@ namespace ValheimNavigator.Tests
     public class NetworkTests
     {
         // A fresh data folder whose settings log the counters and keep the background builders small.
-        private static string Data(string multiplayer = "")
-        {
-            string data = HostProcess.NewData();
-            Directory.CreateDirectory(Path.Combine(data, "config"));
-            File.WriteAllText(Path.Combine(data, "config", "eldero.ValheimNavigator.cfg"),
-                "[08 - Multiplayer]\n" + multiplayer + "\n[09 - Performance]\nDetailedTerrainThreads = 1\nLoadBoostSeconds = 0\n\n[10 - Debug]\nLogCounters = true\n");
-            return data;
-        }
+        private static string Data(string multiplayer = "") => HostProcess.NewData(
+            "[08 - Multiplayer]\n" + multiplayer + "\n[09 - Performance]\nDetailedTerrainThreads = 1\nLoadBoostSeconds = 0\n\n[10 - Debug]\nLogCounters = true\n");
 
         private static HostProcess Guest(int port) =>
             new HostProcess(Data(), HostProcess.World("two_isles_bare"), "--join", port.ToString());
 
         // #11: the dedicated host's tombstone shows in the guest's Tombs tab and its pieces on the
-        // guest's map, and the host's log has no warning.
+        // guest's map; #5 and #11: the host runs its terrain step (location ground) and its log has no
+        // warning ("unavailable on this server" among them).
         [Fact]
         public void ADedicatedHostsTombstoneAndPiecesShowOnTheGuest()
         {
@@ -32,8 +26,10 @@ namespace ValheimNavigator.Tests
             guest.Expect("map data from the host: 0 edited zones, 0 visited zones, 5 player pieces", 180f);
             guest.Send("map shift", "wait 1", "press Tombs", "show");
             guest.Expect("text Grave0/Text: Ragnar");
-            Assert.Contains("layer ValheimNavigator_Buildings/Fill: 20 vertices", guest.Expect("player at"));
+            guest.Expect("player at");
+            Assert.Contains("layer ValheimNavigator_Buildings/Fill: 20 vertices", guest.Output);
             Assert.Contains("1 tombstones", guest.Quit());
+            host.Expect("location ground shaping: 1 placed locations, 1 ground modifiers over 2 zones");
             Assert.DoesNotContain("[Warning", host.Quit());
         }
 
@@ -76,17 +72,6 @@ namespace ValheimNavigator.Tests
             host.Expect("hosting on 127.0.0.1:27813");
             using HostProcess guest = Guest(27813);
             guest.Expect("map data from the host: 1 edited zones", 180f);
-        }
-
-        // #5: a dedicated server runs its terrain step (location ground) without the warning.
-        [Fact]
-        public void ADedicatedServerRunsItsTerrainStepWithoutWarning()
-        {
-            using var host = new HostProcess(Data(), HostProcess.World(), "--dedicated");
-            host.Expect("location ground shaping: 1 placed locations, 1 ground modifiers over 2 zones", 120f);
-            string output = host.Quit();
-            Assert.DoesNotContain("unavailable on this server", output);
-            Assert.DoesNotContain("[Warning", output);
         }
     }
 }

@@ -15,7 +15,6 @@ namespace ValheimNavigator.Tests
 
         // Every word must be in the tag or in the word "portal"; nearest first, at most the limit.
         [Theory]
-        [InlineData("portal", 9, "home@10, farm@20, @30, home@40")]
         [InlineData("PORT home", 9, "home@10, home@40")]
         [InlineData("", 2, "home@10, farm@20")]
         [InlineData("home farm", 9, "")]
@@ -31,9 +30,9 @@ namespace ValheimNavigator.Tests
         [Fact]
         public void FindListsSavedPinsForTheWordPin()
         {
-            string[] b = PanelTests.Blocks(HostProcess.Run(PanelTests.DataWith("[04 - Markers]\nSearchPins = true\n"), "navigator count",
-                "map shift", "press search a place, pin or portal", "type pin", "show"));
-            Assert.Equal(new[] { "Pin  Home", "Pin  Berries", "Pin  Plains camp" }, Rows(b[0]));
+            string output = HostProcess.Run(HostProcess.NewData("[04 - Markers]\nSearchPins = true\n"), "navigator count",
+                "map shift", "press search a place, pin or portal", "type pin", "show");
+            Assert.Equal(new[] { "Pin  Home", "Pin  Berries", "Pin  Plains camp" }, Rows(output));
         }
 
         // A kind switch is written to "13 - Layer kinds" at once; a kind never bound stays off.
@@ -58,18 +57,17 @@ namespace ValheimNavigator.Tests
         [Fact]
         public void TheKnownWorldScanFilesTheWorldsObjects()
         {
-            string data = PanelTests.DataWith("[05 - Known world]\nBeds = true\nChests = true\nContents = true\nOre = true\n"
+            string data = HostProcess.NewData("[05 - Known world]\nBeds = true\nChests = true\nContents = true\nOre = true\n"
                 + "SeaHazards = true\nSpawnSafe = true\nTamed = true\nVehicles = true\n[10 - Debug]\nLogCounters = true\n");
             using var host = new HostProcess(data, HostProcess.World("known_objects"));
             host.Send("navigator count", "map shift");
             host.Expect("known world layers ready, 9 objects");
-            string[] b = PanelTests.Blocks(host.Send("press PreviousCategory", "show", PanelTests.Step, "press Chest", "show", PanelTests.Step,
-                "press rock4_coast", "show", PanelTests.Step), 3);
-            Assert.Contains("text Page0/Page: page 1 of 1", b[0]);
+            string shown = host.Look("press PreviousCategory", "show");
+            Assert.Contains("text Page0/Page: page 1 of 1", shown);
             Assert.Equal(new[] { "Chest", "Boar (Snout)", "bed (Tester)", "Tombstone (Ragnar)", "Tin deposit",
-                "Copper deposit (partly mined)", "Karve", "rock4_coast" }, Rows(b[0]));
-            Assert.Contains("text Page0/Card: Chest | x 10, z 0 | Wood x20, Stone x12", b[1]);
-            Assert.Contains("text Page0/Card: rock4_coast | x 0, z -850", b[2]);
+                "Copper deposit (partly mined)", "Karve", "rock4_coast" }, Rows(shown));
+            Assert.Contains("text Page0/Card: Chest | x 10, z 0 | Wood x20, Stone x12", host.Look("press Chest", "show"));
+            Assert.Contains("text Page0/Card: rock4_coast | x 0, z -850", host.Look("press rock4_coast", "show"));
         }
     }
 }

@@ -1,40 +1,13 @@
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Xunit;
+using static ValheimNavigator.Tests.Screen;
 
 namespace ValheimNavigator.Tests
 {
     // The panel on the large map and its tabs, clicked and typed through the host as a player does.
-    // Each "--" line is an unknown console line, so its answer parts the output into one block a step.
     public class PanelTests
     {
-        internal const string Step = "--";
-
-        internal static string[] Blocks(string output) => output.Replace("\r", "").Split("unknown command: " + Step);
-
-        // Waits until the running host has answered that many "--" lines; gives the blocks before them.
-        internal static string[] Blocks(HostProcess host, int steps)
-        {
-            var clock = Stopwatch.StartNew();
-            while (Blocks(host.Output).Length <= steps)
-            {
-                if (clock.Elapsed.TotalSeconds > 60) Assert.Fail("the host did not get through its lines:\n" + host.Output);
-                Thread.Sleep(50);
-            }
-            return Blocks(host.Output);
-        }
-
-        internal static string Config(string data) => File.ReadAllText(Path.Combine(data, "config", "eldero.ValheimNavigator.cfg")).Replace("\r", "");
-
-        // A config written before the game starts, as a player leaves it from an earlier run.
-        internal static string DataWith(string config)
-        {
-            string data = HostProcess.NewData();
-            Directory.CreateDirectory(Path.Combine(data, "config"));
-            File.WriteAllText(Path.Combine(data, "config", "eldero.ValheimNavigator.cfg"), config);
-            return data;
-        }
+        private static string Config(string data) => File.ReadAllText(HostProcess.ConfigFile(data));
 
         private const string Title = "text ValheimNavigator_Panel/Title: Valheim Navigator";
         private const string Toggle = "text ValheimNavigator_Toggle/Text: Navigator";
@@ -56,13 +29,17 @@ namespace ValheimNavigator.Tests
             Assert.Contains("map zoom 0.060", b[5]);
         }
 
+        // A portal picked by the category arrows and its other end copied; then a kind typed, the first
+        // picked with Enter, marked done, undone, reset and cleared.
         [Fact]
-        public void FindListsWhatIsTypedPicksTheFirstOnEnterAndCopiesAPortalsOtherEnd()
+        public void FindPicksPortalsAndTypedKindsAndMarksThemDone()
         {
+            const string card = "text Page0/Card: Abandoned house | ", nearest = card + "300 m NW   x -700  z 200 | Meadows | 2 left, 0 done";
             string[] b = Blocks(HostProcess.Run(null, "navigator count", "map shift",
                 "press PreviousCategory", "press PreviousCategory", "press Portal  home   73 m", "show", Step,
-                "press Other end", "press Copy X,Z", "show", Step,
-                "press search a place, pin or portal", "type troll", "show", Step, "enter", "show"));
+                "press Other end", "press Copy X,Z", "show", Step, "press search a place, pin or portal", "type house", "show", Step,
+                "enter", "show", Step, "press Done, next", "show", Step, "press Undo", "show", Step,
+                "press Done, next", "press Reset", "show", Step, "press Clear", "show"));
             Assert.Contains("text Page0/Category: Portals", b[0]);
             Assert.Contains("text Page0/Card: Portal home | 73 m N   x -540  z 30", b[0]);
             Assert.Contains("text Page0/Card: Portal home | 1315 m E   x 760  z 260", b[1]);
@@ -70,44 +47,33 @@ namespace ValheimNavigator.Tests
             Assert.Contains("clipboard 760, 260", b[1]);
             // While the box has the keys, the game's map keys leave the map alone.
             Assert.Contains("text Page0/Category: 1 result", b[2]);
-            Assert.Contains("text Kind0/Text: Troll Cave   0/1", b[2]);
+            Assert.Contains("text Kind0/Text: Abandoned house   0/2", b[2]);
             Assert.Contains("map keys go to a text box", b[2]);
-            Assert.Contains("text Page0/Card: Troll Cave | 1519 m E   x 900  z 500 | Black Forest | 1 left, 0 done", b[3]);
-            Assert.Contains("pin Nearest Troll Cave at 900, 500", b[3]);
+            Assert.Contains(nearest, b[3]);
+            Assert.Contains("pin Nearest Abandoned house at -700, 200", b[3]);
             Assert.DoesNotContain("pin Portal home", b[3]);
             Assert.DoesNotContain("map keys go to a text box", b[3]);
-        }
-
-        [Fact]
-        public void FindMarksDoneUndoesResetsAndClears()
-        {
-            const string card = "text Page0/Card: Abandoned house | ";
-            string[] b = Blocks(HostProcess.Run(null, "navigator count", "map shift", "press search a place, pin or portal",
-                "type house", "enter", "press Done, next", "show", Step, "press Undo", "show", Step,
-                "press Done, next", "press Reset", "show", Step, "press Clear", "show"));
-            Assert.Contains(card + "380 m SE   x -300  z -350 | Meadows | 1 left, 1 done", b[0]);
-            Assert.Contains("text Kind0/Text: Abandoned house   1/2", b[0]);
-            Assert.Contains("pin Nearest Abandoned house at -300, -350", b[0]);
-            Assert.Contains(card + "300 m NW   x -700  z 200 | Meadows | 2 left, 0 done", b[1]);
-            Assert.Contains("pin Nearest Abandoned house at -700, 200", b[1]);
+            Assert.Contains(card + "380 m SE   x -300  z -350 | Meadows | 1 left, 1 done", b[4]);
+            Assert.Contains("text Kind0/Text: Abandoned house   1/2", b[4]);
+            Assert.Contains("pin Nearest Abandoned house at -300, -350", b[4]);
+            Assert.Contains(nearest, b[5]);
+            Assert.Contains("pin Nearest Abandoned house at -700, 200", b[5]);
             // Reset forgets the kind's done places and takes its pin away.
-            Assert.Contains(card + "300 m NW   x -700  z 200 | Meadows | 2 left, 0 done", b[2]);
-            Assert.DoesNotContain("pin Nearest", b[2]);
-            Assert.Contains("text Page0/Card: Pick a kind of place.", b[3]);
+            Assert.Contains(nearest, b[6]);
+            Assert.DoesNotContain("pin Nearest", b[6]);
+            Assert.Contains("text Page0/Card: Pick a kind of place.", b[7]);
         }
 
         [Fact]
         public void LayersSwitchesKindsIntoTheConfig()
         {
             using var host = new HostProcess();
-            host.Send("navigator count", "map shift", "press Layers", "press Open all", "press Eikthyr   1", "show", Step,
-                "press Bosses   2", "show", Step, "press Bosses   2", "press Troll Cave   1", "press Pins per category", "press Portal lines", "show", Step);
-            string[] b = Blocks(host, 3);
-            Assert.Contains("text Categorybosses/State: 1 of 2", b[0]);
+            Assert.Contains("text Categorybosses/State: 1 of 2", host.Look("navigator count", "map shift", "press Layers", "press Open all", "press Eikthyr   1", "show"));
             // A category with any kind on goes all off, then all on.
-            Assert.Contains("text Categorybosses/State: Off", b[1]);
-            Assert.Contains("text Categorybosses/State: On", b[2]);
-            Assert.Contains("text Page1/Status: 3 places on, 3 in view as 3 pins and 0 groups.", b[2]);
+            Assert.Contains("text Categorybosses/State: Off", host.Look("press Bosses   2", "show"));
+            string shown = host.Look("press Bosses   2", "press Troll Cave   1", "press Pins per category", "press Portal lines", "show");
+            Assert.Contains("text Categorybosses/State: On", shown);
+            Assert.Contains("text Page1/Status: 3 places on, 3 in view as 3 pins and 0 groups.", shown);
             string config = Config(host.Data);
             Assert.Contains("[13 - Layer kinds]", config);
             Assert.Contains("Bosses - Eikthyr = true", config);
@@ -117,8 +83,7 @@ namespace ValheimNavigator.Tests
             Assert.Contains("MaxPins = 50", config);
             Assert.Contains("[06 - Portals]", config);
             Assert.Contains("Lines = true", config);
-            host.Send("press Hide all", "show");
-            host.Expect("Switch a kind on to draw its places on the large map.");
+            Assert.Contains("Switch a kind on to draw its places on the large map.", host.Look("press Hide all", "show"));
             host.Quit();
             Assert.DoesNotContain(" = true", Config(host.Data).Split("[13 - Layer kinds]")[1]);
         }
@@ -127,42 +92,40 @@ namespace ValheimNavigator.Tests
         [Fact]
         public void SettingsRowsWriteTheirSettingRunTheirFollowUpAndOpenTheAutoMarkPage()
         {
-            using var host = new HostProcess(DataWith("[10 - Debug]\nLogCounters = true\n"));
+            using var host = new HostProcess(HostProcess.NewData("[10 - Debug]\nLogCounters = true\n"));
             host.Send("navigator count", "map shift");
-            host.Expect("known world layers ready, 1 objects");
-            host.Send("press Settings", "press >  Sailing", "press Known sea rocks and ice", "show", Step);
-            host.Expect("known world layers ready, 2 objects");
-            host.Send("press Find", "press search a place, pin or portal", "type rock", "show", Step, "press Settings", "press v  Sailing",
-                "press >  Search and arrival", "press Auto mark categories", "show", Step, "press Back", "show", Step,
-                "press v  Search and arrival", "press >  Panel", "press Panel opacity", "show", Step);
-            string[] b = Blocks(host, 5);
-            Assert.Contains("text SeaHazards/State: On", b[0]);
-            Assert.Contains("Boss defeats recorded eikthyr.", b[0]);
-            Assert.Contains("text Kind0/Text: rock4_coast", b[1]);
-            Assert.Contains("text AutoMarkCategories/Heading: Auto mark these categories", b[2]);
-            Assert.Contains("text Markbosses/State: On", b[2]);
-            Assert.DoesNotContain("SectionPanel", b[2]);
-            Assert.Contains("text SectionSearchandarrival/Text: v  Search and arrival", b[3]);
-            Assert.DoesNotContain("Auto mark these categories", b[3]);
+            int mark = host.Expect("known world layers ready, 1 objects");
+            string shown = host.Look("press Settings", "press >  Sailing", "press Known sea rocks and ice", "show");
+            Assert.Contains("text SeaHazards/State: On", shown);
+            Assert.Contains("Boss defeats recorded eikthyr.", shown);
+            host.Expect("known world layers ready, 2 objects", 60f, mark);
+            Assert.Contains("text Kind0/Text: rock4_coast", host.Look("press Find", "press search a place, pin or portal", "type rock", "show"));
+            shown = host.Look("press Settings", "press v  Sailing", "press >  Search and arrival", "press Auto mark categories", "show");
+            Assert.Contains("text AutoMarkCategories/Heading: Auto mark these categories", shown);
+            Assert.Contains("text Markbosses/State: On", shown);
+            Assert.DoesNotContain("SectionPanel", shown);
+            shown = host.Look("press Back", "show");
+            Assert.Contains("text SectionSearchandarrival/Text: v  Search and arrival", shown);
+            Assert.DoesNotContain("Auto mark these categories", shown);
             // 0.78 steps to 0.85, shown as it is (not rounded to 0.9, the next step's look).
-            Assert.Contains("text Opacity/State: 0.85", b[4]);
+            Assert.Contains("text Opacity/State: 0.85", host.Look("press v  Search and arrival", "press >  Panel", "press Panel opacity", "show"));
             host.Quit();
             Assert.Contains("SeaHazards = true", Config(host.Data));
             Assert.Contains("Opacity = 0.85", Config(host.Data));
         }
 
-        // The picture draws the player white and the tombstone (a known object) in its colour.
+        // The picture draws the player white and the tombstone (a known object) in its colour. Its
+        // "Route to clicked point" is RouteTests' part.
         [Fact]
-        public void WorldDrawsTheWorldPicksAClickedPointAndRoutesThere()
+        public void WorldDrawsTheWorldAndPicksAClickedPoint()
         {
             string[] b = Blocks(HostProcess.Run(null, "navigator count", "map shift", "wait 1", "press World",
                 "pointworld -520 -40", "show", Step, "pointworld 880 380", "click", "show", Step,
-                "press Route to clicked point", "show", Step, "press World", "press Terrain and sailing controls", "show"));
+                "press Terrain and sailing controls", "show"));
             Assert.Contains("image Page3/Dots: 316x316, under the pointer 255 255 255 255", b[0]);
             Assert.Contains("image Page3/Dots: 316x316, under the pointer 192 175 158 235", b[1]);
             Assert.Contains("text Page3/Note: Picked x 880, z 380. Press Route below.", b[1]);
-            Assert.Contains("text Page4/Target: World map point", b[2]);
-            Assert.Contains("text SectionTerrain/Text: v  Terrain", b[3]);
+            Assert.Contains("text SectionTerrain/Text: v  Terrain", b[2]);
         }
 
         [Fact]
@@ -174,39 +137,35 @@ namespace ValheimNavigator.Tests
             Assert.Contains("text Mode/State: Comfort", output);
             string config = Config(host.Data);
             Assert.Contains("SailBias = 0.6", config);
-            Assert.Contains("UseShip = true", config);
             Assert.Contains("BoatSource = 2", config);
             Assert.Contains("LoadedTerrain = true", config);
             Assert.Contains("MoreBoats = true", config);
             Assert.Contains("UsePortals = false", config);
         }
 
-        // Ragnar died at 3000 s, and the world's clock stands at 7200 s.
+        // Ragnar died at 3000 s, and the world's clock stands at 7200 s. A row's route is RouteTests' part.
         [Fact]
-        public void TombsListsTheTombstoneRoutesToItAndFiltersByOwner()
+        public void TombsListsTheTombstoneAndFiltersByOwner()
         {
             string[] b = Blocks(HostProcess.Run(null, "map shift", "wait 1", "press Tombs", "show", Step,
-                "press Ragnar   1.5 km   died 1 h ago", "show", Step,
-                "press Tombs", "press search a player name", "type rag", "show", Step, "type x", "show"));
+                "press search a player name", "type rag", "show", Step, "type x", "show"));
             Assert.Contains("text Page5/Count: 1 tombstone", b[0]);
             Assert.Contains("text Grave0/Text: Ragnar   1.5 km   died 1 h ago", b[0]);
-            Assert.Contains("text Page4/Target: Tombstone of Ragnar", b[1]);
-            Assert.Contains("text Grave0/Text: Ragnar", b[2]);
-            Assert.Contains("map keys go to a text box", b[2]);
-            Assert.Contains("text Page5/Count: No tombstones known", b[3]);
-            Assert.DoesNotContain("Grave0", b[3]);
+            Assert.Contains("text Grave0/Text: Ragnar", b[1]);
+            Assert.Contains("map keys go to a text box", b[1]);
+            Assert.Contains("text Page5/Count: No tombstones known", b[2]);
+            Assert.DoesNotContain("Grave0", b[2]);
         }
 
         [Fact]
         public void TheModeChoiceShowsUntilAModeIsChosen()
         {
             const string question = "text ValheimNavigator_ModeChoice/Title: How should Valheim Navigator see the world?";
-            using var host = new HostProcess();
-            string[] b = Blocks(host.Send("map", "show", Step, "press Cartographer", "close", "map", "show", Step), 2);
-            host.Quit();
+            string data = HostProcess.NewData();
+            string[] b = Blocks(HostProcess.Run(data, "map", "show", Step, "press Cartographer", "close", "map", "show"));
             Assert.Contains(question, b[0]);
             Assert.DoesNotContain(question, b[1]);
-            Assert.Contains("MapMode = 2", Config(host.Data));
+            Assert.Contains("MapMode = 2", Config(data));
         }
     }
 }

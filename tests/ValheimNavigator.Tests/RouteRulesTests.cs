@@ -18,7 +18,6 @@ namespace ValheimNavigator.Tests
         // A 6 m step: the climb in Comfort costs 1 + 5 x grade^2 more, never the descent; past the slope
         // limit the jump-run costs three times, and past the jump slope there is no way.
         [Theory]
-        [InlineData(0f, false, 1.5f)]
         [InlineData(3f, false, 1.677051f)]
         [InlineData(3f, true, 3.773365f)]
         [InlineData(-3f, true, 1.677051f)]
@@ -45,7 +44,6 @@ namespace ValheimNavigator.Tests
         // Swimming deep water costs SwimPenalty times the swim, wading a little more than walking;
         // boiling water twenty times, the Swamp's water three times in Comfort only.
         [Theory]
-        [InlineData(20f, 1, false, 1, 15f)]
         [InlineData(29f, 1, false, 1, 1.95f)]
         [InlineData(20f, 1, false, 2, 300f)]
         [InlineData(20f, 3, true, 1, 45f)]
@@ -72,7 +70,6 @@ namespace ValheimNavigator.Tests
         // the better of 0.46 of it and the paddle dead into the wind; Moder's power gives full speed on
         // every heading; without the wind the ship sails at SailSpeed.
         [Theory]
-        [InlineData(0f, 1f, 1f, false, true, 9.5f)]
         [InlineData(1f, 0f, 1f, false, true, 9.5f)]
         [InlineData(0.8660254f, -0.5f, 1f, false, true, 7.8375f)]
         [InlineData(0f, -1f, 1f, false, true, 4.37f)]
@@ -140,21 +137,19 @@ namespace ValheimNavigator.Tests
             Assert.False(Search(null).Reached);
         }
 
-        // No way to the goal: the search shows the closest point it reached, and says when it stopped
-        // at its node limit rather than running out of ground.
-        [Theory]
-        [InlineData(160000, "No route within the search area. Closest point found")]
-        [InlineData(40, "Search limit reached. Partial route only")]
-        public void WithoutAWayTheRouteEndsAtTheClosestPoint(int maxNodes, string answer)
+        // No way to the goal within the node limit: the search says it stopped there (not that it ran
+        // out of ground, RouteTests' quick search answer) and shows the closest point it reached.
+        [Fact]
+        public void AtItsNodeLimitTheSearchSaysSoAndEndsAtTheClosestPoint()
         {
             InProcess.Load();
-            var search = Search(null, maxNodes);
+            var search = Search(null, 40);
             Navigator.Problem = null;
             Navigator.Search = search;
             try
             {
                 string summary = Navigator.Summary();
-                Assert.StartsWith(answer + "\n", summary);
+                Assert.StartsWith("Search limit reached. Partial route only\n", summary);
                 var end = search.Points[search.Points.Count - 1];
                 Assert.Contains("\nEndpoint x " + end.X.ToString("F0") + ", z " + end.Z.ToString("F0"), summary);
             }

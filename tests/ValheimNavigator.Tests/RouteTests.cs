@@ -1,8 +1,6 @@
-using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace ValheimNavigator.Tests
@@ -19,10 +17,7 @@ namespace ValheimNavigator.Tests
 
         public RouteMapFixture()
         {
-            Data = HostProcess.NewData();
-            Directory.CreateDirectory(Path.Combine(Data, "config"));
-            File.WriteAllText(Path.Combine(Data, "config", "eldero.ValheimNavigator.cfg"),
-                "[02 - Map mode]\nMapMode = 2\n[10 - Debug]\nLogCounters = true\nSettingsVersion = 3\n");
+            Data = LayerTests.Data("[10 - Debug]\nLogCounters = true\n");
             using var host = new HostProcess(Data);
             host.Send("map shift");
             host.Send(RouteTests.WorldPoint(350, -1250));
@@ -38,7 +33,7 @@ namespace ValheimNavigator.Tests
 
         // A route from the route map, once the map is built around the trip.
         private static int Routed(HostProcess host, int mark) =>
-            RouteTests.After(host, RouteTests.After(host, mark, "route started on the route map", 300), "route ready", 120);
+            host.Expect("route ready", 120f, host.Expect("route started on the route map", 300, mark));
     }
 
     // Routes as a player plans, follows and ends them in the host: every way to start one, the answers
@@ -47,7 +42,6 @@ namespace ValheimNavigator.Tests
     // routes come from the map as soon as it is read.
     public class RouteTests : IClassFixture<RouteMapFixture>
     {
-        private const string Step = PanelTests.Step;
         private const string Status = "text Page4/Status: ";
         private const string NoTarget = "text Page4/Target: Pick a place in Find, or click the World map.";
         private readonly RouteMapFixture _map;
@@ -57,40 +51,9 @@ namespace ValheimNavigator.Tests
         internal static string[] WorldPoint(float x, float z) =>
             new[] { "press World", "wait 1", "pointworld " + x + " " + z, "click", "press Route to clicked point" };
 
-        // Waits until the text is printed after the mark; gives where it ends.
-        internal static int After(HostProcess host, int mark, string text, float seconds = 120f)
-        {
-            var clock = Stopwatch.StartNew();
-            int at;
-            while ((at = host.Output.IndexOf(text, Math.Min(mark, host.Output.Length), StringComparison.Ordinal)) < 0)
-            {
-                if (clock.Elapsed.TotalSeconds > seconds) Assert.Fail("expected \"" + text + "\" in the host's output:\n" + host.Output.Substring(mark));
-                Thread.Sleep(50);
-            }
-            return at + text.Length;
-        }
-
         // What the screen holds after the next frames (the panel shows what the last frame left), with
         // the log lines printed since the last look.
-        private static string Show(HostProcess host)
-        {
-            int before = PanelTests.Blocks(host.Output).Length;
-            host.Send("frames 2", "show", Step);
-            return PanelTests.Blocks(host, before)[before - 1];
-        }
-
-        // Looks at the screen each second until it shows the text.
-        private static string ShowUntil(HostProcess host, string text, float seconds = 60f)
-        {
-            var clock = Stopwatch.StartNew();
-            string shown;
-            while (!(shown = Show(host)).Contains(text))
-            {
-                if (clock.Elapsed.TotalSeconds > seconds) Assert.Fail("expected \"" + text + "\" on the screen:\n" + shown);
-                host.Send("wait 1");
-            }
-            return shown;
-        }
+        private static string Show(HostProcess host) => host.Look("frames 2", "show");
 
         private static int Metres(string shown) =>
             int.Parse(Regex.Match(shown, Regex.Escape(Status) + "Route ready \\| ([0-9,]+) m").Groups[1].Value.Replace(",", ""));
@@ -106,18 +69,15 @@ namespace ValheimNavigator.Tests
                 File.Copy(file, file.Replace(from, to), true);
         }
 
-        // A host on a fresh data folder holding the fixture's caches, once its route map is read.
+        // A host on a fresh data folder holding the fixture's caches, once its route map is read; the
+        // route follows the player every second (RefreshSeconds), so following answers soon.
         private HostProcess Start(string config = "", bool open = true)
         {
-            string data = HostProcess.NewData();
+            string data = LayerTests.Data("[07 - Routes]\nRefreshSeconds = 1\n[09 - Performance]\nDetailedTerrainThreads = 1\nLoadBoostSeconds = 0\n[10 - Debug]\nLogCounters = true\n" + config);
             Copy(Path.Combine(_map.Data, "cache"), Path.Combine(data, "cache"));
             Copy(Path.Combine(_map.Data, "temp"), Path.Combine(data, "temp"));
-            Directory.CreateDirectory(Path.Combine(data, "config"));
-            File.WriteAllText(Path.Combine(data, "config", "eldero.ValheimNavigator.cfg"),
-                "[02 - Map mode]\nMapMode = 2\n[09 - Performance]\nDetailedTerrainThreads = 1\nLoadBoostSeconds = 0\n"
-                + "[10 - Debug]\nLogCounters = true\nSettingsVersion = 3\n" + config);
             var host = new HostProcess(data);
-            After(host, 0, "route map started");
+            host.Expect("route map started");
             if (open) host.Send("map shift");
             return host;
         }
@@ -138,10 +98,10 @@ namespace ValheimNavigator.Tests
 
             using var host = Start(open: false);
             host.Send("move 190 100", "frames 700");
-            After(host, 0, "ship hull Karve: draft 1.00 m, beam 3.0 m over 20 samples", 60);
+            host.Expect("ship hull Karve: draft 1.00 m, beam 3.0 m over 20 samples", 60);
             host.Send("move -520 -40", "map shift");
             host.Send(WorldPoint(900, 350));
-            After(host, 0, "route ready");
+            host.Expect("route ready");
             string output = host.Quit();
             Assert.Matches("route map started, [1-9][0-9]* tiles on disk", output);
             Assert.Contains("route abstraction read from the disk cache", output);
@@ -159,10 +119,10 @@ namespace ValheimNavigator.Tests
             using var host = new HostProcess(LayerTests.Data("[09 - Performance]\nDetailedTerrainThreads = 1\nLoadBoostSeconds = 0\n"));
             host.Send("map shift");
             host.Send(WorldPoint(350, -1250));
-            Assert.Contains(Status + "The route map is ", ShowUntil(host, "Routes to the Ashlands wait for it, the quick search can lead through lava."));
+            Assert.Contains(Status + "The route map is ", host.LookUntil("Routes to the Ashlands wait for it, the quick search can lead through lava."));
             host.Send("press Boat", "press Boat", "press Portals");
             host.Send(WorldPoint(900, 350));
-            string shown = ShowUntil(host, Status + "No route within the search area. Closest point found");
+            string shown = host.LookUntil(Status + "No route within the search area. Closest point found");
             Assert.Contains("| Endpoint x ", shown);
         }
 
@@ -179,26 +139,27 @@ namespace ValheimNavigator.Tests
         }
 
         // The World tab's clicked point routes there through the home portal pair, walk, jump, walk,
-        // drawn on both maps; turning portals off on the Route tab plans it again, with a karve built
-        // at the shore for a sail across.
+        // drawn on both maps with the portal's numbered ring; turning portals off on the Route tab
+        // plans it again, with a karve built at the shore for a sail across.
         [Fact]
         public void TheWorldTabRoutesThroughThePortalsAndWithPortalsOffSailsAcross()
         {
             using var host = Start();
-            int before = Lines(ShowUntil(host, "layer map/ValheimNavigator_Markers"), "ValheimNavigator_Markers");
+            int before = Lines(host.LookUntil("layer map/ValheimNavigator_Markers"), "ValheimNavigator_Markers");
             host.Send(WorldPoint(900, 350));
-            int mark = After(host, 0, "route ready");
+            int mark = host.Expect("route ready");
             host.Send("wait 1");
             string shown = Show(host);
             Assert.Contains("text Page4/Target: World map point", shown);
             Assert.Matches("jumps 1, route map \\d+ nodes, \\d+ zones, \\d+ ms \\(walk \\d+ s, portal \\d+ s, walk \\d+ s\\)", shown);
             Assert.Matches(Regex.Escape(Status) + "Route ready \\| [0-9,]+ m, about \\d+ min, climb \\d+ m \\| Walk [0-9,]+ m \\| Uses 1 portal\\.", shown);
             Assert.True(Lines(shown, "ValheimNavigator_Markers") > before);
+            Assert.Matches(@"ValheimNavigator_Markers/Count\d+: 1\. home", shown);
             host.Send("close", "wait 1");
             Assert.True(Lines(Show(host), "ValheimNavigator_MiniRoute") > 0);
 
             host.Send("map shift", "press Route", "press Portals");
-            After(host, mark, "route ready");
+            host.Expect("route ready", 120f, mark);
             shown = Show(host);
             Assert.Matches("jumps 0, route map \\d+ nodes, \\d+ zones, \\d+ ms \\(walk \\d+ s, sail \\d+ s, walk \\d+ s\\)", shown);
             Assert.Matches(Regex.Escape(Status) + "Route ready \\| [0-9,]+ m, about \\d+ min, climb \\d+ m \\| Walk [0-9,]+ m, sail [0-9,]+ m \\| Build a karve at the shore at x -?\\d+, z -?\\d+\\.", shown);
@@ -210,7 +171,7 @@ namespace ValheimNavigator.Tests
         {
             using var host = Start();
             host.Send("press search a place, pin or portal", "type troll", "enter", "press Route/Route");
-            After(host, 0, "route ready");
+            host.Expect("route ready");
             string shown = Show(host);
             Assert.Contains("route target Troll Cave, 900, 500", shown);
             Assert.Contains("text Page4/Target: Troll Cave", shown);
@@ -228,13 +189,13 @@ namespace ValheimNavigator.Tests
             host.Send("map", "wait 1", "point 900 500", "click");
             Assert.Contains("text Go/Text: Go here", Show(host));
             host.Send("press Go here");
-            int mark = After(host, 0, "route ready");
+            int mark = host.Expect("route ready");
             host.Send("point 900 500", "click");
             string shown = Show(host);
             Assert.Contains("text ValheimNavigator_MarkerMenu/Text: Current destination | Troll Cave", shown);
             host.Send("press Go/Route");
-            After(host, mark, "route started on the route map");
-            After(host, mark, "route ready");
+            host.Expect("route started on the route map", 120f, mark);
+            host.Expect("route ready", 120f, mark);
         }
 
         [Fact]
@@ -242,7 +203,7 @@ namespace ValheimNavigator.Tests
         {
             using var host = Start();
             host.Send("wait 1", "press Tombs", "press Ragnar   1.5 km   died 1 h ago");
-            After(host, 0, "route ready");
+            host.Expect("route ready");
             string shown = Show(host);
             Assert.Contains("text Page4/Target: Tombstone of Ragnar", shown);
             Assert.Contains(Status + "Route ready", shown);
@@ -262,7 +223,7 @@ namespace ValheimNavigator.Tests
             Assert.Contains(Status + "Calculation canceled.", shown);
             Assert.DoesNotContain("route ready", shown);
             host.Send("press Calculate");
-            After(host, 0, "route ready");
+            host.Expect("route ready");
             Assert.Contains(Status + "Route ready", Show(host));
             host.Send("press Clear");
             shown = Show(host);
@@ -277,10 +238,10 @@ namespace ValheimNavigator.Tests
         {
             using var host = Start();
             host.Send(WorldPoint(350, -1250));
-            int mark = After(host, 0, "route ready");
+            int mark = host.Expect("route ready");
             host.Send("press Settings", "press >  Terrain", "press Map mode", "press Route");
             Assert.Contains(Status + "Explorer mode: the destination is farther than ExplorerEdgeMeters from explored land and farther than ExplorerSenseMeters from you.",
-                ShowUntil(host, "Explorer mode"));
+                host.LookUntil("Explorer mode"));
             Assert.DoesNotContain("route started", host.Output.Substring(mark));
         }
 
@@ -290,7 +251,7 @@ namespace ValheimNavigator.Tests
         {
             using var host = Start();
             host.Send(WorldPoint(900, 350));
-            After(host, 0, "route ready");
+            host.Expect("route ready");
             host.Send("die", "wait 1");
             string shown = Show(host);
             Assert.Contains(NoTarget, shown);
@@ -309,13 +270,13 @@ namespace ValheimNavigator.Tests
         {
             using var host = Start("[07 - Routes]\nUseShip = false\nUsePortals = false\n");
             host.Send(WorldPoint(900, 350));
-            ShowUntil(host, Status + "Cut off. No way there on foot: cliffs or water all around it.");
+            host.LookUntil(Status + "Cut off. No way there on foot: cliffs or water all around it.");
             Assert.Contains("route map: the destination is shut in", host.Output);
             host.Send(WorldPoint(350, -1250));
-            ShowUntil(host, Status + "No way there is known. The Ashlands need a heat-proof ship (a drakkar) or a portal there.");
+            host.LookUntil(Status + "No way there is known. The Ashlands need a heat-proof ship (a drakkar) or a portal there.");
             host.Send("move 150 1150", "wait 1");
             host.Send(WorldPoint(-500, 0));
-            ShowUntil(host, Status + "Cut off. No way out of here on foot: cliffs or water all around it.");
+            host.LookUntil(Status + "Cut off. No way out of here on foot: cliffs or water all around it.");
             Assert.Contains("route map: the start is shut in", host.Output);
         }
 
@@ -326,20 +287,20 @@ namespace ValheimNavigator.Tests
         {
             using var host = Start();
             host.Send(WorldPoint(900, 350));
-            int mark = After(host, 0, "route ready");
+            int mark = host.Expect("route ready");
             int planned = Metres(Show(host));
             host.Send("move -528 -20");
             var clock = Stopwatch.StartNew();
             while (Metres(Show(host)) >= planned && clock.Elapsed.TotalSeconds < 30) host.Send("wait 1");
             Assert.True(Metres(Show(host)) < planned);
             host.Send("move -470 -40");
-            mark = After(host, mark, "m off the plan, rejoining it at", 30);
-            mark = After(host, mark, "route rejoined the plan", 30);
+            mark = host.Expect("m off the plan, rejoining it at", 30, mark);
+            mark = host.Expect("route rejoined the plan", 30, mark);
             host.Send("move 770 270");
-            mark = After(host, mark, "route teleport onto the plan, it goes on without a search", 30);
+            mark = host.Expect("route teleport onto the plan, it goes on without a search", 30, mark);
             host.Send("move 700 100");
-            After(host, mark, "route started on the route map", 30);
-            After(host, mark, "route ready", 30);
+            host.Expect("route started on the route map", 30, mark);
+            host.Expect("route ready", 30, mark);
         }
 
         // A minute after a route from the route map was planned, a full search in the background
@@ -349,10 +310,10 @@ namespace ValheimNavigator.Tests
         {
             using var host = Start();
             host.Send(WorldPoint(900, 350));
-            int mark = After(host, 0, "route ready");
+            int mark = host.Expect("route ready");
             host.Send("frames 1900");
-            mark = After(host, mark, "route check, a full search in the background (1 so far)", 60);
-            After(host, mark, "route kept, the new search saves", 60);
+            mark = host.Expect("route check, a full search in the background (1 so far)", 60, mark);
+            host.Expect("route kept, the new search saves", 60, mark);
             Assert.Contains(Status + "Route ready", Show(host));
         }
 
@@ -363,13 +324,13 @@ namespace ValheimNavigator.Tests
         {
             using var host = Start();
             host.Send("press search a place, pin or portal", "type burial", "enter", "press Route/Route");
-            int mark = After(host, 0, "route ready");
+            int mark = host.Expect("route ready");
             host.Send("move 950 152");
-            After(host, mark, "auto mark, 1 locations done", 30);
-            After(host, mark, "route ready", 30);
+            host.Expect("auto mark, 1 locations done", 30, mark);
+            host.Expect("route ready", 30, mark);
             Assert.Contains("text Page4/Target: Burial Chambers", Show(host));
             host.Quit();
-            Assert.Contains("Crypt2\t950\t150", File.ReadAllText(Path.Combine(host.Data, "config", "ValheimNavigator", "world_00000000FCDE41B2.done.txt")));
+            Assert.Contains("Crypt2\t950\t150", File.ReadAllText(HostProcess.DoneFile(host.Data)));
         }
 
         // Within AutoMarkMeters of the destination, a crypt, the route ends, and the crypt is marked
@@ -379,14 +340,14 @@ namespace ValheimNavigator.Tests
         {
             using var host = Start();
             host.Send(WorldPoint(700, 400));
-            After(host, 0, "route ready");
+            host.Expect("route ready");
             host.Send("move 700 396");
-            After(host, 0, "route arrived at World map point, 1 marked done", 30);
+            host.Expect("route arrived at World map point, 1 marked done", 30);
             string shown = Show(host);
             Assert.Contains(NoTarget, shown);
             Assert.Contains(Status + "Arrived at World map point. Marked done.", shown);
             host.Quit();
-            Assert.Contains("Crypt2\t700\t400", File.ReadAllText(Path.Combine(host.Data, "config", "ValheimNavigator", "world_00000000FCDE41B2.done.txt")));
+            Assert.Contains("Crypt2\t700\t400", File.ReadAllText(HostProcess.DoneFile(host.Data)));
         }
     }
 }

@@ -11,14 +11,13 @@ using UnityEngine.UI;
 
 public class Minimap : MonoBehaviour
 {
-    public enum MapMode { None, Small, Large }
+    public enum MapMode { Small, Large }
 
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4 }
+    public enum PinType { Icon0, Icon3 = 3 }
 
     public class PinData
     {
         public string m_name;
-        public PinType m_type;
         public Vector3 m_pos;
         public bool m_save;
         public bool m_checked;
@@ -28,12 +27,11 @@ public class Minimap : MonoBehaviour
     public MapMode m_mode;
     public int m_textureSize = 512;
     public float m_pixelSize = 48f;
-    public float m_exploreRadius = 100f;
+    private const float ExploreRadius = 100f, SmallZoom = 0.01f;
     // The width of the shown window in map uv.
     public float m_largeZoom = 0.12f;
-    public float m_smallZoom = 0.01f;
     public GameObject m_largeRoot;
-    public GameObject m_smallRoot;
+    private GameObject m_smallRoot;
     public RawImage m_mapImageLarge;
     public RawImage m_mapImageSmall;
     public RectTransform m_pinRootLarge;
@@ -45,7 +43,6 @@ public class Minimap : MonoBehaviour
     // Red 0 where this player explored, green 0 where others did (shared); 255 elsewhere.
     private Texture2D m_fogTexture;
     private Material m_mapLargeShader;
-    private Material m_mapSmallShader;
     private readonly List<PinData> m_pins = new List<PinData>();
     private Color32[] m_fog;
     private Vector3 m_largeCentre;
@@ -86,7 +83,6 @@ public class Minimap : MonoBehaviour
         m_mapLargeShader.SetTexture("_MaskTex", m_forestMaskTexture);
         m_mapLargeShader.SetTexture("_HeightTex", m_heightTexture);
         m_mapLargeShader.SetTexture("_FogTex", m_fogTexture);
-        m_mapSmallShader = new Material(m_mapLargeShader) { name = "MapSmall" };
 
         m_largeRoot = StandInGame.UiRect("large", gui, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero).gameObject;
         m_mapImageLarge = StandInGame.UiRect("map", m_largeRoot.transform, Vector2.zero, Vector2.one, new Vector2(100f, 60f), new Vector2(-100f, -60f), typeof(RawImage)).GetComponent<RawImage>();
@@ -97,7 +93,7 @@ public class Minimap : MonoBehaviour
         m_pinRootSmall = StandInGame.UiRect("pins", m_mapImageSmall.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
         m_mapImageLarge.texture = m_mapImageSmall.texture = m_mapTexture;
         m_mapImageLarge.material = m_mapLargeShader;
-        m_mapImageSmall.material = m_mapSmallShader;
+        m_mapImageSmall.material = new Material(m_mapLargeShader) { name = "MapSmall" };
         SetMapMode(MapMode.Small);
     }
 
@@ -130,18 +126,16 @@ public class Minimap : MonoBehaviour
     {
         if (Player.m_localPlayer == null) return;
         Vector3 p = Player.m_localPlayer.transform.position;
-        Explore(p, m_exploreRadius);
-        m_mapImageSmall.uvRect = View(p, m_smallZoom, m_mapImageSmall);
+        Explore(p, ExploreRadius, false);
+        m_mapImageSmall.uvRect = View(p, SmallZoom, m_mapImageSmall);
         if (m_mode != MapMode.Large) return;
         float wheel = ZInput.GetMouseScrollWheel();
         if (wheel != 0f) SetLargeView(m_largeCentre, Mathf.Clamp(m_largeZoom * (1f - wheel), 0.002f, 1f));
         m_biomeNameLarge.text = WorldGenerator.instance.GetBiome(p.x, p.z).ToString();
     }
 
-    // Marks the fog pixels within radius metres of the point explored.
-    public void Explore(Vector3 p, float radius) => Explore(p, radius, false);
-
-    // Explored by this player, or (shared) by others, as a cartography table tells.
+    // Marks the fog pixels within radius metres of the point explored: by this player, or (shared)
+    // by others, as a cartography table tells.
     internal void Explore(Vector3 p, float radius, bool shared)
     {
         int n = m_textureSize, cx = (int)(p.x / m_pixelSize + n / 2f), cy = (int)(p.z / m_pixelSize + n / 2f);
@@ -174,7 +168,7 @@ public class Minimap : MonoBehaviour
         return new Rect(centre.x / span + 0.5f - zoom / 2f, centre.z / span + 0.5f - tall / 2f, zoom, tall);
     }
 
-    public void SetLargeView(Vector3 centre, float zoom)
+    private void SetLargeView(Vector3 centre, float zoom)
     {
         m_largeCentre = centre;
         m_largeZoom = zoom;
@@ -234,7 +228,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        var pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_checked = isChecked };
+        var pin = new PinData { m_name = name, m_pos = pos, m_save = save };
         m_pins.Add(pin);
         return pin;
     }
@@ -245,7 +239,7 @@ public class Minimap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool InTextInput() => false;
 
-    // A click on a pin checks or unchecks it; elsewhere it does nothing.
+    // The map's own click: a click on a pin checks or unchecks it; elsewhere it does nothing.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnMapLeftClick()
     {

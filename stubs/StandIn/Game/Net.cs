@@ -6,17 +6,16 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using UnityEngine;
 
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public bool m_isServer = true;
-    public bool m_dedicated;
-    public World m_world;
+    internal bool m_dedicated;
+    internal World m_world;
     // The game clock in seconds; the host advances it.
-    public double m_netTime;
+    internal double m_netTime;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     // The connection to other game processes, when there is one.
     internal NetLink m_link;
@@ -56,17 +55,8 @@ public interface ISocket
 
 public class ZRpc
 {
-    // The socket of an in-process link: what this end sent and the other has not yet handled.
-    public sealed class LinkSocket : ISocket
-    {
-        private readonly ZRpc m_remote;
-        public LinkSocket(ZRpc remote) => m_remote = remote;
-        public int GetSendQueueSize() => m_remote.m_inboxBytes;
-    }
-
-    public Action<byte[]> m_send;
+    internal Action<byte[]> m_send;
     private readonly ConcurrentQueue<byte[]> m_inbox = new ConcurrentQueue<byte[]>();
-    private int m_inboxBytes;
     private readonly Dictionary<int, Action<object>> m_functions = new Dictionary<int, Action<object>>();
 
     public static void Link(ZRpc a, ZRpc b)
@@ -75,9 +65,8 @@ public class ZRpc
         b.m_send = a.Receive;
     }
 
-    public void Receive(byte[] data)
+    internal void Receive(byte[] data)
     {
-        Interlocked.Add(ref m_inboxBytes, data.Length);
         m_inbox.Enqueue(data);
     }
 
@@ -86,7 +75,6 @@ public class ZRpc
     {
         while (m_inbox.TryDequeue(out byte[] data))
         {
-            Interlocked.Add(ref m_inboxBytes, -data.Length);
             var package = new ZPackage(data);
             int method = package.ReadInt();
             object argument = package.ReadBool() ? new ZPackage(package.ReadByteArray()) : null;
@@ -135,9 +123,7 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
-
-    public void SetPos(int position) => m_stream.Position = position;
+    internal string GetBase64() => Convert.ToBase64String(GetArray());
 
     public void Write(int value) => m_writer.Write(value);
     public void Write(long value) => m_writer.Write(value);

@@ -1,5 +1,5 @@
 // Stands in for the game's object components and small services that the plug-in reads: Character,
-// Humanoid, Player, SEMan, StatusEffect, Ship, IMonoUpdater, EnvMan, EnvSetup, WearNTear, EffectArea,
+// Player, SEMan, StatusEffect, Ship, IMonoUpdater, EnvMan, EnvSetup, WearNTear, EffectArea,
 // Demister, ItemDrop, Inventory, ObjectDB, Localization, Container, MineRock, MineRock5, Pickable,
 // Piece, Bed, Door, Vagon, TreeBase, Fireplace, Floating, WaterVolume, Menu, InventoryGui, ButtonSfx,
 // Utils and Version.
@@ -11,7 +11,7 @@ using UnityEngine.UI;
 public class Character : MonoBehaviour
 {
     public string m_name = "";
-    public readonly SEMan m_seman = new SEMan();
+    private readonly SEMan m_seman = new SEMan();
 
     public SEMan GetSEMan() => m_seman;
 
@@ -25,22 +25,20 @@ public class Character : MonoBehaviour
     }
 }
 
-public class Humanoid : Character { }
-
-public class Player : Humanoid
+public class Player : Character
 {
     public static Player m_localPlayer;
 }
 
+// No status effects act on anyone in the stand-in.
 public class SEMan
 {
-    public readonly HashSet<StatusEffect.StatusAttribute> m_statusAttributes = new HashSet<StatusEffect.StatusAttribute>();
-    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => m_statusAttributes.Contains(value);
+    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => false;
 }
 
-public class StatusEffect : ScriptableObject
+public class StatusEffect
 {
-    public enum StatusAttribute { None, SailingPower }
+    public enum StatusAttribute { SailingPower }
 }
 
 public interface IMonoUpdater { }
@@ -48,9 +46,8 @@ public interface IMonoUpdater { }
 public class Ship : MonoBehaviour, IMonoUpdater
 {
     public static readonly List<IMonoUpdater> Instances = new List<IMonoUpdater>();
-    private bool m_ashlandsReady;
-
-    internal void SetHeatProof(bool value) => m_ashlandsReady = value;
+    // Read by the plug-in by name; no ship here is made ready for the Ashlands' hot sea.
+    internal bool m_ashlandsReady;
 
     // Nobody steers a ship in the stand-in.
     public static Ship GetLocalShip() => null;
@@ -79,7 +76,7 @@ public class WearNTear : MonoBehaviour
 public class EffectArea : MonoBehaviour
 {
     [Flags]
-    public enum Type { None = 0, PlayerBase = 1 }
+    public enum Type { PlayerBase = 1 }
 
     // The areas of the objects in loaded zones (ZoneSystem keeps the list up to date).
     public static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
@@ -197,8 +194,7 @@ public class Floating : MonoBehaviour
 
 public class Menu : MonoBehaviour
 {
-    public static bool s_visible;
-    public static bool IsVisible() => s_visible;
+    public static bool IsVisible() => false;
 }
 
 public class InventoryGui : MonoBehaviour

@@ -26,22 +26,18 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         private readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             commands[command.ToLowerInvariant()] = this;
         }
 
-        public void RunAction(ConsoleEventArgs args) => m_action(args);
+        internal void RunAction(ConsoleEventArgs args) => m_action(args);
     }
 
-    public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    private static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 
     // Everything printed, in order; the host reads and clears it.
     public readonly List<string> m_output = new List<string>();

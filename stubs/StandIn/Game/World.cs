@@ -18,7 +18,6 @@ public class World
 public class WorldGenerator
 {
     public static WorldGenerator instance;
-    public const float WorldRadius = 10000f;
 
     public World m_world;
     private readonly WorldFile.Island[] m_islands;
@@ -30,7 +29,7 @@ public class WorldGenerator
         m_world = world;
         m_islands = file.Islands.ToArray();
         m_water = file.WaterLevel;
-        m_floor = file.SeaFloor;
+        m_floor = file.WaterLevel - 40f;
         m_seed = (uint)world.m_seed;
     }
 
@@ -137,15 +136,15 @@ public class Heightmap : MonoBehaviour
     internal static (Vector3 at, TerrainModifier modifier)[] s_shaping = new (Vector3, TerrainModifier)[0];
 
     // The loaded ground around placed locations, in the order they were placed: each levels the
-    // ground within its level radius (a square when m_square) to its own height plus the level
-    // offset, then pulls it towards that height within its smooth radius, wholly at the centre and
-    // not at all at the edge, with the smooth power shaping the fall.
+    // ground within its level radius to its own height plus the level offset, then pulls it towards
+    // that height within its smooth radius, wholly at the centre and not at all at the edge, with
+    // the smooth power shaping the fall.
     private static float Shaped(float x, float z, float height)
     {
         foreach ((Vector3 at, TerrainModifier m) in s_shaping)
         {
             float dx = x - at.x, dz = z - at.z, d = Mathf.Sqrt(dx * dx + dz * dz), level = at.y + m.m_levelOffset;
-            if (m.m_level && (m.m_square ? Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dz)) : d) <= m.m_levelRadius) height = level;
+            if (m.m_level && d <= m.m_levelRadius) height = level;
             if (m.m_smooth && d < m.m_smoothRadius) height = Mathf.Lerp(height, level, 1f - Mathf.Pow(d / m.m_smoothRadius, m.m_smoothPower));
         }
         return height;
@@ -201,8 +200,8 @@ public class ZoneSystem : MonoBehaviour
         public SectorIndex(int x, int y) { this.x = x; this.y = y; }
     }
 
-    public const float ZoneSize = 64f;
-    public const int ActiveArea = 3;
+    private const float ZoneSize = 64f;
+    private const int ActiveArea = 3;
 
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
@@ -214,7 +213,8 @@ public class ZoneSystem : MonoBehaviour
 
     public bool LocationsGenerated { get; internal set; }
 
-    internal void Init() => m_staticSolidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+    // The layers a ray down to the ground stops at: plain objects, built pieces and the ground.
+    internal void Init() => m_staticSolidRayMask = LayerMask.GetMask("Default", "piece", "terrain");
 
     public ICollection<LocationInstance> GetLocationList() => m_locationInstances;
 

@@ -6,42 +6,41 @@
 // stands on the ground there (a ship on the water). A "name" (last field) may hold spaces.
 //   name <world name>                     uid <number>        seed <number>       genversion <number>
 //   water <height>                        the sea level (default 30)
-//   seafloor <height>                     the open sea's ground (default water - 40)
-//   map <texture size> <metres per pixel> the map textures (default 512 48: 24.5 km across)
+//   map <texture size> <metres per pixel> the map textures (default 512 48: 24.6 km across)
 //   time <seconds>                        the game clock at load (default 0)
 //   wind <period s> <min> <max>           the wind's period and the environment's wind range (default: none)
 //   island <Biome> <x> <z> <radius> <peak>
 //       Land rises from the coast at <radius> to <peak> metres above the water in the middle, and a
-//       shelf falls from the coast to the sea floor. A point within an island's radius has its biome
-//       (Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands, AshLands, DeepNorth); else Ocean.
+//       shelf falls from the coast to the sea floor (40 m below the water). A point within an
+//       island's radius has its biome (Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands,
+//       AshLands, DeepNorth); else Ocean.
 //       Sea near an AshLands island (within twice its radius) is hot.
 //   location <prefab> <x> <z> <placed 0|1> [unique]
 //       A location instance; its kind (one per prefab) takes the biome of its first instance and is
 //       unique if any of its lines says so. Placed ones (and any in a zone the player loads) have a
 //       LocationProxy object.
-//   shaping <prefab> <level radius> <level offset> <smooth radius> <smooth power> [square]
+//   shaping <prefab> <level radius> <level offset> <smooth radius> <smooth power>
 //       The location prefab carries a TerrainModifier (levels if level radius > 0, smooths if
 //       smooth radius > 0).
-//   edit <x> <z> <radius> <raise> [dirt|cultivated|paved]
+//   edit <x> <z> <radius> <raise> [paved]
 //       A player's terrain edit: the zone vertices (2 m apart) within radius of x, z are raised by
-//       <raise> metres (lowered if negative, left if 0) and painted if a paint is given.
+//       <raise> metres (lowered if negative, left if 0) and paved if so given.
 //   portal <x> <z> <tag>                  prefab portal_wood
 //   tombstone <x> <z> <died, game seconds> <owner>    prefab Player_tombstone
 //   pin <x> <z> <saved 0|1> <name>        a map pin
-//   ship <prefab> <x> <z> [heatproof]     a ship (3 m beam, 10 m long, 1 m draft) on the water
+//   ship <prefab> <x> <z>                 a ship (3 m beam, 10 m long, 1 m draft) on the water
 //   bed <prefab> <x> <z> <creator id> <owner>
 //   tamed <prefab> <x> <z> <name>         a tamed creature
 //   chest <prefab> <x> <z> <creator id> [<item>:<count> ...]
 //   ore <prefab> <x> <z> rock|rock5|pickable <areas mined>
 //       rock: a MineRock of 4 areas, rock5: a MineRock5 of 4 areas; pickable: 1 = picked.
-//   searock <prefab> <x> <z> [scale]      an 8 x 6 x 8 m rock
+//   searock <prefab> <x> <z>              an 8 x 6 x 8 m rock
 //   piece <prefab> <x> <z> <creator id> <Material> [size <w> <h> <d>] [base <radius>]
 //       A player-built piece (default 2 x 2 x 2 m) of Wood, Stone, Iron, HardWood, Marble, Ashstone
 //       or Ancient; base adds a player-base area of that radius.
 //   demister <x> <z> <radius>             a mist clearing
 //   explored <x> <z> <radius> [shared]    map area explored at load (shared: by others, at a cartography table)
 //   key <global key>                      e.g. defeated_eikthyr
-//   status <StatusAttribute>              a status attribute of the player, e.g. SailingPower
 //   player <x> <z> <name>                 the local player (not on a dedicated server)
 //   prefab <object line>                  only the prefab of the line's object, none placed (the game
 //       knows every prefab, also of kinds that a world holds none of)
@@ -72,7 +71,7 @@ public class WorldFile
     public string Name = "";
     public long Uid;
     public int Seed, GenVersion;
-    public float WaterLevel = 30f, SeaFloor = float.NaN;
+    public float WaterLevel = 30f;
     public int TextureSize = 512;
     public float PixelSize = 48f;
     public double Time;
@@ -96,7 +95,6 @@ public class WorldFile
             int line = i + 1;
             if (words.Length > 0) file.Run(line, words, w => file.Header(line, w));
         }
-        if (float.IsNaN(file.SeaFloor)) file.SeaFloor = file.WaterLevel - 40f;
         return file;
     }
 
@@ -121,7 +119,6 @@ public class WorldFile
             case "seed": Seed = int.Parse(w[1], CultureInfo.InvariantCulture); break;
             case "genversion": GenVersion = int.Parse(w[1], CultureInfo.InvariantCulture); break;
             case "water": WaterLevel = F(w[1]); break;
-            case "seafloor": SeaFloor = F(w[1]); break;
             case "map": TextureSize = int.Parse(w[1], CultureInfo.InvariantCulture); PixelSize = F(w[2]); break;
             case "time": Time = double.Parse(w[1], CultureInfo.InvariantCulture); break;
             case "wind": WindPeriod = F(w[1]); WindMin = F(w[2]); WindMax = F(w[3]); break;
@@ -131,8 +128,7 @@ public class WorldFile
             case "shaping": m_shapings[w[1]] = w; break;
             case "edit":
                 Edits.Add(new Edit { X = F(w[1]), Z = F(w[2]), Radius = F(w[3]), Raise = F(w[4]), Paint = w.Length < 6 ? (Color?)null
-                    : w[5] == "dirt" ? new Color(1f, 0f, 0f, 0f) : w[5] == "cultivated" ? new Color(0f, 1f, 0f, 0f) : w[5] == "paved" ? new Color(0f, 0f, 1f, 0f)
-                    : throw new FormatException("paint is dirt, cultivated or paved, not '" + w[5] + "'") });
+                    : w[5] == "paved" ? new Color(0f, 0f, 1f, 0f) : throw new FormatException("an edit's paint is paved, not '" + w[5] + "'") });
                 break;
             case "player": PlayerPosition = new Vector3(F(w[1]), 0f, F(w[2])); PlayerName = Rest(w, 3); break;
             default: m_lines.Add((line, w)); break;
@@ -168,7 +164,7 @@ public class WorldFile
             case "ship":
                 Place(w[1], F(w[2]), F(w[3]), ZoneSystem.instance.m_waterLevel, go =>
                 {
-                    go.AddComponent<Ship>().SetHeatProof(w.Length > 4 && w[4] == "heatproof");
+                    go.AddComponent<Ship>();
                     go.AddComponent<Rigidbody>();
                     Box(go, Vector3.zero, new Vector3(3f, 2f, 10f));
                 });
@@ -190,8 +186,7 @@ public class WorldFile
                 break;
             case "ore": Ore(w[1], F(w[2]), F(w[3]), w[4], int.Parse(w[5], CultureInfo.InvariantCulture)); break;
             case "searock":
-                zdo = Place(w[1], F(w[2]), F(w[3]), Ground(F(w[2]), F(w[3])), go => Box(go, new Vector3(0f, 3f, 0f), new Vector3(8f, 6f, 8f)));
-                if (w.Length > 4) zdo.Set("scale", Vector3.one * F(w[4]));
+                Place(w[1], F(w[2]), F(w[3]), Ground(F(w[2]), F(w[3])), go => Box(go, new Vector3(0f, 3f, 0f), new Vector3(8f, 6f, 8f)));
                 break;
             case "piece": Piece(w); break;
             case "prefab":
@@ -211,9 +206,6 @@ public class WorldFile
                 if (Minimap.instance != null) Minimap.instance.Explore(new Vector3(F(w[1]), 0f, F(w[2])), F(w[3]), w.Length > 4 && w[4] == "shared");
                 break;
             case "key": ZoneSystem.instance.m_globalKeys.Add(w[1]); break;
-            case "status":
-                if (Player.m_localPlayer != null) Player.m_localPlayer.GetSEMan().m_statusAttributes.Add((StatusEffect.StatusAttribute)Enum.Parse(typeof(StatusEffect.StatusAttribute), w[1]));
-                break;
             default: throw new FormatException("unknown line kind '" + w[0] + "'");
         }
     }
@@ -237,7 +229,6 @@ public class WorldFile
                 modifier.m_smoothRadius = F(s[4]);
                 modifier.m_smooth = modifier.m_smoothRadius > 0f;
                 modifier.m_smoothPower = F(s[5]);
-                modifier.m_square = s.Length > 6 && s[6] == "square";
             }
             kind = new ZoneSystem.ZoneLocation { m_prefabName = prefab, m_prefab = new SoftReference<GameObject>(prefab, asset), m_biome = WorldGenerator.instance.GetBiome(x, z) };
             zones.m_locations.Add(kind);

@@ -65,7 +65,7 @@ public class ZDOMan
 
     public ZDOMan(long sessionID) => m_sessionID = sessionID;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefab)
+    internal ZDO CreateNewZDO(Vector3 position, int prefab)
     {
         var zdo = new ZDO(new ZDOID(m_sessionID, m_nextUid++), prefab, position, Quaternion.identity);
         Vector2i zone = ZoneSystem.GetZone(position);

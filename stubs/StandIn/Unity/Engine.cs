@@ -26,13 +26,13 @@ namespace StandIn
 
         // Host input state: Input.mousePosition, Input.GetKey (lock the set when changing it from another thread)
         // and Application.temporaryCachePath.
-        public static Vector3 MousePosition { get; set; }
+        internal static Vector3 MousePosition { get; private set; }
         public static readonly HashSet<KeyCode> HeldKeys = new HashSet<KeyCode>();
         public static string TemporaryCachePath { get; set; } = Path.Combine(Path.GetTempPath(), "StandIn", "cache");
 
         // Live GameObjects in creation order, and those without a parent.
         public static List<GameObject> All { get { lock (Gate) return new List<GameObject>(GameObjects); } }
-        public static List<GameObject> Roots { get { lock (Gate) return GameObjects.FindAll(g => g.transform.parent == null); } }
+        static List<GameObject> Roots { get { lock (Gate) return GameObjects.FindAll(g => g.transform.parent == null); } }
         internal static int RootIndex(GameObject go) => Roots.IndexOf(go);
 
         internal static void Track(Object o)
@@ -224,7 +224,6 @@ namespace StandIn
             Time.deltaTime = seconds * Time.timeScale;
             Time.unscaledTime += seconds;
             Time.realtimeSinceStartup += seconds;
-            Time.time += Time.deltaTime;
             Hover(MousePosition);
             MonoBehaviour[] behaviours;
             lock (Gate) behaviours = Behaviours.ToArray();
@@ -239,14 +238,13 @@ namespace StandIn
         }
 
         // Runs the graphic's OnPopulateMesh into a new VertexHelper and keeps it (see Mesh).
-        public static VertexHelper Rebuild(Graphic graphic)
+        static void Rebuild(Graphic graphic)
         {
             var vh = new VertexHelper();
             graphic.dirty = false;
             try { graphic.OnPopulateMesh(vh); }
             catch (Exception e) { Report(e); }
             graphic.mesh = vh;
-            return vh;
         }
 
         // The mesh the last rebuild made, null before the first.
@@ -296,17 +294,6 @@ namespace StandIn
             return false;
         }
 
-        static PointerEventData Pointer(Vector2 point, GameObject target)
-        {
-            Canvas canvas = target != null ? target.GetComponentInParent<Canvas>() : null;
-            return new PointerEventData(null)
-            {
-                position = point,
-                button = PointerEventData.InputButton.Left,
-                pressEventCamera = canvas == null || canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera
-            };
-        }
-
         static List<GameObject> Chain(GameObject go)
         {
             var chain = new List<GameObject>();
@@ -329,7 +316,7 @@ namespace StandIn
             GameObject now = Raycast(screenPoint)?.gameObject;
             if (ReferenceEquals(now, _hovered)) return now;
             List<GameObject> oldChain = Chain(_hovered), newChain = Chain(now);
-            PointerEventData data = Pointer(screenPoint, now);
+            var data = new PointerEventData { position = screenPoint };
             foreach (GameObject go in oldChain)
             {
                 if (newChain.Contains(go)) break;
@@ -354,15 +341,14 @@ namespace StandIn
             TMP_InputField focused = TMP_InputField.Focused;
             if (focused != null && (handler == null || !ReferenceEquals(focused.gameObject, handler))) focused.DeactivateInputField();
             if (handler == null) return null;
-            PointerEventData data = Pointer(screenPoint, hit);
+            var data = new PointerEventData { position = screenPoint };
             Each<IPointerClickHandler>(handler, h => h.OnPointerClick(data));
             return handler;
         }
 
         // ---- text input ----
 
-        public static TMP_InputField Focused => TMP_InputField.Focused != null && TMP_InputField.Focused.isFocused ? TMP_InputField.Focused : null;
-        public static void Focus(TMP_InputField field) => field.ActivateInputField();
+        static TMP_InputField Focused => TMP_InputField.Focused != null && TMP_InputField.Focused.isFocused ? TMP_InputField.Focused : null;
         // Types into the focused field one character at a time (onValueChanged for each). False when none is focused.
         public static bool TypeText(string text)
         {
@@ -374,12 +360,12 @@ namespace StandIn
             }
             return Focused != null;
         }
-        // Enter in the focused field: onSubmit with its text; a single-line field then loses focus.
+        // Enter in the focused field: it loses focus, then onSubmit with its text.
         public static bool Submit()
         {
             TMP_InputField field = Focused;
             if (field == null) return false;
-            if (field.lineType == TMP_InputField.LineType.SingleLine) field.DeactivateInputField();
+            field.DeactivateInputField();
             field.onSubmit.Invoke(field.text);
             return true;
         }

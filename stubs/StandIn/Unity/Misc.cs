@@ -1,32 +1,31 @@
 // Stands in for UnityEngine's Screen, Time, Input, KeyCode, Application and GUIUtility, and for
 // UnityEngine.Events (UnityEvent, UnityAction). The host drives them through StandIn.Engine.
-using System;
 using System.Collections.Generic;
 using StandIn;
 
 namespace UnityEngine
 {
+    // A fixed 1920x1080 screen.
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
+    // Advanced by StandIn.Engine.Frame; nothing slows the game clock here, so timeScale stays 1.
     public static class Time
     {
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
+        public static float timeScale { get; } = 1f;
     }
 
     public enum KeyCode
     {
-        None = 0, RightShift = 303, LeftShift = 304
+        RightShift, LeftShift
     }
 
     public static class Input
@@ -51,21 +50,17 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public abstract class UnityEventBase { }
-
-    public class UnityEvent : UnityEventBase
+    public class UnityEvent
     {
         readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public void Invoke() { foreach (UnityAction a in _calls.ToArray()) a(); }
     }
 
-    public class UnityEvent<T0> : UnityEventBase
+    public class UnityEvent<T0>
     {
         readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in _calls.ToArray()) a(arg0); }
     }
 }

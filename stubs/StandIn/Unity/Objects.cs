@@ -114,7 +114,7 @@ namespace UnityEngine
             foreach (Component c in components) if (c is T t) return t;
             return default;
         }
-        public T GetComponentInChildren<T>(bool includeInactive = false)
+        public T GetComponentInChildren<T>(bool includeInactive)
         {
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
@@ -149,7 +149,7 @@ namespace UnityEngine
         Quaternion _localRotation = Quaternion.identity;
         Vector3 _localScale = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
         public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
@@ -158,7 +158,7 @@ namespace UnityEngine
             get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
             set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
         }
-        public Quaternion rotation
+        internal Quaternion rotation
         {
             get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
             set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
@@ -209,17 +209,11 @@ namespace UnityEngine
             _parent.children.Insert(Math.Max(0, Math.Min(index, _parent.children.Count)), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        // A direct child by name (no caller passes a path).
         public Transform Find(string n)
         {
-            Transform at = this;
-            foreach (string part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (Transform c in at.children) if (c.name == part) { next = c; break; }
-                if (next == null) return null;
-                at = next;
-            }
-            return at;
+            foreach (Transform c in children) if (c.name == n) return c;
+            return null;
         }
         public bool IsChildOf(Transform p)
         {
@@ -253,9 +247,8 @@ namespace UnityEngine
             set { Vector2 d = value - offsetMax; _sizeDelta += d; _anchoredPosition += Vector2.Scale(d, _pivot); }
         }
 
-        // A root canvas drawn over the screen is sized to the screen, with its origin at the bottom left.
-        bool ScreenCanvas => parent == null && gameObject != null && gameObject.GetComponent<Canvas>() is Canvas c
-            && c.renderMode == RenderMode.ScreenSpaceOverlay;
+        // A root canvas is sized to the screen, with its origin at the bottom left.
+        bool ScreenCanvas => parent == null && gameObject != null && gameObject.GetComponent<Canvas>() != null;
 
         // The rect in local space, and where the pivot sits in the parent's local space.
         void Layout(out Rect r, out Vector2 pivotInParent)
@@ -285,7 +278,7 @@ namespace UnityEngine
             }
         }
         // Bottom left, top left, top right, bottom right, in world space.
-        public void GetWorldCorners(Vector3[] corners)
+        internal void GetWorldCorners(Vector3[] corners)
         {
             Rect r = rect;
             Matrix4x4 m = localToWorldMatrix;
@@ -296,12 +289,13 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
+    // Every canvas draws over the screen (the only mode), so none has a camera.
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
-        public Camera worldCamera { get; set; }
+        public Camera worldCamera => null;
     }
 
     public sealed class Camera : Behaviour { }

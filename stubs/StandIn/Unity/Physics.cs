@@ -3,47 +3,45 @@
 // MeshFilter, Mesh and ParticleSystemForceField.
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public struct RaycastHit
     {
-        public Collider collider { get; set; }
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
+        public Collider collider { get; }
+        public Vector3 point { get; }
+        public Vector3 normal { get; }
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction) => 0;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = default;
             return false;
         }
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = -1,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction) => 0;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction) => 0;
         public static void SyncTransforms() { }
     }
 
     public class Mesh : Object
     {
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; }
     }
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
         // World-space box around the shape's local box.
         public Bounds bounds => World(transform, LocalBounds);
-        internal static Bounds World(Transform t, Bounds local)
+        static Bounds World(Transform t, Bounds local)
         {
             Matrix4x4 m = t.localToWorldMatrix;
             Vector3 min = local.min, max = local.max;
@@ -63,60 +61,48 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public float radius { get; set; } = 0.5f;
         internal override Bounds LocalBounds => new Bounds(center, Vector3.one * (radius * 2f));
     }
 
+    // Nothing here makes capsule or mesh colliders or meshes; the plug-in only tests for them.
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;   // 0 x, 1 y, 2 z
-        internal override Bounds LocalBounds
-        {
-            get
-            {
-                float d = radius * 2f, h = Mathf.Max(height, d);
-                return new Bounds(center, new Vector3(direction == 0 ? h : d, direction == 1 ? h : d, direction == 2 ? h : d));
-            }
-        }
+        public Vector3 center { get; }
+        public float radius { get; }
+        public float height { get; }
+        public int direction { get; }
     }
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
-        internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
+        public Mesh sharedMesh { get; }
     }
 
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
+        public bool isKinematic { get; }
     }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get; set; }
-        internal virtual Mesh RenderedMesh => null;
-        public Bounds bounds => RenderedMesh != null ? Collider.World(transform, RenderedMesh.bounds) : new Bounds(transform.position, Vector3.zero);
+        public bool enabled { get; } = true;
+        public Material sharedMaterial { get; }
+        // Nothing here makes meshes: a renderer's bounds are the point at its position.
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
-    public class MeshRenderer : Renderer
-    {
-        internal override Mesh RenderedMesh => GetComponent<MeshFilter>()?.sharedMesh;
-    }
+    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
-        internal override Mesh RenderedMesh => sharedMesh;
+        public Mesh sharedMesh { get; }
     }
 
     public class MeshFilter : Component
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh { get; }
     }
 
     public class ParticleSystemForceField : Behaviour

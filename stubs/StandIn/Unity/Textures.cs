@@ -1,6 +1,6 @@
-// Stands in for UnityEngine's textures and materials as CPU data: Texture2D/Texture2DArray/RenderTexture pixel
-// buffers, Graphics.Blit, Material (a named property bag), Shader, Sprite and AssetBundle; also
-// UnityEngine.Experimental.Rendering (GraphicsFormat) and Unity.Collections (NativeArray).
+// Stands in for UnityEngine's textures and materials as CPU data: Texture2D/RenderTexture pixel buffers,
+// Texture2DArray (the type only), Graphics.Blit, Material (a named property bag), Shader, Sprite and
+// AssetBundle; also UnityEngine.Experimental.Rendering (GraphicsFormat) and Unity.Collections (NativeArray).
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -10,11 +10,11 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, RFloat = 18, RG16 = 62, R8 = 63 }
+    public enum TextureFormat { RGB24, RGBA32, ARGB32, BGRA32, RFloat, RG16, R8 }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum RenderTextureReadWrite { Default, sRGB }
 
     // Texels stored bottom row first, in the format's byte layout.
     internal sealed class PixelBuffer
@@ -61,14 +61,14 @@ namespace UnityEngine
         }
     }
 
-    public class Texture : Object
+    public abstract class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width => Buffer(0).Width;
+        public int height => Buffer(0).Height;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
         public virtual GraphicsFormat graphicsFormat => GraphicsFormat.None;
-        internal virtual PixelBuffer Buffer(int slice) => null;
+        internal abstract PixelBuffer Buffer(int slice);
 
         internal int Wrap(int i, int size) => wrapMode == TextureWrapMode.Repeat ? ((i % size) + size) % size : Math.Max(0, Math.Min(size - 1, i));
         // Samples at uv (0..1 over the texture, texel centres at half steps) with the texture's filter and wrap modes.
@@ -108,8 +108,6 @@ namespace UnityEngine
             _pixels = new PixelBuffer(width, height, textureFormat);
             _linear = linear;
         }
-        public override int width { get => _pixels.Width; set => throw new NotSupportedException(); }
-        public override int height { get => _pixels.Height; set => throw new NotSupportedException(); }
         public TextureFormat format => _pixels.Format;
         public override GraphicsFormat graphicsFormat => FormatOf(_pixels.Format, _linear);
         internal override PixelBuffer Buffer(int slice) => _pixels;
@@ -138,9 +136,9 @@ namespace UnityEngine
             src.Slice(0, _pixels.Data.Length).CopyTo(_pixels.Data);
         }
         public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct => new NativeArray<T>(_pixels.Data);
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        public void Apply(bool updateMipmaps) { }
         // Copies from RenderTexture.active.
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             RenderTexture from = RenderTexture.active;
             if (from == null) return;
@@ -154,24 +152,13 @@ namespace UnityEngine
         }
     }
 
+    // The texture the plug-in looks for on a heightmap's material. The stand-in's heightmaps have no
+    // material, so none is ever made: no constructor and no slices.
     public sealed class Texture2DArray : Texture
     {
-        readonly PixelBuffer[] _slices;
-        public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain)
-        {
-            _slices = new PixelBuffer[depth];
-            for (int i = 0; i < depth; i++) _slices[i] = new PixelBuffer(width, height, textureFormat);
-        }
-        public override int width { get => _slices[0].Width; set => throw new NotSupportedException(); }
-        public override int height { get => _slices[0].Height; set => throw new NotSupportedException(); }
-        public int depth => _slices.Length;
-        internal override PixelBuffer Buffer(int slice) => _slices[slice];
-        public void SetPixels32(Color32[] colors, int arrayElement)
-        {
-            PixelBuffer b = _slices[arrayElement];
-            for (int i = 0; i < colors.Length; i++) b.Set(i % b.Width, i / b.Width, colors[i]);
-        }
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        Texture2DArray() { }
+        public int depth => 0;
+        internal override PixelBuffer Buffer(int slice) => null;
     }
 
     public sealed class RenderTexture : Texture
@@ -182,14 +169,11 @@ namespace UnityEngine
         {
             _pixels = new PixelBuffer(width, height, TextureFormat.RGBA32);
         }
-        public override int width { get => _pixels.Width; set => throw new NotSupportedException(); }
-        public override int height { get => _pixels.Height; set => throw new NotSupportedException(); }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         internal override PixelBuffer Buffer(int slice) => _pixels;
         public bool Create() { _created = true; return true; }
         public bool IsCreated() => _created && !destroyed;
-        public void Release() => _created = false;
         public static RenderTexture active { get; set; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -199,7 +183,7 @@ namespace UnityEngine
         }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
             GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
-        public static void ReleaseTemporary(RenderTexture temp) => temp.Release();
+        public static void ReleaseTemporary(RenderTexture temp) => temp._created = false;
     }
 
     public static class Graphics
@@ -222,7 +206,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
         static readonly List<string> Names = new List<string>();
         static readonly Dictionary<string, Shader> Found = new Dictionary<string, Shader>();
-        static readonly Dictionary<int, Color> GlobalColors = new Dictionary<int, Color>();
         internal readonly HashSet<string> Properties;
 
         internal Shader(string name, IEnumerable<string> properties) { this.name = name; Properties = new HashSet<string>(properties); }
@@ -244,9 +227,8 @@ namespace UnityEngine
             }
         }
         internal static string NameOf(int id) { lock (Ids) return id >= 0 && id < Names.Count ? Names[id] : ""; }
-        public static void SetGlobalColor(string name, Color value) => SetGlobalColor(PropertyToID(name), value);
-        public static void SetGlobalColor(int nameID, Color value) { lock (GlobalColors) GlobalColors[nameID] = value; }
-        public static Color GetGlobalColor(int nameID) { lock (GlobalColors) return GlobalColors.TryGetValue(nameID, out Color c) ? c : default; }
+        // No lighting here: every global colour is unset (clear).
+        public static Color GetGlobalColor(int nameID) => default;
     }
 
     public class Material : Object
@@ -255,6 +237,7 @@ namespace UnityEngine
         readonly Dictionary<string, Vector4> _vectors = new Dictionary<string, Vector4>();
         readonly Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
         readonly HashSet<string> _keywords = new HashSet<string>();
+        readonly Shader shader;
 
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
@@ -266,7 +249,6 @@ namespace UnityEngine
             foreach (var p in source._textures) _textures[p.Key] = p.Value;
             _keywords.UnionWith(source._keywords);
         }
-        public Shader shader { get; set; }
         public bool HasProperty(string name) =>
             _floats.ContainsKey(name) || _vectors.ContainsKey(name) || _textures.ContainsKey(name) || (shader != null && shader.Properties.Contains(name));
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
@@ -283,15 +265,11 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
     }
 
-    public enum SpriteMeshType { FullRect, Tight }
-
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Vector4 border { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
-            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) =>
-            new Sprite { texture = texture, border = border };
+        public Vector4 border { get; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     // A bundle here is UTF-8 text, one asset a line: "shader <Name> [<property> ...]"; blank lines and lines
@@ -333,15 +311,13 @@ namespace UnityEngine.Experimental.Rendering
 
 namespace Unity.Collections
 {
-    // A view over bytes (a texture's own buffer from GetPixelData); writes go to those bytes.
-    public struct NativeArray<T> : IDisposable where T : struct
+    // A read-only view over bytes (a texture's own buffer from GetPixelData).
+    public struct NativeArray<T> where T : struct
     {
         readonly byte[] _bytes;
         internal NativeArray(byte[] bytes) { _bytes = bytes; }
         Span<T> Items => MemoryMarshal.Cast<byte, T>(new Span<byte>(_bytes));
-        public int Length => _bytes == null ? 0 : Items.Length;
-        public T this[int index] { get => Items[index]; set => Items[index] = value; }
+        public T this[int index] => Items[index];
         public T[] ToArray() => Items.ToArray();
-        public void Dispose() { }
     }
 }

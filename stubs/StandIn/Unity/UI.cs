@@ -8,31 +8,17 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour
+    // A left-button pointer event; StandIn.Engine makes them. Canvases here draw over the screen: no camera.
+    public class PointerEventData
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
+        internal PointerEventData() { }
+        public Vector2 position { get; internal set; }
+        public Camera pressEventCamera => null;
     }
 
-    public class EventSystem : UIBehaviour { }
-
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
-
-    public class PointerEventData : BaseEventData
-    {
-        public enum InputButton { Left, Right, Middle }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position { get; set; }
-        public InputButton button { get; set; }
-        public Camera pressEventCamera { get; internal set; }
-    }
-
-    public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI
@@ -44,17 +30,15 @@ namespace UnityEngine.UI
         public Vector4 uv0;
     }
 
-    // Collects a graphic's mesh; read back with currentVertCount/currentIndexCount, PopulateUIVertex and GetUIVertexStream.
+    // Collects a graphic's mesh; read back with currentVertCount and GetUIVertexStream.
     public class VertexHelper
     {
         readonly List<UIVertex> _verts = new List<UIVertex>();
         readonly List<int> _indices = new List<int>();
         public int currentVertCount => _verts.Count;
-        public int currentIndexCount => _indices.Count;
         public void Clear() { _verts.Clear(); _indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => _verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddTriangle(int idx0, int idx1, int idx2) { _indices.Add(idx0); _indices.Add(idx1); _indices.Add(idx2); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = _verts[i];
         // The vertices of every triangle in order, three per triangle.
         public void GetUIVertexStream(List<UIVertex> stream)
         {
@@ -63,7 +47,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract class Graphic : UIBehaviour
+    public abstract class Graphic : MonoBehaviour
     {
         Color _color = Color.white;
         [NonSerialized] internal bool dirty = true;
@@ -93,7 +77,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public override Texture mainTexture => sprite != null ? sprite.texture : null;
@@ -106,7 +90,7 @@ namespace UnityEngine.UI
         public override Texture mainTexture => texture;
     }
 
-    public class RectMask2D : UIBehaviour { }
+    public class RectMask2D : MonoBehaviour { }
 
     public struct ColorBlock
     {
@@ -114,45 +98,33 @@ namespace UnityEngine.UI
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
         public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f
-        };
     }
 
-    public class Selectable : UIBehaviour
+    public class Selectable : MonoBehaviour
     {
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public ColorBlock colors { get; set; }
         public Graphic targetGraphic { get; set; }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        public bool interactable { get; set; } = true;
-        public virtual bool IsInteractable() => interactable;
     }
 
     public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
-            onClick.Invoke();
-        }
+        public void OnPointerClick(PointerEventData eventData) => onClick.Invoke();
     }
 
-    public class ScrollRect : UIBehaviour
+    public class ScrollRect : MonoBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Clamped }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public MovementType movementType { get; set; }
         public bool inertia { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
@@ -167,7 +139,7 @@ namespace UnityEngine.UI
             Vector3 lo = m.MultiplyPoint3x4(corners[0]), hi = m.MultiplyPoint3x4(corners[2]);
             return Rect.MinMaxRect(lo.x, lo.y, hi.x, hi.y);
         }
-        // 0 at the bottom, 1 at the top.
+        // 0 at the bottom, 1 at the top; clamped to that range.
         public float verticalNormalizedPosition
         {
             get
@@ -178,7 +150,7 @@ namespace UnityEngine.UI
             }
             set
             {
-                if (movementType == MovementType.Clamped) value = Mathf.Clamp01(value);
+                value = Mathf.Clamp01(value);
                 Rect c = ContentInView(), v = View.rect;
                 float before = verticalNormalizedPosition;
                 float target = v.yMin - value * (c.height - v.height);
