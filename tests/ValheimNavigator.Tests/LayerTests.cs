@@ -138,6 +138,21 @@ namespace ValheimNavigator.Tests
             host.LookUntil(s => Drawn(s).Select(c => int.Parse(c.Split(' ')[0])).ToArray() is [< 110, > 120], 60f, "point 800 0", "show", "point 800 80", "show");
         }
 
+        // two_isles.world's hot sea south of the Ashlands islet and its lava patch at 384, -1296: the heat
+        // tints both over the biome view; the lava edge draws the lava in full where it burns, without it
+        // the game's softer lava look; with the heat off both show the plain biome colours.
+        [Theory]
+        [InlineData(true, true, "57 75 104 237", "175 59 28 247")]
+        [InlineData(true, false, "57 75 104 237", "151 47 30 241")]
+        [InlineData(false, true, "36 74 98 235", "123 33 33 235")]
+        public void AshlandsHeatTintsTheHotSeaAndTheLavaWithItsEdge(bool heat, bool edge, string sea, string lava)
+        {
+            using var host = new HostProcess(Data("ShowUnexplored = true\n[03 - Map view]\nView = 1\nAshlandsHeat = " + (heat ? "true" : "false")
+                + "\nLavaEdge = " + (edge ? "true" : "false") + "\n"));
+            host.Send("move 350 -1250", "map");
+            host.LookUntil(s => Drawn(s).SequenceEqual(new[] { sea, lava }), 60f, "point 350 -1400", "show", "point 360 -1296", "show");
+        }
+
         // The detailed map's data near the edits of two_isles.world: 2 m raised at -440, 10 and paved
         // at -445, -15, once the zone's ground is recorded. The recorded ground is saved when the world
         // is left and read at the next start, so the zone shows its raised ground while it is far away

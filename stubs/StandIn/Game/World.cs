@@ -21,6 +21,7 @@ public class WorldGenerator
 
     public World m_world;
     private readonly WorldFile.Island[] m_islands;
+    private readonly (float X, float Z, float Radius)[] m_lava;
     private readonly float m_water, m_floor;
     private readonly uint m_seed;
 
@@ -28,6 +29,7 @@ public class WorldGenerator
     {
         m_world = world;
         m_islands = file.Islands.ToArray();
+        m_lava = file.Lava.ToArray();
         m_water = file.WaterLevel;
         m_floor = file.WaterLevel - 40f;
         m_seed = (uint)world.m_seed;
@@ -59,12 +61,17 @@ public class WorldGenerator
         return best;
     }
 
-    // r: forest, g: mist, b and a: lava (none in these worlds).
+    // r: forest, g: mist, b: lava on AshLands land (also in a) and heat on the sea near it.
     public Color Mask(float wx, float wz, Heightmap.Biome biome)
     {
         float forest = biome == Heightmap.Biome.BlackForest ? Mathf.Clamp01(0.65f + 0.35f * Noise(wx / 40f, wz / 40f))
             : biome == Heightmap.Biome.Meadows || biome == Heightmap.Biome.Swamp ? Mathf.Clamp01(Noise(wx / 90f, wz / 90f) * 1.5f - 0.2f) : 0f;
-        return new Color(forest, biome == Heightmap.Biome.Mistlands ? 1f : 0f, 0f, 0f);
+        float lava = 0f;
+        if (biome == Heightmap.Biome.AshLands)
+            foreach ((float x, float z, float radius) in m_lava)
+                lava = Math.Max(lava, 1f - Mathf.Sqrt((wx - x) * (wx - x) + (wz - z) * (wz - z)) / radius);
+        float heat = biome == Heightmap.Biome.Ocean ? Mathf.Clamp01(GetAshlandsOceanGradient(wx, wz)) : lava;
+        return new Color(forest, biome == Heightmap.Biome.Mistlands ? 1f : 0f, heat, lava);
     }
 
     // Each island rises from the sea floor to its peak: water + peak * (1 - t^2) inside its radius

@@ -15,6 +15,7 @@
 //       island's radius has its biome (Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands,
 //       AshLands, DeepNorth); else Ocean.
 //       Sea near an AshLands island (within twice its radius) is hot.
+//   lava <x> <z> <radius>                 lava on AshLands land: 1 in the middle, falling to 0 at the radius
 //   location <prefab> <x> <z> <placed 0|1> [unique]
 //       A location instance; its kind (one per prefab) takes the biome of its first instance and is
 //       unique if any of its lines says so. Placed ones (and any in a zone the player loads) have a
@@ -80,6 +81,7 @@ public class WorldFile
     public string PlayerName = "";
     public readonly List<Island> Islands = new List<Island>();
     public readonly List<Edit> Edits = new List<Edit>();
+    public readonly List<(float X, float Z, float Radius)> Lava = new List<(float, float, float)>();
     private readonly Dictionary<string, string[]> m_shapings = new Dictionary<string, string[]>();
     private readonly List<(int line, string[] words)> m_lines = new List<(int, string[])>();
     private static bool s_prefabOnly;
@@ -126,6 +128,7 @@ public class WorldFile
                 Islands.Add(new Island { Biome = (Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), w[1]), X = F(w[2]), Z = F(w[3]), Radius = F(w[4]), Peak = F(w[5]) });
                 break;
             case "shaping": m_shapings[w[1]] = w; break;
+            case "lava": Lava.Add((F(w[1]), F(w[2]), F(w[3]))); break;
             case "edit":
                 Edits.Add(new Edit { X = F(w[1]), Z = F(w[2]), Radius = F(w[3]), Raise = F(w[4]), Paint = w.Length < 6 ? (Color?)null
                     : w[5] == "paved" ? new Color(0f, 0f, 1f, 0f) : throw new FormatException("an edit's paint is paved, not '" + w[5] + "'") });
