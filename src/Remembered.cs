@@ -569,7 +569,10 @@ namespace ValheimNavigator
             long zone = ZoneOf(x, z);
             Snapshot s;
             // Route workers read while the game thread stores, so the read takes the same lock.
-            lock (Gate) if (!Snapshots.TryGetValue(zone, out s)) return false;
+            lock (Gate)
+            {
+                if (!Snapshots.TryGetValue(zone, out s)) return false;
+            }
 
             // grid coordinates, 0..32 across the zone, cells 2m apart
             int zx = (int)(zone >> 32), zz = (int)(uint)zone;

@@ -24,22 +24,17 @@ namespace Host
         public string Data = "data";
         public int HostPort, JoinPort;
         public bool Dedicated;
-        public bool Echo = true;
     }
 
     public sealed class Game
     {
         // Game seconds each frame stands for; 30 frames a second.
         public const float Step = 1f / 30f;
-        private readonly StringBuilder _output = new StringBuilder();
-        private readonly object _gate = new object();
-        private readonly bool _echo;
         private Vector2 _pointer;
         private Vector2? _pointed; // the world point of the last `point`
 
         public Game(Options options)
         {
-            _echo = options.Echo;
             BepInEx.Logging.Logger.Write = Print;
             Paths.SetRoot(options.Data);
             Engine.TemporaryCachePath = Path.Combine(Path.GetFullPath(options.Data), "temp");
@@ -78,22 +73,7 @@ namespace Host
             }
         }
 
-        public void Print(string line)
-        {
-            lock (_gate) _output.AppendLine(line);
-            if (_echo) Console.WriteLine(line);
-        }
-
-        // Everything printed since the last call.
-        public string TakeOutput()
-        {
-            lock (_gate)
-            {
-                string text = _output.ToString();
-                _output.Clear();
-                return text;
-            }
-        }
+        public void Print(string line) => Console.WriteLine(line);
 
         public void Frames(int count)
         {
@@ -122,24 +102,11 @@ namespace Host
             }
         }
 
-        // Runs frames until the condition holds or the seconds are up; true when it held.
-        public bool WaitFor(Func<bool> done, float seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (clock.Elapsed.TotalSeconds > seconds) return false;
-                StandInGame.Frame(Step);
-                System.Threading.Thread.Sleep(5);
-            }
-            return true;
-        }
-
-        // One input line: host input, or else a console line. Returns what it printed.
-        public string Run(string line)
+        // One input line: host input, or else a console line.
+        public void Run(string line)
         {
             line = line.Trim();
-            if (line.Length == 0 || line.StartsWith("#")) return "";
+            if (line.Length == 0 || line.StartsWith("#")) return;
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             string rest = line.Substring(words[0].Length).Trim();
             switch (words[0])
@@ -185,7 +152,6 @@ namespace Host
                     Frames(1);
                     break;
             }
-            return TakeOutput();
         }
 
         private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);

@@ -26,7 +26,6 @@ namespace Host
                 return 2;
             }
             var game = new Game(options);
-            game.TakeOutput();
             // The game keeps running while no line comes: lines are read on a thread of their own
             // and taken between frames.
             var lines = new System.Collections.Concurrent.BlockingCollection<string>();
@@ -41,13 +40,11 @@ namespace Host
                 if (!lines.TryTake(out string line, (int)(Game.Step * 1000f)))
                 {
                     game.Frames(1);
-                    game.TakeOutput();
                     continue;
                 }
                 if (line.Trim() == "quit") break;
                 try { game.Run(line); }
                 catch (Exception e) { game.Print("host: " + e.Message); }
-                game.TakeOutput();
             }
             game.Leave();
             return 0;

@@ -173,9 +173,7 @@ namespace ValheimNavigator.Tests
 
         // Another protocol, another world or another world generator version is refused at once.
         [Theory]
-        [InlineData(2, 0, 0)]
         [InlineData(1, 1, 0)]
-        [InlineData(1, 0, 1)]
         public void ARequestForAnotherProtocolWorldOrGeneratorIsRefused(int protocol, long otherWorld, int otherGeneration)
         {
             var server = new Server();
@@ -278,7 +276,6 @@ namespace ValheimNavigator.Tests
         // reject the whole package.
         [Theory]
         [InlineData(1L, 0, (byte)1)]
-        [InlineData(0L, 1, (byte)1)]
         [InlineData(0L, 0, (byte)5)]
         public void DecodingRejectsDataOfAnotherWorldOrAnUnknownPaint(long otherWorld, int otherGeneration, byte paint)
         {

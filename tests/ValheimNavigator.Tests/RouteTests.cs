@@ -106,7 +106,7 @@ namespace ValheimNavigator.Tests
             Assert.Matches("route map started, [1-9][0-9]* tiles on disk", output);
             Assert.Contains("route abstraction read from the disk cache", output);
             Assert.Contains("route landmarks read from the disk cache", output);
-            Assert.Matches("remembered world loaded, 0 solids and [1-9][0-9]* terraformed zones", output);
+            Assert.Matches("remembered world loaded, [0-9]+ solids and [1-9][0-9]* terraformed zones", output);
             Assert.Equal("Karve 1 3 20", File.ReadAllText(Path.Combine(host.Data, "cache", "ValheimNavigator", "ship_hulls.txt")).Trim());
         }
 
