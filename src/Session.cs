@@ -311,8 +311,11 @@ internal static class Session
         Entries = entries;
         _builder = null;
         Problem = null;
-        Last = null;
-        LastDone = null;
+        // A rebuild of the same world keeps the last search and mark on the rebuilt entries; a new
+        // world's Reset already cleared both.
+        Entry Rebuilt(Entry old) => old == null ? null : entries.Find(e => e.Key == old.Key);
+        LastDone = Rebuilt(LastDone);
+        if (Last != null && (Last.Entry = Rebuilt(Last.Entry)) == null) Last = null;
         Version++;
 
         if (Plugin.LogCounters.Value)

@@ -75,6 +75,17 @@ namespace ValheimNavigator.Tests
                 + "Navigator: every Burial Chambers is done, navigator reset Burial Chambers starts again.", output);
         }
 
+        // Walking loads zones whose locations the game places, and the list is built again: the last
+        // answer and the last mark stay.
+        [Fact]
+        public void DoneAndUndoKeepTheirPlaceWhenWalkingRebuildsTheList()
+        {
+            string output = HostProcess.Run(null, "navigator nearest burial chambers", "move 700 360", "navigator done",
+                "move 950 190", "navigator undo");
+            Assert.Contains("Navigator: Burial Chambers at x 700 z 400 marked done.", output);
+            Assert.Contains("Navigator: Burial Chambers at x 700 z 400 is not done again.", output);
+        }
+
         [Fact]
         public void UndoTakesBackTheLastMarkOnce()
         {
