@@ -145,8 +145,9 @@ namespace ValheimNavigator.Tests
         }
 
         // Accepted, then the chunks of the host's data: its player-built pieces, its tombstone and its
-        // placed location, hashed as they say. Asked before the location ground's first scan, the
-        // data waits for it.
+        // placed locations (the start temple, and the shipwreck in the zones it loads around its guest,
+        // which has told no position and so stands at the origin), hashed as they say. Asked before
+        // the location ground's first scan, the data waits for it.
         [Fact]
         public void AGuestAskingWithoutAHashGetsAcceptedThenTheChunksOfTheHostsData()
         {
@@ -155,7 +156,7 @@ namespace ValheimNavigator.Tests
             MapShare.MapData data = MapShare.Decode(server.Fetch(1), server.World, server.Generation);
             Assert.Equal(5, data.Pieces.Count);
             Assert.Equal("Ragnar", Assert.Single(data.Graves).Owner);
-            Assert.Equal("StartTemple".GetStableHashCode(), Assert.Single(data.Placed).Location);
+            Assert.Equal(new[] { "StartTemple", "ShipWreck01" }.Select(n => n.GetStableHashCode()).Order(), data.Placed.Select(p => p.Location).Order());
         }
 
         // The guest that holds the host's data by its hash gets Same and nothing more.

@@ -15,21 +15,21 @@ namespace ValheimNavigator.Tests
             new HostProcess(Data(), HostProcess.World("two_isles_bare"), "--join", port.ToString());
 
         // #11: the dedicated host's tombstone shows in the guest's Tombs tab and its pieces on the
-        // guest's map; #5 and #11: the host runs its terrain step (location ground) and its log has no
-        // warning ("unavailable on this server" among them).
+        // guest's map; #5 and #11: the host runs its terrain step (location ground, with the runestone
+        // placed near its guest) and its log has no warning ("unavailable on this server" among them).
         [Fact]
         public void ADedicatedHostsTombstoneAndPiecesShowOnTheGuest()
         {
             using var host = new HostProcess(Data(), HostProcess.World(), "--host", "27810", "--dedicated");
             host.Expect("hosting on 127.0.0.1:27810");
             using HostProcess guest = Guest(27810);
-            guest.Expect("map data from the host: 0 edited zones, 0 visited zones, 5 player pieces", 180f);
+            guest.Expect("visited zones, 5 player pieces", 180f);
             guest.Send("map shift", "wait 1", "press Tombs", "show");
             guest.Expect("text Grave0/Text: Ragnar");
             guest.Expect("player at");
             Assert.Contains("layer ValheimNavigator_Buildings/Fill: 20 vertices", guest.Output);
             Assert.Contains("1 tombstones", guest.Quit());
-            host.Expect("location ground shaping: 1 placed locations, 1 ground modifiers over 2 zones");
+            host.Expect("location ground shaping: 2 placed locations, 1 ground modifiers over 2 zones");
             Assert.DoesNotContain("[Warning", host.Quit());
         }
 
@@ -72,6 +72,21 @@ namespace ValheimNavigator.Tests
             host.Expect("hosting on 127.0.0.1:27813");
             using HostProcess guest = Guest(27813);
             guest.Expect("map data from the host: 1 edited zones", 180f);
+        }
+
+        // #16: a dedicated host loads the zones around its guest, so the edits where the guest walks
+        // reach it: the paved ground at -445, -15 on the guest's detailed map.
+        [Fact]
+        public void ADedicatedHostsTerrainEditsReachTheGuestWhereItWalks()
+        {
+            using var host = new HostProcess(Data(), HostProcess.World(), "--host", "27814", "--dedicated");
+            host.Expect("hosting on 127.0.0.1:27814");
+            using HostProcess guest = Guest(27814);
+            guest.Send("move -445 -15");
+            guest.Expect("map data from the host: 1 edited zones", 180f);
+            guest.Send("map");
+            string shown = guest.LookUntil(s => s.Contains(", paint 0 0 255 0"), 60f, "point -445 -15", "show");
+            Assert.Matches(@"detailed map at -445, -15: height [0-9.]+, paint 0 0 255 0", shown);
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stands in for the game's networking: ZNet (server/dedicated flags, peers, the world and the game
-// clock, which runs with game time), ZNetPeer, ISocket, ZRpc (named calls between two ends) and ZPackage (a binary package).
+// clock, which runs with game time), ZNetPeer (with its reference position), ISocket, ZRpc (named
+// calls between two ends) and ZPackage (a binary package).
 // A ZRpc sends through one seam, m_send (bytes out), and takes calls in through Receive (bytes in);
 // Link joins two ZRpc in-process; NetLink (NetLink.cs) fills the same seam between two processes.
 using System;
@@ -46,6 +47,8 @@ public class ZNetPeer
     public ZRpc m_rpc;
     public ISocket m_socket;
     public long m_uid;
+    // Where the peer's player is, as the peer last told; a server keeps the zones around it loaded.
+    internal Vector3 m_refPos;
 }
 
 public interface ISocket
@@ -131,6 +134,7 @@ public class ZPackage
     public void Write(bool value) => m_writer.Write(value);
     public void Write(ushort value) => m_writer.Write(value);
     public void Write(string value) => m_writer.Write(value);
+    internal void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
 
     public void Write(byte[] value)
     {
@@ -144,5 +148,6 @@ public class ZPackage
     public bool ReadBool() => m_reader.ReadBoolean();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public string ReadString() => m_reader.ReadString();
+    internal Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 }

@@ -2,18 +2,22 @@
 // a client connects there. Each connection is a ZNetPeer whose ZRpc sends its calls over TCP as
 // length-prefixed frames (the call's bytes: method and package); received frames wait in the ZRpc
 // until ZNet's Update runs them on the game thread. Both ends first say hello: who they are (the peer
-// is signed in from then on) and the server's world, which the client takes as its own.
+// is signed in from then on), where their player is (the peer's reference position) and the server's
+// world, which the client takes as its own. A client tells its server again whenever its player moves.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using UnityEngine;
 
 public sealed class NetLink
 {
-    private const string Hello = "StandIn.Hello";
+    private const string Hello = "StandIn.Hello", RefPos = "StandIn.RefPos";
     private readonly long m_uid = new System.Random().Next(1, int.MaxValue);
+    // Where this end's player is, as last told to the other end.
+    private Vector3 m_refPos;
     private TcpListener m_listener;
 
     public static void Listen(int port)
@@ -31,11 +35,17 @@ public sealed class NetLink
         (net.m_link = new NetLink()).Add(net, client);
     }
 
-    // On the game thread, from ZNet's Update: takes new connections and drops closed ones.
+    // On the game thread, from ZNet's Update: takes new connections, drops closed ones and tells the
+    // server where this client's player has moved.
     internal void Update(ZNet net)
     {
         while (m_listener != null && m_listener.Pending()) Add(net, m_listener.AcceptTcpClient());
         net.m_peers.RemoveAll(peer => peer.m_socket is TcpSocket socket && socket.m_closed);
+        ZNetPeer server = net.GetServerPeer();
+        if (server == null || Player.m_localPlayer == null || Player.m_localPlayer.transform.position == m_refPos) return;
+        var package = new ZPackage();
+        package.Write(m_refPos = Player.m_localPlayer.transform.position);
+        server.m_rpc.Invoke(RefPos, package);
     }
 
     private void Add(ZNet net, TcpClient client)
@@ -47,6 +57,7 @@ public sealed class NetLink
         peer.m_rpc.Register<ZPackage>(Hello, (rpc, package) =>
         {
             peer.m_uid = package.ReadLong();
+            peer.m_refPos = package.ReadVector3();
             if (net.IsServer()) return;
             World world = net.m_world;
             world.m_name = package.ReadString();
@@ -54,9 +65,12 @@ public sealed class NetLink
             world.m_seed = package.ReadInt();
             world.m_worldGenVersion = package.ReadInt();
         });
+        peer.m_rpc.Register<ZPackage>(RefPos, (rpc, package) => peer.m_refPos = package.ReadVector3());
         net.m_peers.Add(peer);
         var hello = new ZPackage();
         hello.Write(m_uid);
+        if (Player.m_localPlayer != null) m_refPos = Player.m_localPlayer.transform.position;
+        hello.Write(m_refPos);
         hello.Write(net.m_world.m_name);
         hello.Write(net.m_world.m_uid);
         hello.Write(net.m_world.m_seed);

@@ -1,9 +1,11 @@
 // Stands in for the game's world and zone classes: World, WorldGenerator (ground of the world file's
-// islands), Heightmap (the loaded zones around the player, their ground shaped by placed locations),
-// ZoneSystem (water, zones, locations, global keys, objects loaded with their zone), TerrainModifier,
-// SoftReference<T>, Vector2i/Vector2s and the small helpers DUtils and StringExtensionMethods.
+// islands), Heightmap (the loaded zones around the player and a server's peers, their ground shaped
+// by placed locations), ZoneSystem (water, zones, locations, global keys, objects loaded with their
+// zone), TerrainModifier, SoftReference<T>, Vector2i/Vector2s and the small helpers DUtils and
+// StringExtensionMethods.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class World
@@ -216,7 +218,7 @@ public class ZoneSystem : MonoBehaviour
     private int m_staticSolidRayMask;
     internal readonly List<LocationInstance> m_locationInstances = new List<LocationInstance>();
     internal readonly List<string> m_globalKeys = new List<string>();
-    private long m_centre = long.MinValue;
+    private long[] m_centres = new long[0];
 
     public bool LocationsGenerated { get; internal set; }
 
@@ -236,36 +238,43 @@ public class ZoneSystem : MonoBehaviour
 
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
 
-    // Per frame: zones load around the player.
+    // Per frame: zones load around the player and, on a server, around each signed-in peer's
+    // reference position.
     private void Update()
     {
-        if (Player.m_localPlayer != null) LoadAround(Player.m_localPlayer.transform.position);
+        var centres = new List<Vector3>();
+        if (Player.m_localPlayer != null) centres.Add(Player.m_localPlayer.transform.position);
+        if (ZNet.instance.IsServer())
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers()) if (peer.m_uid != 0) centres.Add(peer.m_refPos);
+        if (centres.Count > 0) LoadAround(centres.ToArray());
     }
 
     internal static long ZoneKey(Vector2i zone) => (long)zone.x << 32 | (uint)zone.y;
 
-    // The zones within ActiveArea of the centre are loaded (each a Heightmap with its TerrainComp),
+    // The zones within ActiveArea of a centre are loaded (each a Heightmap with its TerrainComp),
     // others are dropped; locations in a newly loaded zone are placed, each with its proxy object.
-    internal void LoadAround(Vector3 centre)
+    internal void LoadAround(params Vector3[] centres)
     {
-        Vector2i at = GetZone(centre);
-        if (ZoneKey(at) == m_centre) return;
-        m_centre = ZoneKey(at);
+        long[] keys = Array.ConvertAll(centres, centre => ZoneKey(GetZone(centre)));
+        if (keys.SequenceEqual(m_centres)) return;
+        m_centres = keys;
         var loaded = new Dictionary<long, Heightmap>();
-        for (int dz = -ActiveArea; dz <= ActiveArea; dz++)
-            for (int dx = -ActiveArea; dx <= ActiveArea; dx++)
-            {
-                var zone = new Vector2i(at.x + dx, at.y + dz);
-                if (!Heightmap.s_loaded.TryGetValue(ZoneKey(zone), out Heightmap heightmap))
+        foreach (Vector3 centre in centres)
+            for (int dz = -ActiveArea; dz <= ActiveArea; dz++)
+                for (int dx = -ActiveArea; dx <= ActiveArea; dx++)
                 {
-                    var go = new GameObject("Zone " + zone.x + "," + zone.y);
-                    go.transform.SetParent(transform, false);
-                    go.transform.position = GetZonePos(new Vector2s(zone.x, zone.y));
-                    heightmap = go.AddComponent<Heightmap>();
-                    go.AddComponent<TerrainComp>();
+                    Vector2i at = GetZone(centre), zone = new Vector2i(at.x + dx, at.y + dz);
+                    if (loaded.ContainsKey(ZoneKey(zone))) continue;
+                    if (!Heightmap.s_loaded.TryGetValue(ZoneKey(zone), out Heightmap heightmap))
+                    {
+                        var go = new GameObject("Zone " + zone.x + "," + zone.y);
+                        go.transform.SetParent(transform, false);
+                        go.transform.position = GetZonePos(new Vector2s(zone.x, zone.y));
+                        heightmap = go.AddComponent<Heightmap>();
+                        go.AddComponent<TerrainComp>();
+                    }
+                    loaded[ZoneKey(zone)] = heightmap;
                 }
-                loaded[ZoneKey(zone)] = heightmap;
-            }
         foreach (KeyValuePair<long, Heightmap> old in Heightmap.s_loaded)
             if (!loaded.ContainsKey(old.Key)) Destroy(old.Value.gameObject);
         Heightmap.s_loaded = loaded;
