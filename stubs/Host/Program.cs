@@ -25,7 +25,14 @@ namespace Host
                 Console.Error.WriteLine("usage: Host <world file> [--data DIR] [--host PORT | --join PORT] [--dedicated]");
                 return 2;
             }
-            var game = new Game(options);
+            Game game;
+            try { game = new Game(options); }
+            // As the game goes back to its menu when it can't connect.
+            catch (System.Net.Sockets.SocketException e) when (options.JoinPort != 0)
+            {
+                Console.WriteLine("could not join 127.0.0.1:" + options.JoinPort + ": " + e.Message);
+                return 1;
+            }
             // The game keeps running while no line comes: lines are read on a thread of their own
             // and taken between frames.
             var lines = new System.Collections.Concurrent.BlockingCollection<string>();
