@@ -42,16 +42,23 @@ namespace Host
                 while ((read = Console.ReadLine()) != null) lines.Add(read);
                 lines.CompleteAdding();
             }) { IsBackground = true }.Start();
+            // While no line comes, frames run at the game's pace as `wait` runs them: each waits only for
+            // what is left of its step, counted from the last line.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            int frames = 0;
             while (!lines.IsCompleted)
             {
-                if (!lines.TryTake(out string line, (int)(Game.Step * 1000f)))
+                if (!lines.TryTake(out string line, Math.Max(0, (int)((frames + 1) * Game.Step * 1000f - clock.ElapsedMilliseconds))))
                 {
                     game.Frames(1);
+                    frames++;
                     continue;
                 }
                 if (line.Trim() == "quit") break;
                 try { game.Run(line); }
                 catch (Exception e) { game.Print("host: " + e.Message); }
+                clock.Restart();
+                frames = 0;
             }
             game.Leave();
             return 0;
