@@ -138,7 +138,8 @@ namespace Host
                     if (!Engine.Submit()) Print("no text box has the focus");
                     Frames(1);
                     break;
-                case "wheel": ZInput.s_mouseScrollWheel = Number(words[1]); Frames(1); ZInput.s_mouseScrollWheel = 0f; break;
+                // The game reads the wheel for the map; the UI under the pointer takes it too.
+                case "wheel": ZInput.s_mouseScrollWheel = Number(words[1]); Engine.Scroll(_pointer, Number(words[1])); Frames(1); ZInput.s_mouseScrollWheel = 0f; break;
                 case "move": StandInGame.MovePlayer(Number(words[1]), Number(words[2])); Frames(1); break;
                 // The character dies: the game has no local player until it respawns.
                 case "die": UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject); Player.m_localPlayer = null; Frames(1); break;

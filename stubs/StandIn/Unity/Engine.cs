@@ -346,6 +346,15 @@ namespace StandIn
             return handler;
         }
 
+        // The mouse wheel turned by delta steps at a screen point: hover there, then OnScroll on the first object up
+        // from the hit graphic that handles the wheel.
+        public static void Scroll(Vector2 screenPoint, float delta)
+        {
+            GameObject handler = Chain(Hover(screenPoint)).Find(go => go.components.Exists(c => c is IScrollHandler && Takes(c)));
+            var data = new PointerEventData { position = screenPoint, scrollDelta = new Vector2(0f, delta) };
+            if (handler != null) Each<IScrollHandler>(handler, h => h.OnScroll(data));
+        }
+
         // ---- text input ----
 
         static TMP_InputField Focused => TMP_InputField.Focused != null && TMP_InputField.Focused.isFocused ? TMP_InputField.Focused : null;

@@ -8,17 +8,19 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.EventSystems
 {
-    // A left-button pointer event; StandIn.Engine makes them. Canvases here draw over the screen: no camera.
+    // A left-button or wheel pointer event; StandIn.Engine makes them. Canvases here draw over the screen: no camera.
     public class PointerEventData
     {
         internal PointerEventData() { }
         public Vector2 position { get; internal set; }
+        public Vector2 scrollDelta { get; internal set; }
         public Camera pressEventCamera => null;
     }
 
     public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IScrollHandler { void OnScroll(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI
@@ -116,7 +118,7 @@ namespace UnityEngine.UI
         public void OnPointerClick(PointerEventData eventData) => onClick.Invoke();
     }
 
-    public class ScrollRect : MonoBehaviour
+    public class ScrollRect : MonoBehaviour, IScrollHandler
     {
         public enum MovementType { Clamped }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -159,6 +161,14 @@ namespace UnityEngine.UI
                 content.anchoredPosition += new Vector2(0f, (target - c.yMin) / scale);
                 if (!Mathf.Approximately(before, verticalNormalizedPosition)) onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
             }
+        }
+
+        // The wheel moves the content scrollSensitivity units a step (up the wheel towards the top),
+        // within its ends.
+        public void OnScroll(PointerEventData eventData)
+        {
+            Rect c = ContentInView(), v = View.rect;
+            if (vertical && c.height > v.height) verticalNormalizedPosition += eventData.scrollDelta.y * scrollSensitivity / (c.height - v.height);
         }
     }
 }
