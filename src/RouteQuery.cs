@@ -102,6 +102,8 @@ namespace ValheimNavigator
         const byte None = 255;
         // Repair rounds before the rocks and walls left on a route are hopped past.
         const int Rounds = 4;
+        // How many points of a walk one straight line may replace at most.
+        const int Window = 256;
 
         readonly Func<int, int, ZoneGraph> _zone;
         readonly Func<int, int, NavPoint> _sample;
@@ -116,6 +118,10 @@ namespace ValheimNavigator
         float _fastest, _portalBound;
         End _target;
         int _seen, _hops;
+        // The drawn route's parts, their seconds and the point each starts from.
+        readonly List<string> _parts = new List<string>();
+        readonly List<float> _partSeconds = new List<float>();
+        readonly List<int> _partFrom = new List<int>();
         readonly Dictionary<long, NavPoint> _samples = new Dictionary<long, NavPoint>();
         readonly Dictionary<(int, int), Area> _areas = new Dictionary<(int, int), Area>();
         readonly List<End> _ends = new List<End>();
@@ -165,6 +171,14 @@ namespace ValheimNavigator
                         _res.Repairs++;
                         continue;
                     }
+                    float seconds = end.G;
+                    for (int k = _parts.Count - 1; k >= 0; k--)
+                    {
+                        float saved = _parts[k] == "walk" ? Straighten(points, _partFrom[k], k + 1 < _parts.Count ? _partFrom[k + 1] : points.Count - 2) : 0f;
+                        seconds -= saved;
+                        _parts[k] += " " + (_partSeconds[k] - saved).ToString("F0") + " s";
+                    }
+                    _res.Parts = string.Join(", ", _parts);
                     if (r.Crosses != null)
                         for (int k = 1; k < points.Count; k++)
                         {
@@ -174,7 +188,7 @@ namespace ValheimNavigator
                     _res.Reached = true;
                     _res.Plain = _plain;
                     _res.Points = points;
-                    _res.Seconds = end.G;
+                    _res.Seconds = seconds;
                     _res.PlainHops = _hops;
                     _res.Zones = _areas.Count;
                     return _res;
@@ -379,8 +393,9 @@ namespace ValheimNavigator
             End first = _ends[~path[0].Node], last = _ends[~end.Node];
             Add(points, first.Area, first.Cell, NavMode.Land, first);
             _hops = 0;
-            var parts = new List<string>();
-            var seconds = new List<float>();
+            _parts.Clear();
+            _partSeconds.Clear();
+            _partFrom.Clear();
             for (int k = 1; k < path.Count; k++)
             {
                 State s = path[k - 1], t = path[k];
@@ -389,6 +404,9 @@ namespace ValheimNavigator
                 int cell = e != null ? e.Cell : a.Graph.Cells[s.Node], next = q != null ? q.Cell : t.Area.Graph.Cells[t.Node];
                 byte layer = q != null ? Navigation.Foot : t.Area.Graph.Layers[t.Node];
                 bool jump = e != null && e.Partner == q && q != null;
+                string kind = jump ? "portal" : layer == Navigation.Sea ? "sail" : "walk";
+                if (_parts.Count == 0 || _parts[_parts.Count - 1] != kind) { _parts.Add(kind); _partSeconds.Add(0f); _partFrom.Add(points.Count - 1); }
+                _partSeconds[_partSeconds.Count - 1] += t.G - s.G;
                 if (jump) Add(points, q.Area, q.Cell, NavMode.Portal, q);
                 else if (e != null)
                 {
@@ -399,13 +417,8 @@ namespace ValheimNavigator
                 else if (q != null) Add(points, a, Trace(q.InFrom, cell, q.Cell, true), q.In);
                 else if (t.Area != a || a.Graph.Layers[s.Node] != layer) Add(points, t.Area, next, layer, null);
                 else Edge(points, a, cell, next, layer, dirty);
-                string kind = jump ? "portal" : layer == Navigation.Sea ? "sail" : "walk";
-                if (parts.Count == 0 || parts[parts.Count - 1] != kind) { parts.Add(kind); seconds.Add(0f); }
-                seconds[seconds.Count - 1] += t.G - s.G;
             }
             Add(points, last.Area, last.Cell, NavMode.Land, last);
-            for (int k = 0; k < parts.Count; k++) parts[k] += " " + seconds[k].ToString("F0") + " s";
-            _res.Parts = string.Join(", ", parts);
             return points;
         }
 
@@ -431,6 +444,65 @@ namespace ValheimNavigator
             }
             if (hit) { dirty.Add(a); _hops++; }
             Add(points, a, run, layer);
+        }
+
+        // The graph crosses a zone edge only at the ends of a run of open edge cells, so a walk drawn
+        // over it turns at zone corners: from each point of the walk between points from and to, it
+        // is drawn straight over the cells as far as that is no dearer. Gives the seconds saved.
+        float Straighten(List<NavPoint> points, int from, int to)
+        {
+            var leg = new Leg { Layer = Navigation.Foot, Terrain = _walk, Heat = _r.HeatProof, Hazards = !_plain, Danger = !_plain };
+            float saved = 0f;
+            for (int k = from; k < to - 1; k++)
+            {
+                if (points[k].Mode != NavMode.Land) continue;
+                List<NavPoint> best = null;
+                float drawn = 0f, gain = 0f;
+                int far = k, last = Math.Min(to, k + Window);
+                for (int m = k + 1; m <= last; m++)
+                {
+                    drawn += Line(points[m - 1], points[m], leg, new List<NavPoint>());
+                    // Lines are tried to the points 1, 2, 4, 8 and so on ahead, and to the last.
+                    if ((m - k & m - k - 1) != 0 && m < last) continue;
+                    var line = new List<NavPoint>();
+                    float cost = Line(points[k], points[m], leg, line);
+                    if (!float.IsInfinity(cost) && cost <= drawn) (far, best, gain) = (m, line, drawn - cost);
+                }
+                if (best == null) continue;
+                points.RemoveRange(k + 1, far - k);
+                points.InsertRange(k + 1, best);
+                to += best.Count - (far - k);
+                k += best.Count - 1;
+                saved += gain;
+            }
+            return saved;
+        }
+
+        // Seconds over the cells on the straight line from p's cell to q's, infinite where a step is
+        // closed; line gets the walk's points after p.
+        float Line(NavPoint p, NavPoint q, Leg leg, List<NavPoint> line)
+        {
+            int x = (int)Math.Round(p.X / ZoneGraph.Step), z = (int)Math.Round(p.Z / ZoneGraph.Step);
+            int dx = (int)Math.Round(q.X / ZoneGraph.Step) - x, dz = (int)Math.Round(q.Z / ZoneGraph.Step) - z, n = Math.Max(Math.Abs(dx), Math.Abs(dz));
+            Area a = At(x, z, out int u);
+            float seconds = 0f;
+            for (int k = 1; k <= n && a != null; k++)
+            {
+                Area b = At(x + (int)Math.Round((double)dx * k / n), z + (int)Math.Round((double)dz * k / n), out int v);
+                if (b == null) return float.PositiveInfinity;
+                seconds += Step(a, u, v, leg, b);
+                Add(line, b, v, NavMode.Land, null);
+                (a, u) = (b, v);
+            }
+            return a == null ? float.PositiveInfinity : seconds;
+        }
+
+        // The zone, null where the search may not go, and the cell at cell coordinates x, z (metres / Step).
+        Area At(int x, int z, out int cell)
+        {
+            Area a = Zone(ZoneOf(x * ZoneGraph.Step), ZoneOf(z * ZoneGraph.Step));
+            cell = a == null ? 0 : (z - ZoneGraph.OriginZ(a.Zz) / ZoneGraph.Step) * Size + x - ZoneGraph.OriginX(a.Zx) / ZoneGraph.Step;
+            return a;
         }
 
         // Cells from cell along a finished cell search's parents to its source, in travel order.
@@ -509,12 +581,13 @@ namespace ValheimNavigator
             return to < 0 ? 0f : cost[to];
         }
 
-        // Seconds for one step between neighbouring cells of a zone, infinite where it is closed.
-        float Step(Area a, int u, int v, Leg leg)
+        // Seconds for one step between neighbouring cells, of zone a or from a into zone b,
+        // infinite where it is closed.
+        float Step(Area a, int u, int v, Leg leg, Area b = null)
         {
-            int dx = v % Size - u % Size, dz = v / Size - u / Size;
+            NavPoint p = Point(a, u), q = Point(b = b ?? a, v);
+            float dx = q.X - p.X, dz = q.Z - p.Z;
             float length = dx != 0 && dz != 0 ? 2.828427f : 2f;
-            NavPoint p = Point(a, u), q = Point(a, v);
             // Near an end only the ground counts: the ship may lie in shallows or past a swim, a portal
             // beside a wall.
             bool open = !leg.Zone && (Open(p) || Open(q));
@@ -525,7 +598,7 @@ namespace ValheimNavigator
                 if (!water || !open && (_rules.Water - q.Height < draft || leg.Hazards && Rock(q.X, q.Z))) return float.PositiveInfinity;
                 return length / (leg.Zone ? _rules.Shortest.Options.SailSpeed : _r.Sail(dx, dz));
             }
-            if (!open && (a.Graph.Blocked(u) || a.Graph.Blocked(v))) return float.PositiveInfinity;
+            if (!open && (a.Graph.Blocked(u) || b.Graph.Blocked(v))) return float.PositiveInfinity;
             float seconds = leg.Terrain.StepSeconds(p, q, length, NavTerrain.Walk, false);
             if (leg.Hazards && !open && _r.Crosses != null && _r.Crosses(p, q)) seconds += _r.WallSeconds;
             if (leg.Danger && !open && _r.FootFactor != null && q.Rank > _r.DangerRank) seconds *= _r.DangerPenalty;

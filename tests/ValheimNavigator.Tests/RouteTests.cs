@@ -165,6 +165,21 @@ namespace ValheimNavigator.Tests
             Assert.Matches(Regex.Escape(Status) + "Route ready \\| [0-9,]+ m, about \\d+ min, climb \\d+ m \\| Walk [0-9,]+ m, sail [0-9,]+ m \\| Build a karve at the shore at x -?\\d+, z -?\\d+\\.", shown);
         }
 
+        // On open ground the route map's walk is drawn straight, not by the zone corners its graph
+        // crosses at: 100 m north on a flat island is a walk of about 100 m.
+        [Fact]
+        public void OnOpenGroundTheRouteMapsWalkIsStraight()
+        {
+            string data = LayerTests.Data("[10 - Debug]\nLogCounters = true\n");
+            string world = Path.Combine(data, "flat.world");
+            File.WriteAllText(world, "name Flat\nuid 1515\nseed 15\nisland Meadows 0 0 800 3\nplayer 0 0 Tester\n");
+            using var host = new HostProcess(data, world);
+            host.Send("map shift");
+            host.Send(WorldPoint(0, 100));
+            host.Expect("route ready", 120f, host.Expect("route started on the route map", 300));
+            Assert.InRange(Metres(Show(host)), 100, 103);
+        }
+
         // Find's Route button routes to the picked place; the card then carries the route's length and time.
         [Fact]
         public void FindsRouteButtonRoutesToThePickedPlace()
