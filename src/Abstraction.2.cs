@@ -68,7 +68,7 @@ namespace ValheimNavigator
             float slope = Mathf.Tan(Mathf.Max(Settings.MaxSlope.Value, Settings.JumpMeters.Value > 0f ? Settings.JumpSlope.Value : 0f) * (Mathf.Deg2Rad));
             // Never resets while a build runs, because the build thread reads these fields. A
             // world or slope change during a build is picked up by the first tick after it ends.
-            if (_state != 1 && (!ReferenceEquals(_world, WorldGenerator.instance) || Math.Abs(slope - _maxSlope) > 0.0001f))
+            if (_state != 1 && !_landmarksBuilding && (!ReferenceEquals(_world, WorldGenerator.instance) || Math.Abs(slope - _maxSlope) > 0.0001f))
             {
                 // Dropping the landmarks here keeps tables from the old world or slope from being
                 // read during the rebuild.
