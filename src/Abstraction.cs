@@ -64,7 +64,7 @@ namespace ValheimNavigator
             // A build in progress is never reset, or its thread would later overwrite the state of
             // the new world. A change of world or of the slope limit drops both the regions and
             // the tables.
-            if (_state != 1 && (!ReferenceEquals(_world, WorldGenerator.instance) || Math.Abs(tan - _maxSlope) > 0.0001f))
+            if (_state != 1 && !_landmarksBuilding && (!ReferenceEquals(_world, WorldGenerator.instance) || Math.Abs(tan - _maxSlope) > 0.0001f))
             {
                 _state = 0;
                 _sailMarks = null; _footMarks = null;
@@ -960,6 +960,8 @@ namespace ValheimNavigator
             }
             // The heuristic must not be slower than the fastest way of travel, or it overestimates.
             float fastest = boats ? Math.Max(o.WalkSpeed, o.Fastest) : o.WalkSpeed;
+            // A portal can cover any distance in one jump, so with portals the heuristic is zero.
+            if (portals != null) fastest = float.PositiveInfinity;
             int modes = _regions.Count * 3;
             // The arrays only grow, and are sized for three modes per region.
             if (_g == null || _g.Length < modes) { _g = new float[modes]; _parent = new int[modes]; _seen = new int[modes]; _closed = new int[modes]; }
