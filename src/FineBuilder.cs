@@ -20,6 +20,8 @@ namespace ValheimNavigator
         static long[] _cornerKeys;
         [ThreadStatic]
         static Heightmap.Biome[] _cornerBiomes;
+        [ThreadStatic]
+        static WorldGenerator _cornerWorld;
         const int CornerSlots = 1024;
 
         /// <summary>
@@ -158,13 +160,14 @@ namespace ValheimNavigator
             int cx = FloorDiv(x + 32, 64);
             int cz = FloorDiv(z + 32, 64);
             // ThreadStatic fields start null on every thread, so each thread builds its own cache
-            // here.
-            if (_cornerKeys == null)
+            // here, and builds it again when asked about a different world.
+            if (_cornerKeys == null || !ReferenceEquals(_cornerWorld, world))
             {
                 _cornerKeys = new long[CornerSlots];
                 _cornerBiomes = new Heightmap.Biome[CornerSlots * 4];
                 for (int i = 0; i < CornerSlots; i++)
                     _cornerKeys[i] = long.MinValue;
+                _cornerWorld = world;
             }
 
             // cz goes through uint so its sign bits do not spread into cx's half of the key.
