@@ -219,10 +219,12 @@ namespace ValheimNavigator
 
         internal static void Request(bool route = false)
         {
-            // A route request made while a scan is running still marks that scan as serving a
-            // route.
+            // A route request made while a scan is running marks that scan as serving a route.
+            // If that scan was not collecting hazards, it starts over so every sector is read
+            // with hazards.
+            bool restart = route && !_route && !Settings.SeaHazards.Value;
             _route |= route;
-            if (_busy) return;
+            if (_busy && !restart) return;
             ZDOMan man = ZDOMan.instance;
             if (man == null || ZNetScene.instance == null) return;
             // A new ZDOMan means a new session. Cached kinds and marks are dropped, and the
