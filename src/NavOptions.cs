@@ -84,9 +84,9 @@ namespace ValheimNavigator
         // walking credit for ground a route crosses that your paths already cover
         internal float PathCredit(float x, float z, float xx, float zz)
         {
-            // A multiplier on walking time, where 1 means no credit. Only the projection of each
-            // path circle onto the leg counts: with PathSpeed 2, a 100 m leg and a 20 m circle
-            // centred 50 m along covers 30 to 70, which gives 1 - 40/100 * 0.5 = 0.8.
+            // A multiplier on walking time, where 1 means no credit. Only the stretch of the leg
+            // inside each path circle counts: with PathSpeed 2, a 100 m leg and a 20 m circle
+            // centred on it 50 m along covers 30 to 70, which gives 1 - 40/100 * 0.5 = 0.8.
             if (PathSpeed <= 1f) return 1f;
             float dx = xx - x, dz = zz - z;
             float length = (float)Math.Sqrt(dx * dx + dz * dz);
@@ -96,14 +96,26 @@ namespace ValheimNavigator
             if (PathRadius > 0f)
             {
                 float along = ((PathX - x) * dx + (PathZ - z) * dz) / length;
-                from = Math.Max(0f, along - PathRadius);
-                to = Math.Min(length, along + PathRadius);
+                float side = ((PathX - x) * dz - (PathZ - z) * dx) / length;
+                float half = PathRadius * PathRadius - side * side;
+                if (half > 0f)
+                {
+                    half = (float)Math.Sqrt(half);
+                    from = Math.Max(0f, along - half);
+                    to = Math.Min(length, along + half);
+                }
             }
             if (PathRadius2 > 0f)
             {
                 float along = ((PathX2 - x) * dx + (PathZ2 - z) * dz) / length;
-                from2 = Math.Max(0f, along - PathRadius2);
-                to2 = Math.Min(length, along + PathRadius2);
+                float side = ((PathX2 - x) * dz - (PathZ2 - z) * dx) / length;
+                float half = PathRadius2 * PathRadius2 - side * side;
+                if (half > 0f)
+                {
+                    half = (float)Math.Sqrt(half);
+                    from2 = Math.Max(0f, along - half);
+                    to2 = Math.Min(length, along + half);
+                }
             }
             // Union of the two covered stretches: both lengths minus their overlap. An unset
             // circle keeps 0 to 0 and adds nothing.
