@@ -531,6 +531,7 @@ namespace ValheimNavigator
             Ui.FindGameLook();
             Pages.Clear();
             TabButtons.Clear();
+            _scale = -1f;
             _root = new GameObject(Plugin.ModName + "_Panel", typeof(RectTransform), typeof(Image));
             RectTransform r = (RectTransform)_root.transform;
             // m_largeRoot is dereferenced here and below without a check, so it must exist when
