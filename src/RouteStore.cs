@@ -267,6 +267,12 @@ namespace ValheimNavigator
         /// </summary>
         private static readonly Dictionary<int, int> Repairs = new Dictionary<int, int>(); // tile to bits for the zones to build again
 
+        /// <summary>
+        /// Tiles a worker is repairing right now; Pick leaves their queued repairs until that
+        /// pass ends.
+        /// </summary>
+        private static readonly HashSet<int> Repairing = new HashSet<int>();
+
         internal static ZoneGraph.Rules Rules
         {
             get { return _rules; }
@@ -401,7 +407,7 @@ namespace ValheimNavigator
             bool switchOff = _world != null && Time.unscaledTime >= _nextStatus && RulesKey() != _rulesKey;
             // Any of these conditions stops the map; if play continues, the next lines start it
             // again with the new generator, thread count or rules.
-            if (_world != null && (!playing || !ReferenceEquals(gen, _world) || _threads != Settings.FineThreads.Value || switchOff))
+            if (_world != null && (!playing || !ReferenceEquals(gen, _world) || _threads != Math.Max(1, Settings.FineThreads.Value) || switchOff))
                 Stop();
             if (_world == null && playing && Player.m_localPlayer != null)
                 Start(gen, RulesKey());
@@ -606,6 +612,7 @@ namespace ValheimNavigator
                 Repairs.Clear();
                 Own.Clear();
                 Pending.Clear();
+                Repairing.Clear();
                 _inside = _failed = _zonesBuilt = _repaired = _diskReads = _fresh = _built = 0;
                 _buildMilliseconds = 0;
                 _complete = false;
@@ -1407,6 +1414,14 @@ namespace ValheimNavigator
                         Plugin.Log.LogWarning("route map tile " + tx + ", " + tz + " failed: " + ex);
                     }
                 }
+                finally
+                {
+                    // The tile may be repaired again once this pass has ended.
+                    if (mask != 0)
+                        lock (Gate)
+                            if (generation == _generation)
+                                Repairing.Remove(tile);
+                }
             }
         }
 
@@ -1440,6 +1455,8 @@ namespace ValheimNavigator
             // Repairs are ranked by distance to the player only, not to the wanted corridor.
             foreach (KeyValuePair<int, int> r in Repairs)
             {
+                if (Repairing.Contains(r.Key))
+                    continue;
                 float d = Distance(r.Key, x, z);
                 if (d < best)
                 {
@@ -1453,6 +1470,7 @@ namespace ValheimNavigator
             {
                 mask = Repairs[chosen];
                 Repairs.Remove(chosen);
+                Repairing.Add(chosen);
                 return chosen;
             }
 
