@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using BepInEx;
+using UnityEngine;
 using Xunit;
 
 namespace ValheimNavigator.Tests
@@ -33,6 +34,23 @@ namespace ValheimNavigator.Tests
             string output = HostProcess.Run(HostProcess.NewData("[04 - Markers]\nSearchPins = true\n"), "navigator count",
                 "map shift", "press search a place, pin or portal", "type pin", "show");
             Assert.Equal(new[] { "Pin  Home", "Pin  Berries", "Pin  Plains camp" }, Rows(output));
+        }
+
+        // A panel built anew for a world loaded again is drawn at the scale it is fitted to.
+        [Fact]
+        public void APanelBuiltAgainAfterTheWorldIsLoadedAgainIsFitted()
+        {
+            InProcess.Load();
+            for (int load = 0; load < 2; load++)
+            {
+                StandInGame.Load(HostProcess.World(), false);
+                StandIn.Engine.HeldKeys.Add(KeyCode.LeftShift);
+                Minimap.instance.SetMapMode(Minimap.MapMode.Large);
+                StandInGame.Frame(0.1f);
+                StandInGame.Frame(0.1f);
+                StandIn.Engine.HeldKeys.Remove(KeyCode.LeftShift);
+                Assert.Equal(Panel.Scale, Minimap.instance.m_largeRoot.transform.Find(Plugin.ModName + "_Panel").localScale.x);
+            }
         }
 
         // A kind switch is written to "13 - Layer kinds" at once; a kind never bound stays off.
