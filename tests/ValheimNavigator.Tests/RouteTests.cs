@@ -180,6 +180,24 @@ namespace ValheimNavigator.Tests
             Assert.InRange(Metres(Show(host)), 100, 103);
         }
 
+        // Before the route map is built, a trip of 1.5 km searches in the route tables' corridor; a
+        // portal whose entrance lies 850 m behind the player and whose exit lies by the goal is in it.
+        [Fact]
+        public void TheQuickSearchsCorridorHoldsAPortalBehindThePlayer()
+        {
+            string data = LayerTests.Data("[09 - Performance]\nDetailedTerrainThreads = 1\nLoadBoostSeconds = 0\n[10 - Debug]\nLogCounters = true\n");
+            string world = Path.Combine(data, "long.world");
+            File.WriteAllText(world, "name Long\nuid 1616\nseed 16\nisland Meadows 0 0 1400 3\nportal -1100 0 east\nportal 1200 0 east\nplayer -250 0 Tester\n");
+            using var host = new HostProcess(data, world);
+            host.Send("map shift");
+            host.Send(WorldPoint(1300, 0));
+            int mark = host.Expect("route abstraction ready");
+            host.Send("press Route", "press Calculate");
+            mark = host.Expect("regions, detail", 60, mark);
+            host.Expect("route ready", 60, mark);
+            Assert.Matches("route ready, [^\\n]*, jumps 1,", host.Output.Substring(mark));
+        }
+
         // Find's Route button routes to the picked place; the card then carries the route's length and time.
         [Fact]
         public void FindsRouteButtonRoutesToThePickedPlace()
