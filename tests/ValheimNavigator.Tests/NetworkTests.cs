@@ -14,8 +14,8 @@ namespace ValheimNavigator.Tests
         private static HostProcess Guest(int port) =>
             new HostProcess(Data(), HostProcess.World("two_isles_bare"), "--join", port.ToString());
 
-        // #11: the dedicated host's tombstone shows in the guest's Tombs tab and its pieces on the
-        // guest's map; #5 and #11: the host runs its terrain step (location ground, with the runestone
+        // The dedicated host's tombstone shows in the guest's Tombs tab and its pieces on the
+        // guest's map; the host runs its terrain step (location ground, with the runestone
         // placed near its guest) and its log has no warning ("unavailable on this server" among them).
         [Fact]
         public void ADedicatedHostsTombstoneAndPiecesShowOnTheGuest()
@@ -33,7 +33,7 @@ namespace ValheimNavigator.Tests
             Assert.DoesNotContain("[Warning", host.Quit());
         }
 
-        // #11 and #4: with ShareMap and ShareLocations off the host declines; the guest says so and
+        // With ShareMap and ShareLocations off the host declines; the guest says so and
         // keeps its own world data (no tombstone).
         [Fact]
         public void AHostThatSharesNothingLeavesTheGuestOnItsOwnData()
@@ -48,7 +48,7 @@ namespace ValheimNavigator.Tests
             guest.Expect("text Page5/Count: No tombstones known");
         }
 
-        // #4: the guest's console and Find read the dedicated host's locations and portals.
+        // The guest's console and Find read the dedicated host's locations and portals.
         [Fact]
         public void AGuestListsTheHostsLocationsAndFindsItsPortal()
         {
@@ -64,7 +64,7 @@ namespace ValheimNavigator.Tests
             guest.Expect("Portal  farm");
         }
 
-        // #5: the host's terrain edit (zone near -440, 10, loaded around its player) reaches the guest.
+        // The host's terrain edit (zone near -440, 10, loaded around its player) reaches the guest.
         [Fact]
         public void AHostsTerrainEditReachesTheGuest()
         {
@@ -74,7 +74,7 @@ namespace ValheimNavigator.Tests
             guest.Expect("map data from the host: 1 edited zones", 180f);
         }
 
-        // #16: a dedicated host loads the zones around its guest, so the edits where the guest walks
+        // A dedicated host loads the zones around its guest, so the edits where the guest walks
         // reach it: the paved ground at -445, -15 on the guest's detailed map.
         [Fact]
         public void ADedicatedHostsTerrainEditsReachTheGuestWhereItWalks()
