@@ -77,7 +77,7 @@ namespace ValheimNavigator
                 // the full world spans the 316 pixels, so dots and clicks stay in line only while
                 // this holds.
                 _material.SetFloat("_zoom", Zoom);
-                _material.SetFloat("_pixelSize", (float)PixelSizeBase);
+                _material.SetFloat("_pixelSize", PixelSizeBase);
                 _material.SetVector("_mapCenter", Vector4.zero);
                 Draw(map);
                 Frame();

@@ -325,7 +325,7 @@ namespace ValheimNavigator
             {
                 if (run.Count <= 0) return;
                 // Seconds to sail one axis step of 2 meters.
-                var sailStep = Step / (float)rules.Shortest.Options.SailSpeed;
+                var sailStep = Step / rules.Shortest.Options.SailSpeed;
                 foreach (var b in run.Count <= 6
                     ? (IList<(int i, int j)>)new[] { run[run.Count / 2] }
                     : new[] { run[0], run[run.Count / 2], run[run.Count - 1] })
@@ -502,7 +502,7 @@ namespace ValheimNavigator
                             // Sailing cost ignores terrain: 2 meters per axis step and 2.828 per
                             // diagonal, divided by the shortest rules' sail speed, in both sea
                             // searches.
-                            s = (k < 4 ? 2 : 2.828427f) / (float)t.Options.SailSpeed;
+                            s = (k < 4 ? 2 : 2.828427f) / t.Options.SailSpeed;
                         }
                         else s = steps[v * 8 + k];
                         if (float.IsInfinity(s)) continue;
