@@ -305,8 +305,7 @@ namespace ValheimNavigator
                 _hits.AddRange(Portals.Match("", x, z, PortalLimit).Select(p => new Hit { Portal = p }));
                 return;
             }
-            var letter = category;
-            foreach (var kind in kinds.Where(k => k.Category == letter).OrderBy(k => k.Kind, StringComparer.Ordinal))
+            foreach (var kind in kinds.Where(k => k.Category == category).OrderBy(k => k.Kind, StringComparer.Ordinal))
                 _hits.Add(new Hit { Kind = kind });
         }
 

@@ -176,9 +176,8 @@ internal static class LocationIndex
     if (system == null)
       return null;
     var result = new List<Raw>();
-    foreach (ZoneSystem.LocationInstance zoneLocation in system.GetLocationList())
+    foreach (ZoneSystem.LocationInstance loc in system.GetLocationList())
     {
-      ZoneSystem.LocationInstance loc = zoneLocation;
       if (loc.m_location == null)
         continue;
       result.Add(new Raw

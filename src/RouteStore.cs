@@ -429,8 +429,7 @@ namespace ValheimNavigator
 
             // A near-zero time scale or the open menu counts as paused, which wakes the boost
             // workers.
-            bool pause = Time.timeScale < 0.01f || Menu.IsVisible();
-            _boost = pause;
+            _boost = Time.timeScale < 0.01f || Menu.IsVisible();
             // When a fine terrain provider has a folder, it owns the ground, and the edit and
             // shaping trackers are not ticked here.
             _ownTerrain = FineTerrain.Folder == null;
