@@ -939,7 +939,7 @@ namespace ValheimNavigator
                 float bx = rect.xMin + (b.X / span + 0.5f - uv.x) / uv.width * rect.width;
                 float by = rect.yMin + (b.Z / span + 0.5f - uv.y) / uv.height * rect.height;
 
-                if (b.Mode == 2)
+                if (b.Mode == NavMode.Portal)
                 {
                     if (rect.Contains(new Vector2(ax, ay)))
                         AddDot(dots, ax, ay, 7f, PortalJumpColor);
@@ -1015,9 +1015,9 @@ namespace ValheimNavigator
                 c.a = 0.96f;
                 return c;
             }
-            if (a.Mode == 1 && b.Mode == 1)
+            if (a.Mode == NavMode.Sail && b.Mode == NavMode.Sail)
                 return new Color32(46, 92, 168, 245);
-            if (b.Mode == 2)
+            if (b.Mode == NavMode.Portal)
                 return new Color32(170, 120, 210, 110);
             if (a.Surface == NavSurface.Water || b.Surface == NavSurface.Water)
                 return new Color32(93, 153, 179, 245);

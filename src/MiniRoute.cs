@@ -90,7 +90,7 @@ namespace ValheimNavigator
                 float x0 = rect.xMin + (a.X / size + 0.5f - uv.x) / uv.width * rect.width;
                 float y0 = rect.yMin + (a.Z / size + 0.5f - uv.y) / uv.height * rect.height;
                 // A point in mode 2 draws a dot at the previous point instead of a line to it.
-                if (b.Mode == 2)
+                if (b.Mode == NavMode.Portal)
                 {
                     if (!rect.Contains(new Vector2(x0, y0))) continue;
                     _graphic.Dots.Add(new Dot { X = x0, Y = y0, Radius = 5f,

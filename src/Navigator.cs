@@ -944,9 +944,9 @@ namespace ValheimNavigator
         // change of mode, but never short of index 1.
         for (int i = 1; i < points.Count; i++)
         {
-          if (points[i].Mode != 0 || NavSearch.Distance(points[i].X, points[i].Z, player.x, player.z) > LocalMeters)
+          if (points[i].Mode != NavMode.Land || NavSearch.Distance(points[i].X, points[i].Z, player.x, player.z) > LocalMeters)
           {
-            end = points[i].Mode != 0 ? Math.Max(1, i - 1) : i;
+            end = points[i].Mode != NavMode.Land ? Math.Max(1, i - 1) : i;
             break;
           }
         }
@@ -961,9 +961,9 @@ namespace ValheimNavigator
         int begin = 0;
         for (int i = points.Count - 2; i > 0; i--)
         {
-          if (points[i].Mode != 0 || NavSearch.Distance(points[i].X, points[i].Z, last.X, last.Z) > LocalMeters)
+          if (points[i].Mode != NavMode.Land || NavSearch.Distance(points[i].X, points[i].Z, last.X, last.Z) > LocalMeters)
           {
-            begin = points[i].Mode != 0 ? Math.Min(points.Count - 2, i + 1) : i;
+            begin = points[i].Mode != NavMode.Land ? Math.Min(points.Count - 2, i + 1) : i;
             break;
           }
         }
@@ -995,7 +995,7 @@ namespace ValheimNavigator
       {
         var refined = new List<NavPoint>(plan.Path.Count);
         foreach (var (x, height, z) in plan.Path)
-          refined.Add(new NavPoint { X = x, Z = z, Height = height, Surface = NavSurface.Land, Mode = 0, Source = 1 });
+          refined.Add(new NavPoint { X = x, Z = z, Height = height, Surface = NavSurface.Land, Mode = NavMode.Land, Source = 1 });
         if (start)
         {
           var end = plan.Path[plan.Path.Count - 1];
@@ -2009,13 +2009,13 @@ namespace ValheimNavigator
       index = -1;
       var points = route.Points;
       // A rejoin needs a plan that starts on foot.
-      if (points.Count < 2 || points[0].Mode != 0) return false;
+      if (points.Count < 2 || points[0].Mode != NavMode.Land) return false;
       float span = 0f;
       for (int i = 1; i < points.Count; i++)
       {
         var value = points[i - 1];
         var inTag = points[i];
-        if (inTag.Mode != 0 || value.Mode != 0) break;
+        if (inTag.Mode != NavMode.Land || value.Mode != NavMode.Land) break;
         span += NavSearch.Distance(value.X, value.Z, inTag.X, inTag.Z);
         index = i;
         // Stops at the first point at or beyond RejoinMeters. Example: legs of 80 m reach 240 m at
@@ -2032,7 +2032,7 @@ namespace ValheimNavigator
       var points = route.Points;
       for (int i = 1; i < points.Count; i++)
       {
-        if (points[i].Mode != 2) continue;
+        if (points[i].Mode != NavMode.Portal) continue;
         var value = points[i - 1];
         var inTag = points[i];
         // Either direction of the pair counts.
@@ -2052,7 +2052,7 @@ namespace ValheimNavigator
         var value = points[i - 1];
         var inTag = points[i];
         // Only walking legs are tested for walls.
-        if (value.Mode == 0 && inTag.Mode == 0 && Remembered.Crosses(value.X, value.Z, Math.Max(value.Height, water), inTag.X, inTag.Z, Math.Max(inTag.Height, water))) crosses++;
+        if (value.Mode == NavMode.Land && inTag.Mode == NavMode.Land && Remembered.Crosses(value.X, value.Z, Math.Max(value.Height, water), inTag.X, inTag.Z, Math.Max(inTag.Height, water))) crosses++;
       }
       return crosses;
     }
@@ -2070,7 +2070,7 @@ namespace ValheimNavigator
           var value = points[i - 1];
           var inTag = points[i];
           // Only sailing legs are checked against the known sea hazards.
-          if (value.Mode != 1 || inTag.Mode != 1) continue;
+          if (value.Mode != NavMode.Sail || inTag.Mode != NavMode.Sail) continue;
           float span = NavSearch.Distance(value.X, value.Z, inTag.X, inTag.Z);
           // Sampled every 8 m along each sailing leg.
           for (float s = 0f; s <= span; s += 8f)
@@ -2111,7 +2111,7 @@ namespace ValheimNavigator
       for (int i = 1; i < track.Count; i++)
       {
         // A portal jump opens both of its ends.
-        if (track[i].Mode == 2)
+        if (track[i].Mode == NavMode.Portal)
         {
           open.Add(new Vector2(track[i - 1].X, track[i - 1].Z));
           open.Add(new Vector2(track[i].X, track[i].Z));
@@ -2122,7 +2122,7 @@ namespace ValheimNavigator
       {
         var value = track[i - 1];
         var inTag = track[i];
-        if (value.Mode != 0 || inTag.Mode != 0 || Open(value) || Open(inTag)) continue;
+        if (value.Mode != NavMode.Land || inTag.Mode != NavMode.Land || Open(value) || Open(inTag)) continue;
         if (!RouteStore.StepOpen(At(value), At(inTag))) return true;
       }
       return false;
