@@ -332,10 +332,10 @@ namespace ValheimNavigator
         private void AddKnown(string query, float x, float z)
         {
             var words = (query ?? "").ToLowerInvariant().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            // Marks with Kind 1 are never listed. Words are matched against the name and contents
+            // Area marks are never listed. Words are matched against the name and contents
             // together.
             _hits.AddRange(KnownWorld.Marks
-                .Where(m => m.Kind != 1 && KnownWorld.Visible(m)
+                .Where(m => m.Kind != KnownMark.Area && KnownWorld.Visible(m)
                        && words.All(w => (m.Name + " " + m.Contents).ToLowerInvariant().Contains(w)))
                 .OrderBy(m => (m.X - x) * (m.X - x) + (m.Z - z) * (m.Z - z))
                 .Take(PortalLimit)

@@ -803,7 +803,7 @@ namespace ValheimNavigator
             KnownCells.Clear();
             foreach (KnownMark mark in KnownWorld.Marks)
             {
-                if (mark.Kind == 1 /*Biomes*/) continue; // names only, no pins
+                if (mark.Kind == KnownMark.Area) continue; // names only, no pins
                 if (!KnownWorld.Visible(mark)) continue;
                 float x = rect.xMin + (mark.X / span + 0.5f - uv.x) / uv.width * rect.width;
                 float y = rect.yMin + (mark.Z / span + 0.5f - uv.y) / uv.height * rect.height;
@@ -844,8 +844,8 @@ namespace ValheimNavigator
                     Color32 fill = g.Mixed
                             ? KnownWorld.FamilyColor(g.Mark)
                             : KnownWorld.Color(g.Mark);
-                    // Kind 2 groups keep the set mark size and get no count label.
-                    bool biome = g.Mark.Kind == 2;
+                    // Hazard groups keep the set mark size and get no count label.
+                    bool biome = g.Mark.Kind == KnownMark.Hazard;
                     float r = biome ? size : Mathf.Min(GroupMax,
                             GroupBase + GroupGrow * Mathf.Log(g.Count, 2f));
                     AddDot(dots, x, y, r, fill);

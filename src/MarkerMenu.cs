@@ -100,7 +100,7 @@ namespace ValheimNavigator
         private static string NameOf(Entry entry, KnownMark known)
         {
             if (entry != null) return entry.Kind + (entry.Possible ? " (possible site)" : "") + (entry.Done ? " (done)" : "");
-            return known.Kind == 1 ? "Spawn-protected area" : known.Name;
+            return known.Kind == KnownMark.Area ? "Spawn-protected area" : known.Name;
         }
 
         /// <summary>Whether the route currently being navigated is aimed at this exact place.</summary>

@@ -163,7 +163,7 @@ namespace ValheimNavigator
             foreach (Area area in Live) if (Inside(area.X, area.Z, area.Radius, x, z)) return 3;
             foreach (KnownMark mark in KnownWorld.Marks)
             {
-                if (mark.Kind != 1) continue;
+                if (mark.Kind != KnownMark.Area) continue;
                 bool learned;
                 float radius = Radius(mark, out learned);
                 // Keeps the best state over all marks, so one remembered mark outranks any number

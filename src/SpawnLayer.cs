@@ -160,7 +160,7 @@ namespace ValheimNavigator
             float span = map.m_textureSize * map.m_pixelSize;
             foreach (KnownMark mark in KnownWorld.Marks)
             {
-                if (mark.Kind != 1) continue;
+                if (mark.Kind != KnownMark.Area) continue;
                 float radius = SpawnAreas.Radius(mark.Name, mark.Radius, out bool learned);
                 Disc(span, uv, mark.X, mark.Z, radius, (byte)(learned ? 2 : 1));
             }
