@@ -84,7 +84,7 @@ namespace ValheimNavigator
         /// <summary>
         /// Leaves two cores free and uses between 1 and 6 threads. Four cores give 2.
         /// </summary>
-        internal static int Threads => Math.Max(1, Math.Min(6, Environment.ProcessorCount - 2));
+        internal static int Threads => Math.Max(1, Math.Min(RenderThreads, Environment.ProcessorCount - 2));
         private static Color C(int r, int g, int b) => new Color(r / 255f, g / 255f, b / 255f, 1);
         internal static float Interval => _interval;
         /// <summary>

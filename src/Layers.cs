@@ -942,9 +942,9 @@ namespace ValheimNavigator
                 if (b.Mode == NavMode.Portal)
                 {
                     if (rect.Contains(new Vector2(ax, ay)))
-                        AddDot(dots, ax, ay, 7f, PortalJumpColor);
+                        AddDot(dots, ax, ay, PortalJump, PortalJumpColor);
                     if (rect.Contains(new Vector2(bx, by)))
-                        AddDot(dots, bx, by, 7f, PortalJumpColor);
+                        AddDot(dots, bx, by, PortalJump, PortalJumpColor);
                     DrawDashes(rect, segs, ax, ay, bx, by);
                     // jump counts every portal leg, including those off screen, so the numbers in
                     // the labels keep the route order.
@@ -956,7 +956,7 @@ namespace ValheimNavigator
                         label.text = jump + ". " + (string.IsNullOrEmpty(tag) ? "portal" : tag);
                         label.fontSize = 12f;
                         label.color = PortalTagColor;
-                        label.rectTransform.anchoredPosition = new Vector2(ax, ay - (7f + 10f));
+                        label.rectTransform.anchoredPosition = new Vector2(ax, ay - (PortalJump + 10f));
                         label.gameObject.SetActive(true);
                     }
                     continue;

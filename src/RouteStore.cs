@@ -446,7 +446,7 @@ namespace ValheimNavigator
             // Status is refreshed about once a second; this also paces the rules-key check.
             if (Time.unscaledTime >= _nextStatus)
             {
-                _nextStatus = Time.unscaledTime + 1f;
+                _nextStatus = Time.unscaledTime + StatusSeconds;
                 UpdateStatus();
             }
         }
