@@ -1021,7 +1021,7 @@ namespace ValheimNavigator
                 return new Color32(170, 120, 210, 110);
             if (a.Surface == NavSurface.Water || b.Surface == NavSurface.Water)
                 return new Color32(93, 153, 179, 245);
-            if (a.Source == 3 || b.Source == 3)
+            if (a.Source == RouteStore.RockSource || b.Source == RouteStore.RockSource)
                 return new Color32(205, 45, 40, 245);
 
             // Slope in degrees blends green to red against the set maximum. For example, a 15°

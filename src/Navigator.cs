@@ -1134,13 +1134,13 @@ namespace ValheimNavigator
     {
       var snapshot = new Remembered.Snapshot { Revision = revision };
       float water = ZoneSystem.instance.m_waterLevel;
-      for (int row = 0; row < 33; row++)
+      for (int row = 0; row < Remembered.Side; row++)
       {
-        for (int column = 0; column < 33; column++)
+        for (int column = 0; column < Remembered.Side; column++)
         {
           Remembered.GridPoint(key, column, row, out float x, out float z);
           var at = new Vector3(x, 0f, z);
-          int index = row * 33 + column;
+          int index = row * Remembered.Side + column;
           // Where the heightmap is missing, the generator's height is used, or the sea level
           // without a generator.
           snapshot.Height[index] = Heightmap.GetHeight(at, out float height) ? height : WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(x, z) : water;
@@ -1155,17 +1155,17 @@ namespace ValheimNavigator
     // The tops of rocks standing on the ground, trees, creatures and built pieces left out.
     static void TakeTops(long key)
     {
-      var tops = new float[33 * 33];
+      var tops = new float[Remembered.Side * Remembered.Side];
       if (_wallMask == -1) _wallMask = ~(1 << LayerMask.NameToLayer("terrain"));
       // Terrain and built pieces are excluded, so only rocks and other statics are measured.
       int mask = SolidMask(ZoneSystem.instance) & _wallMask & ~_pieceLayers;
       int onRock = 0;
-      for (int row = 0; row < 33; row++)
+      for (int row = 0; row < Remembered.Side; row++)
       {
-        for (int column = 0; column < 33; column++)
+        for (int column = 0; column < Remembered.Side; column++)
         {
           Remembered.GridPoint(key, column, row, out float x, out float z);
-          int index = row * 33 + column;
+          int index = row * Remembered.Side + column;
           tops[index] = float.NaN;
           if (!Heightmap.GetHeight(new Vector3(x, 0f, z), out float ground)) continue;
           // Ashlands rocks count from RockAbove, elsewhere only from BigRockAbove.

@@ -74,7 +74,7 @@ namespace ValheimNavigator
         internal int[] ShoreFoot = new int[0];
         internal int[] ShoreSea = new int[0];
         // One bit per cell: swimming ashore is too far for a traveler.
-        internal ulong[] NoSwim = new ulong[32 * 32 / 64];
+        internal ulong[] NoSwim = new ulong[Size * Size / 64];
         /// <summary>
         /// Word local&gt;&gt;6, bit local&amp;63; for example, local 70 is bit 6 of word 1.
         /// </summary>
@@ -605,7 +605,7 @@ namespace ValheimNavigator
         /// Sampled-grid index to zone-local cell; valid only for zone cells. With n 52 and ring 10,
         /// k = 587 is row 11, column 15, giving (11-10)*32 + 5 = 37.
         /// </summary>
-        static int Local(int k, int n, int ring) { return (k / n - ring) * 32 + k % n - ring; }
+        static int Local(int k, int n, int ring) { return (k / n - ring) * Size + k % n - ring; }
         // Meters between two sampled-grid indices.
         static float Distance(int a, int b, int n) { int x = a % n - b % n, z = a / n - b / n; return (float)Math.Sqrt(x * x + z * z) * Step; }
 
@@ -699,7 +699,7 @@ namespace ValheimNavigator
             {
                 g.Cells[n] = r.ReadInt16(); g.Layers[n] = r.ReadByte();
                 // Layers above Sea and cells outside 0..1023 are rejected.
-                if (g.Cells[n] < 0 || g.Cells[n] >= 32 * 32 || g.Layers[n] > Navigation.Sea) throw new InvalidDataException("route zone node");
+                if (g.Cells[n] < 0 || g.Cells[n] >= Size * Size || g.Layers[n] > Navigation.Sea) throw new InvalidDataException("route zone node");
             }
             // Build emits at most nodes*(nodes-1) edges, so nodes squared is a safe bound.
             var edges = Count(r, nodes * nodes);
