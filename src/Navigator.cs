@@ -427,19 +427,19 @@ namespace ValheimNavigator
         foreach (var pair in Portals.List.GroupBy(p => p.Tag ?? "").Select(g => g.ToList()))
         {
           if (pair.Count != 2 || NavSearch.Distance(pair[0].X, pair[0].Z, pair[1].X, pair[1].Z) < SkipGraphMeters) continue;
-          var value = pair[0];
-          var inTag = pair[1];
-          var portalStuff = new[]
+          var a = pair[0];
+          var b = pair[1];
+          var ends = new[]
           {
-            value.X,
-            value.Z,
-            inTag.X,
-            inTag.Z
+            a.X,
+            a.Z,
+            b.X,
+            b.Z
           };
           // During a check only pairs the shown plan already uses stay, so the check compares like
           // with like.
-          if (choosingCheck && !PlanTakes(_display, portalStuff)) continue;
-          options.Portals.Add(portalStuff);
+          if (choosingCheck && !PlanTakes(_display, ends)) continue;
+          options.Portals.Add(ends);
         }
       }
       // A destination between the measured points is carried back to the nearest walkable ground
@@ -1397,14 +1397,14 @@ namespace ValheimNavigator
         {
           // The player's own zone and the destination stay open.
           if ((zx == szx && zz == szz) || (zx == gzx && zz == gzz)) return 1f;
-          var value = RouteStore.Zone(zx, zz);
-          if (value == null || value.Rank <= limit) return 1f;
+          var zone = RouteStore.Zone(zx, zz);
+          if (zone == null || zone.Rank <= limit) return 1f;
           // A zone without per-rank areas weighs as a whole by its rank.
-          if (value.RankShare == null) return penalty;
+          if (zone.RankShare == null) return penalty;
           float overLimit = 0f;
           // Shares are stored as bytes out of 255. Example: limit 3, rank 4 at 128 and rank 5 at
           // 64 give 0.75; a penalty of 5 then weighs the zone 1 + 4 x 0.75 = 4.
-          for (int rank = limit + 1; rank < value.RankShare.Length; rank++) overLimit += value.RankShare[rank] / 255f;
+          for (int rank = limit + 1; rank < zone.RankShare.Length; rank++) overLimit += zone.RankShare[rank] / 255f;
           if (!float.IsInfinity(penalty)) return 1f + (penalty - 1f) * overLimit;
           // With blocking on, a zone is shut only when more than half of it lies above the limit.
           return overLimit > 0.5f ? penalty : 1f;
@@ -2013,10 +2013,10 @@ namespace ValheimNavigator
       float span = 0f;
       for (int i = 1; i < points.Count; i++)
       {
-        var value = points[i - 1];
-        var inTag = points[i];
-        if (inTag.Mode != NavMode.Land || value.Mode != NavMode.Land) break;
-        span += NavSearch.Distance(value.X, value.Z, inTag.X, inTag.Z);
+        var a = points[i - 1];
+        var b = points[i];
+        if (b.Mode != NavMode.Land || a.Mode != NavMode.Land) break;
+        span += NavSearch.Distance(a.X, a.Z, b.X, b.Z);
         index = i;
         // Stops at the first point at or beyond RejoinMeters. Example: legs of 80 m reach 240 m at
         // index 3.
@@ -2033,10 +2033,10 @@ namespace ValheimNavigator
       for (int i = 1; i < points.Count; i++)
       {
         if (points[i].Mode != NavMode.Portal) continue;
-        var value = points[i - 1];
-        var inTag = points[i];
+        var a = points[i - 1];
+        var b = points[i];
         // Either direction of the pair counts.
-        if ((Beside(value, pair[0], pair[1]) && Beside(inTag, pair[2], pair[3])) || (Beside(value, pair[2], pair[3]) && Beside(inTag, pair[0], pair[1]))) return true;
+        if ((Beside(a, pair[0], pair[1]) && Beside(b, pair[2], pair[3])) || (Beside(a, pair[2], pair[3]) && Beside(b, pair[0], pair[1]))) return true;
       }
       return false;
     }
@@ -2049,10 +2049,10 @@ namespace ValheimNavigator
       var points = route.Points;
       for (int i = 1; i < points.Count; i++)
       {
-        var value = points[i - 1];
-        var inTag = points[i];
+        var a = points[i - 1];
+        var b = points[i];
         // Only walking legs are tested for walls.
-        if (value.Mode == NavMode.Land && inTag.Mode == NavMode.Land && Remembered.Crosses(value.X, value.Z, Math.Max(value.Height, water), inTag.X, inTag.Z, Math.Max(inTag.Height, water))) crosses++;
+        if (a.Mode == NavMode.Land && b.Mode == NavMode.Land && Remembered.Crosses(a.X, a.Z, Math.Max(a.Height, water), b.X, b.Z, Math.Max(b.Height, water))) crosses++;
       }
       return crosses;
     }
@@ -2067,16 +2067,16 @@ namespace ValheimNavigator
       {
         for (int i = 1; i < points.Count; i++)
         {
-          var value = points[i - 1];
-          var inTag = points[i];
+          var a = points[i - 1];
+          var b = points[i];
           // Only sailing legs are checked against the known sea hazards.
-          if (value.Mode != NavMode.Sail || inTag.Mode != NavMode.Sail) continue;
-          float span = NavSearch.Distance(value.X, value.Z, inTag.X, inTag.Z);
+          if (a.Mode != NavMode.Sail || b.Mode != NavMode.Sail) continue;
+          float span = NavSearch.Distance(a.X, a.Z, b.X, b.Z);
           // Sampled every 8 m along each sailing leg.
           for (float s = 0f; s <= span; s += 8f)
           {
             float u = span < 0.01f ? 0f : s / span;
-            if (KnownWorld.BlockedIn(obstacles, value.X + (inTag.X - value.X) * u, value.Z + (inTag.Z - value.Z) * u)) return true;
+            if (KnownWorld.BlockedIn(obstacles, a.X + (b.X - a.X) * u, a.Z + (b.Z - a.Z) * u)) return true;
           }
         }
       }
@@ -2093,11 +2093,11 @@ namespace ValheimNavigator
     {
       NavPoint At(NavPoint point)
       {
-        var leaf = RouteStore.Sample(2 * Mathf.RoundToInt(point.X * 0.5f), 2 * Mathf.RoundToInt(point.Z * 0.5f));
+        var sample = RouteStore.Sample(2 * Mathf.RoundToInt(point.X * 0.5f), 2 * Mathf.RoundToInt(point.Z * 0.5f));
         // The sample keeps the plan point's exact position.
-        leaf.X = point.X;
-        leaf.Z = point.Z;
-        return leaf;
+        sample.X = point.X;
+        sample.Z = point.Z;
+        return sample;
       }
       var track = route.Points;
       if (track.Count < 2 || !Destination.HasValue) return false;
@@ -2120,10 +2120,10 @@ namespace ValheimNavigator
       }
       for (int i = 1; i < track.Count; i++)
       {
-        var value = track[i - 1];
-        var inTag = track[i];
-        if (value.Mode != NavMode.Land || inTag.Mode != NavMode.Land || Open(value) || Open(inTag)) continue;
-        if (!RouteStore.StepOpen(At(value), At(inTag))) return true;
+        var a = track[i - 1];
+        var b = track[i];
+        if (a.Mode != NavMode.Land || b.Mode != NavMode.Land || Open(a) || Open(b)) continue;
+        if (!RouteStore.StepOpen(At(a), At(b))) return true;
       }
       return false;
     }
