@@ -845,14 +845,14 @@ namespace ValheimNavigator
                             ? KnownWorld.FamilyColor(g.Mark)
                             : KnownWorld.Color(g.Mark);
                     // Hazard groups keep the set mark size and get no count label.
-                    bool biome = g.Mark.Kind == KnownMark.Hazard;
-                    float r = biome ? size : Mathf.Min(GroupMax,
+                    bool hazard = g.Mark.Kind == KnownMark.Hazard;
+                    float r = hazard ? size : Mathf.Min(GroupMax,
                             GroupBase + GroupGrow * Mathf.Log(g.Count, 2f));
                     AddDot(dots, x, y, r, fill);
                     string what = KnownWorld.GroupName(g.Mark, g.Mixed);
                     Targets.Add(new Target { X = x, Y = y, Radius = r, Count = g.Count,
                         Category = -1, Group = what });
-                    if (!biome && labels < LabelPool)
+                    if (!hazard && labels < LabelPool)
                     {
                         TMPro.TMP_Text label = LabelAt(labels++);
                         label.text = g.Count.ToString();

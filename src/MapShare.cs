@@ -824,9 +824,9 @@ namespace ValheimNavigator
                 {
                     string owner = reader.ReadString();
                     // Owner names are cut to 64 characters.
-                    var later = new Tombstones.Grave { Owner = owner.Length > 64 ? owner.Substring(0, 64) : owner, X = reader.ReadSingle(), Y = reader.ReadSingle(), Z = reader.ReadSingle(), Died = reader.ReadInt64() };
-                    if (Inside(later.X, later.Y, later.Z))
-                        data.Graves.Add(later);
+                    var tomb = new Tombstones.Grave { Owner = owner.Length > 64 ? owner.Substring(0, 64) : owner, X = reader.ReadSingle(), Y = reader.ReadSingle(), Z = reader.ReadSingle(), Died = reader.ReadInt64() };
+                    if (Inside(tomb.X, tomb.Y, tomb.Z))
+                        data.Graves.Add(tomb);
                 }
                 return data;
             }

@@ -383,15 +383,15 @@ namespace ValheimNavigator
                         byte mode = _current.Mode;
                         if (mode % 2 == NavTerrain.Walk)
                         {
-                            Node expecting = Get(x, z, mode);
+                            Node next = Get(x, z, mode);
                             // Swim spots are left out of walking so that deep open water is not
                             // routed by swimming.
-                            if (!expecting.Closed && !SwimSpot(x1, z1))
+                            if (!next.Closed && !SwimSpot(x1, z1))
                             {
                                 float cost;
                                 if (Terrain.Edge(x1, z1, x0, z0, NavTerrain.Walk, out cost))
                                 {
-                                    Relax(expecting, cost);
+                                    Relax(next, cost);
                                 }
                             }
                             // Coming ashore from the boat layer below.
@@ -412,13 +412,13 @@ namespace ValheimNavigator
                         }
                         else
                         {
-                            Node expecting = Get(x, z, mode);
-                            if (!expecting.Closed)
+                            Node next = Get(x, z, mode);
+                            if (!next.Closed)
                             {
                                 float cost;
                                 if (Terrain.Edge(x1, z1, x0, z0, NavTerrain.Sail, out cost))
                                 {
-                                    Relax(expecting, cost);
+                                    Relax(next, cost);
                                 }
                             }
                             bool strand = mode == NavTerrain.Sail && options.BuildBoat;
@@ -450,8 +450,8 @@ namespace ValheimNavigator
                 else if (_current.Mode == NavTerrain.Sail && options.HasShip && _current.X == _shipX && _current.Z == _shipZ)
                 {
                     // Boarding the owned ship where it lies.
-                    Node expecting = Get(_current.X, _current.Z, NavTerrain.Walk);
-                    Relax(expecting, options.SwitchSeconds);
+                    Node next = Get(_current.X, _current.Z, NavTerrain.Walk);
+                    Relax(next, options.SwitchSeconds);
                 }
                 else
                 {

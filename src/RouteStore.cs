@@ -1026,12 +1026,12 @@ namespace ValheimNavigator
         {
             // Checks a 13 by 13 grid, 16 m apart, running from 64 m before the zone origin to 128
             // m after it; a single point above ten metres under the water makes the zone not deep.
-            float armed = _water - 10f;
+            float limit = _water - 10f;
             int x = ZoneGraph.OriginX(zx);
             int z = ZoneGraph.OriginZ(zz);
             for (int r = 192, i = 0; i <= r; i += 16)
                 for (int j = 0; j <= r; j += 16)
-                    if (_world.GetHeight(x - 64 + j, z - 64 + i) > armed)
+                    if (_world.GetHeight(x - 64 + j, z - 64 + i) > limit)
                         return false;
             return true;
         }
@@ -1708,13 +1708,13 @@ namespace ValheimNavigator
                                 continue;
                             // Zone built before its neighbour's edits were
                             // known: built again.
-                            int tile = TileOf(zx);
-                            int ty = TileOf(zz);
-                            int k = Index(tile, ty);
+                            int tx = TileOf(zx);
+                            int tz = TileOf(zz);
+                            int k = Index(tx, tz);
                             Repairs.TryGetValue(k, out int bits);
                             // Sets the zone's bit in its tile's repair mask, the same bit order
                             // Work uses. Example: zone (9, 6) in tile (2, 1) sets bit 9.
-                            Repairs[k] = bits | 1 << (zz - ty * TileZones) * TileZones + zx - tile * TileZones;
+                            Repairs[k] = bits | 1 << (zz - tz * TileZones) * TileZones + zx - tx * TileZones;
                             queued++;
                         }
                     }

@@ -374,7 +374,7 @@ internal static class Settings {
         // BepInEx saves the whole file on every Bind while SaveOnConfigSet is on. It is switched
         // off for the batch and restored afterwards, so many kinds cost one save instead of one
         // each.
-        bool wasUntouched = _config.SaveOnConfigSet;
+        bool autoSave = _config.SaveOnConfigSet;
         _config.SaveOnConfigSet = false;
         foreach (KindData kind in kinds) {
             // LayerKind is keyed by kind.Key, not by the cfg name, so calling this again with the
@@ -383,10 +383,10 @@ internal static class Settings {
             LayerKind[kind.Key] = _config.Bind("13 - Layer kinds", KeyName(kind), false,
                 "Show every " + kind.Kind + " on the large map.");
         }
-        _config.SaveOnConfigSet = wasUntouched;
+        _config.SaveOnConfigSet = autoSave;
         // A save is made only if auto-save was on before. If the caller had it off, the file is
         // left unsaved as they intended.
-        if (wasUntouched) _config.Save();
+        if (autoSave) _config.Save();
     }
 
     /// <summary>
@@ -404,7 +404,7 @@ internal static class Settings {
     internal static void SetKinds(System.Collections.Generic.IEnumerable<KindData> kinds, bool on) {
         // Before Bind there is no config file, but the values of any kinds already in LayerKind
         // are still set, just without a save.
-        bool wasUntouched = _config is not null && _config.SaveOnConfigSet;
+        bool autoSave = _config is not null && _config.SaveOnConfigSet;
         if (_config is not null) _config.SaveOnConfigSet = false;
         foreach (KindData kind in kinds) {
             // Only entries whose value really changes are written, so unchanged kinds raise no
@@ -413,8 +413,8 @@ internal static class Settings {
                 c.Value = on;
         }
         if (_config is not null) {
-            _config.SaveOnConfigSet = wasUntouched;
-            if (wasUntouched) _config.Save();
+            _config.SaveOnConfigSet = autoSave;
+            if (autoSave) _config.Save();
         }
     }
 

@@ -567,8 +567,8 @@ namespace ValheimNavigator
             // The row's state is refreshed after every click, so the label shows the new value.
             // The row variable is captured before the button is assigned to it, so it is always
             // set by the time a click happens.
-            row.Button = Tag(parent, name, label, x, y, w, RowHeight, RowText, TextAlignmentOptions.MidlineLeft, () => { click(); row.Refresh(); }, out TMP_Text texty);
-            row.Name = texty;
+            row.Button = Tag(parent, name, label, x, y, w, RowHeight, RowText, TextAlignmentOptions.MidlineLeft, () => { click(); row.Refresh(); }, out TMP_Text text);
+            row.Name = text;
             // The state sits at the right edge, 100 in from it and 92 wide, over the button's own
             // name label.
             row.State = Label(row.Button.transform, "State", w - 100f, 0f, 92f, RowHeight, RowText, TextAlignmentOptions.MidlineRight, Ink);
